@@ -1,0 +1,237 @@
+using MySql.Data.MySqlClient;
+using Jil;
+using System;
+using System.Linq;
+using System.Text;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Web.Http;
+using System.Collections.Generic;
+using TLibs;
+using TWebApi;
+
+namespace PayrollServer.Controllers
+{
+    public partial class TableController : ApiController
+    {
+        public async Task<IHttpActionResult> PostUpdateField()
+        {
+            try
+            {
+                var req = await TWebUtil.RequestJson<RequestUpdateField>(Request);
+                int type = req.Par.Type;
+
+                S.ExecuteCommand($"UPDATE {req.TableName} SET " +
+                                 $"{req.Par.Name}=@P1 " +
+                                 $"WHERE Id={req.Id}",
+                                 MySqlDb.SqlParam("P1", TWebUtil.SqlDataTypes[type], TWebUtil.ParamValue[type](req.Par.Value)));
+                return Ok();
+            }
+            catch (Exception ex)
+            {
+                return ErrOk(ex);
+            }
+        }
+
+        public async Task<IHttpActionResult> PostUpdateFields()
+        {
+            try
+            {
+                var req = await TWebUtil.RequestJson<RequestUpdateFields>(Request);
+                MySqlParameter[] param;
+                StringBuilder sb;
+
+                S.Sql_Pars(req.Pars, req.Pars.Length, out param, out sb);
+                sb.Append($" WHERE Id={req.Id}");
+                S.ExecuteCommand(sb.ToString(), param);
+
+                return Ok();
+            }
+            catch (Exception ex)
+            {
+                return ErrOk(ex);
+            }
+        }
+
+        public async Task<IHttpActionResult> PostDeleteRecord()
+        {
+            try
+            {
+                var req = await TWebUtil.RequestJson<RequestDeleteRecord>(Request);
+
+                if (req.TranTables.Length > 0)
+                {
+                    MySqlParameter id = MySqlDb.SqlParam("P1", MySqlDbType.Int32, req.Id);
+                    string[] ntf, nts = req.TranTables.Split(',');
+
+                    for (int i = 0; i < nts.Length; i += 2)
+                    {
+                        ntf = nts[i].Split(' ');
+                        string f = ntf.Length == 2 ? req.TableName : ntf[2];
+                        if (S.ExecuteScalar($"SELECT {ntf[1]} from {ntf[0]} WHERE {f} = @P1 AND {req.TranCond}", id) != null)
+                            return Ok(JSON.Serialize($"ReferenceTo:{ntf[0]}.", SJ.B));
+                    }
+                }
+
+                if (req.BeforeDelete != 0)
+                    Program.BeforeDelete[req.BeforeDelete](S, req.Id);
+
+                long lastId;
+                int n;
+                bool r = S.CommandExecled($"DELETE FROM {req.TableName} WHERE Id={req.Id}" + req.Cond, out lastId, out n);
+
+                if (req.ExecAfter != 0)
+                    Program.ExecAfter[req.ExecAfter](S, req.ExecPars, 1, SqlTranType.Delete, req.Id);
+
+                S.SaveAsyncActHistory(req.UserId, req.UserType, req.ActForm, (byte)ActType.Delete, $"记录ID：{req.Id} " + req.ActInfo);
+                return Ok(JSON.Serialize(n, SJ.B));
+            }
+            catch (Exception ex)
+            {
+                return ErrOk(ex);
+            }
+        }
+
+        public async Task<IHttpActionResult> PostNewTranId()
+        {
+            try
+            {
+                var req = await TWebUtil.RequestJson<RequestNewTranId>(Request);
+                MySqlParameter mStationId = MySqlDb.SqlParam("StationId", MySqlDbType.Int32, req.StationId),
+                               mUser = MySqlDb.SqlParam("User", MySqlDbType.String, req.User),
+                               mTranNo = MySqlDb.SqlParam("TranNo", MySqlDbType.Int32, req.TranNo);
+                uint id = TLib.WaitForUpgradeableRead($"TRAN{req.TranType.ToString().PadLeft(3, '0')}{req.StationId.ToString().PadLeft(3, '0')}", l =>
+                {
+                    bool s = req.StationField.Length == 0;
+                    string f = s ? string.Empty : $" and {req.StationField} = @StationId";
+
+                    if (S.ExecuteScalar($"Select Id from {req.TranTable} where {req.TranField} = @TranNo" + f,
+                                        mTranNo, mStationId) != null)
+                        return 0u;
+
+                    using (l)
+                    {
+                        string s1 = s ? string.Empty : $",{req.StationField}",
+                               s2 = s ? string.Empty : ",@StationId";
+                        long n;
+                        int count;
+
+                        S.CommandExecled($"Insert into {req.TranTable} (User,TranNo{s1},TranTime) " +
+                                         $"VALUES (@User,@TranNo{s2},now())", out n, out count, mTranNo, mStationId, mUser);
+                        return (uint)n;
+                    }
+                });
+                
+                if (id == 0)
+                    return Ok(JSON.Serialize($"NoTran:{req.TranNo}", SJ.B));
+
+                return Ok(JSON.Serialize(id, SJ.B));
+            }
+            catch (Exception ex)
+            {
+                return ErrOk(ex);
+            }
+        }
+
+        public async Task<IHttpActionResult> PostNewTranNo()
+        {
+            try
+            {
+                var req = await TWebUtil.RequestJson<RequestNewTranNo>(Request);
+                MySqlParameter mType = MySqlDb.SqlParam("Type", MySqlDbType.Int32, req.TranType),
+                               mStationId = MySqlDb.SqlParam("StationId", MySqlDbType.Int32, req.StationId),
+                               mUser = MySqlDb.SqlParam("User", MySqlDbType.String, req.User), mTranNo = MySqlDb.SqlParam("TranNo", MySqlDbType.Int32, 1);
+                
+                uint id = TLib.WaitForUpgradeableRead($"TRAN{req.TranType.ToString().PadLeft(3, '0')}{req.StationId.ToString().PadLeft(3, '0')}", l =>
+                {
+                    bool s = req.StationField.Length == 0;
+                    string f = s ? string.Empty : $" and {req.StationField} = @StationId";
+                    
+                    object o;
+                    uint n;
+                    if ((o = S.ExecuteScalar($"Select max(TranNo) from TranHistory where Type = @Type and User = @User" + f, mType, mStationId, mUser)) != null)
+                    {
+                        n = Convert.ToUInt32(o);
+                        mTranNo.Value = n;
+                        if (S.ExecuteScalar($"Select Id from {req.TranTable} where TranNo = @TranNo" + f, mTranNo, mStationId) == null)
+                            return n;
+                    }
+
+                    using (l)
+                    {
+                        n = Convert.ToUInt32(S.ExecuteScalar($"Select max(TranNo) from TranHistory where Type = @Type" + f, mType, mStationId)) + 1;
+                        string s1 = s ? string.Empty : $",{req.StationField}";
+                        string s2 = s ? string.Empty : ",@StationId";
+
+                        mTranNo.Value = n;
+                        S.ExecuteCommand($"Insert into TranHistory (Type,User{s1},TranNo,TranTime) values (@Type,@User{s2},@TranNo,now())", mType, mStationId, mUser, mTranNo);
+                        return n;
+                    }
+                });
+
+                return Ok(JSON.Serialize(id, SJ.B));
+            }
+            catch (Exception ex)
+            {
+                return ErrOk(ex);
+            }
+        }
+
+        public async Task<IHttpActionResult> PostTranExist()
+        {
+            try
+            {
+                var req = await TWebUtil.RequestJson<RequestTranExist>(Request);
+                MySqlParameter id = MySqlDb.SqlParam("P1", MySqlDbType.Int32, req.Id);
+
+                string[] ntf, nts = req.TranTables.Split(',');
+
+                for (int i = 0; i < nts.Length; i += 2)
+                {
+                    ntf = nts[i].Split(' ');
+                    string f = ntf.Length == 2 ? req.Field : ntf[2];
+                    if (S.ExecuteScalar($"SELECT {ntf[1]} from {ntf[0]} WHERE {f} = @P1 AND {req.Cond}", id) != null)
+                        return Ok(JSON.Serialize(ntf[0], SJ.B));
+                }
+                return Ok();
+            }
+            catch (Exception ex)
+            {
+                return ErrOk(ex);
+            }
+        }
+
+        public async Task<IHttpActionResult> PostQuery()
+        {
+            try
+            {
+                var req = await TWebUtil.RequestJson<RequestQuery>(Request);
+                MySqlParameter[] param;
+                StringBuilder sb;
+
+                S.Sql_Pars(req.Pars, req.Pars.Length, out param, out sb);
+
+                string sql;
+                List<string[]> list = new List<string[]>();
+                string[] fields = req.Fields.Split(',');
+
+                using (var reader = S.ExecuteReader(sb.ToString(), param))
+                    while (reader.Read())
+                    {
+                        string[] nv = new string[fields.Length];
+                        for (int i = 0; i < nv.Length; i++)
+                            nv[i] = fields[i] == SqlPar.DbNull ? null : reader[fields[i]].ToString();
+
+                        list.Add(nv);
+                    }
+
+                return Ok(Jil.JSON.Serialize(list, SJ.B));
+            }
+            catch (Exception ex)
+            {
+                return ErrOk(ex);
+            }
+        }
+
+    }
+}
