@@ -132,7 +132,7 @@ namespace PayrollServer
 		void SQLQuery(string[] cmds)
 		{
 			string statement = cmds.Length == 1 ? "Select now()" : cmds[1];
-			string resString = cmds.Length == 2 ? cmds[1] : cmds[2];
+			string resString = cmds.Length < 3 ? statement : cmds[2];
 			try
 			{
 				bool res = TBase.query(

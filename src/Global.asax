@@ -1,0 +1,1 @@
+<%@ Application Inherits="PayrollServer.WebApiApplication" Language="C#" %>
