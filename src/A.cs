@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Web.Http;
 using TLibs;
 
@@ -17,8 +16,7 @@ namespace A
     {
         public static void S(string server, string database, string user, string password)
         {
-            var a = ConfigurationManager.AppSettings;
-            TConnection.Default = new TConnection(a["DbServer"], uint.Parse(a["DbPort"]), a["DbUser"], a["DbPassword"], a["DbName"]);
+            TConnection.Default = new TConnection(TApp.Setting("DbServer"), uint.Parse(TApp.Setting("DbPort")), TApp.Setting("DbUser"), TApp.Setting("DbPassword"), TApp.Setting("DbName"));
         }
     }
 

@@ -1151,7 +1151,7 @@ namespace PayrollServer.Controllers
                 tce.Sql("Update ").Ta(nameof(TMarkDateMin.TableName)).Tabnl(0);
                 tce.Sql("Set ").Ta(nameof(TMarkDateMin.Field)).Tabnl(0);
                 tce.Sql("=CURRENT_TIMESTAMP()").Tabnl(0);
-                tce.Sql("Where ").Ta(nameof(TMarkDateMin.Value)).Tabnl(0);
+                tce.Sql("Where Id").Tabnl(0);
                 tce.Sql("=?").Ta(nameof(TMarkDateMin.Value)).Tabnl(1);
                 object res = await tce.NonQueryAsync();
                 return Ok(res);
