@@ -58,7 +58,10 @@ namespace PayrollServer
         None,
         Monthly,
         Fifteenth,
-        Thirtieth
+        Thirtieth,
+        G1 = Monthly,
+        G2 = Fifteenth,
+        G3 = Thirtieth
     }
     /// <summary>
     /// Unlike its neighbours, this enum keeps the default int underlying type.
@@ -75,6 +78,7 @@ namespace PayrollServer
         Single,
         Married,
         Widow,
+        Widowed = Widow,
         Divorced,
         Annulled,
         Religious,

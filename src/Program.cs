@@ -22,6 +22,7 @@ using static TLibs.TMySql;
 using static TLibs.TWeb;
 using static TWebApi.TWebUtil;
 using ExcelDataReader;
+using A;
 
 namespace PayrollServer {
     public class Program {
@@ -40,6 +41,8 @@ namespace PayrollServer {
         public static byte Sch15thN30th;
         public static byte Sch15th;
         public static byte Sch30th;
+
+        public static readonly Options TJson = Options.ISO8601ExcludeNulls;
 
         //main
         public static readonly Func<string>[] UserSql = {UserQuery1,UserQuery2,UserQuery3,UserQuery4};

@@ -18,6 +18,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using Microsoft.AspNet.SignalR;
+using Microsoft.AspNet.SignalR.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -26,11 +27,6 @@ namespace Owin
     public interface IAppBuilder
     {
         IDictionary<string, object> Properties { get; }
-    }
-
-    public class AppBuilder : IAppBuilder
-    {
-        public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
     }
 
     public static class OwinExtensions
@@ -43,6 +39,14 @@ namespace Owin
             HubHost.Map(path);
             return app;
         }
+    }
+}
+
+namespace Microsoft.Owin.Extensions
+{
+    public class AppBuilder : global::Owin.IAppBuilder
+    {
+        public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
     }
 }
 
@@ -93,7 +97,10 @@ namespace Microsoft.AspNet.SignalR
         public virtual Task OnDisconnected(bool stopCalled) => Task.CompletedTask;
         public void Dispose() { }
     }
+}
 
+namespace Microsoft.AspNet.SignalR.Hosting
+{
     /// <summary>A message a hub sent to a client: client method M with arguments A.</summary>
     public class HubMessage
     {
@@ -236,7 +243,7 @@ namespace Microsoft.Owin.Host.SystemWeb
                     string name = System.Configuration.ConfigurationManager.AppSettings["owin:appStartup"];
                     Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
                     object startup = Activator.CreateInstance(type);
-                    type.GetMethod("Configuration").Invoke(startup, new object[] { new global::Owin.AppBuilder() });
+                    type.GetMethod("Configuration").Invoke(startup, new object[] { new Microsoft.Owin.Extensions.AppBuilder() });
                 }
             }
             context.BeginRequest += (s, e) => Serve(((HttpApplication)s).Context);

@@ -180,13 +180,14 @@ namespace TLibs
         public static int TranExist(TConnection cn, string table, string field, string value) =>
             Convert.ToInt32(cn.Scalar($"SELECT EXISTS(SELECT 1 FROM {Ident(table)} WHERE {Ident(field)}=?Value)", TConnection.Par("?Value", value)));
 
-        static readonly ConcurrentDictionary<long, TProgressQueue> Progresses = new ConcurrentDictionary<long, TProgressQueue>();
-
         static List<Dictionary<string, object>> Rows(TConnection cn, TFrozenQueryRequest req, long reqId)
         {
             TProgressQueue progress = null;
             if (reqId > 0)
-                TProgressQueue.Current = progress = Progresses[reqId] = new TProgressQueue();
+            {
+                TProgressQueue.Current = progress = TProgressQueue.Of(reqId);
+                progress.Position = 0;
+            }
             return cn.Rows(Text(req.Sql), TConnection.Pars(req.Pars), req.Take, progress);
         }
 
@@ -200,7 +201,7 @@ namespace TLibs
 
         public static Task<object> ToJsonScalarAsync(TConnection cn, TFrozenQueryRequest req) => Task.Run(() => Rows(cn, req, 0).FirstOrDefault()?.Values.FirstOrDefault());
 
-        public static TProgress QueryProgress(long reqId) => new TProgress { Json_ReqId = reqId, Position = Progresses.TryGetValue(reqId, out TProgressQueue p) ? p.Position : -1 };
+        public static TProgress QueryProgress(long reqId) => new TProgress { Json_ReqId = reqId, Position = TProgressQueue.TryGet(reqId, out TProgressQueue p) ? p.Position : -1 };
 
         public static Task<object> GetIdFromFldAsync(TConnection cn, TNameIdValues[] req) => Task.Run(() => (object)req.Select(r =>
             cn.Scalar($"SELECT Id FROM {Ident(r.TableName)} WHERE {Ident(r.Field)}=?Value", TConnection.Par("?Value", r.Value))).ToArray());

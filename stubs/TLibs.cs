@@ -2,6 +2,9 @@
 // doing the real work over MySql.Data.
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Text;
+using System.Threading.Tasks;
 using System.Collections.Specialized;
 using System.Configuration;
 using System.Linq;
@@ -74,7 +77,7 @@ namespace TLibs
 
         public static MySqlParameter Par(string name, object value) => new MySqlParameter(name, value ?? DBNull.Value);
 
-        public static MySqlParameter[] Pars(RequestParam[] pars) => (pars ?? new RequestParam[0]).Select(p => Par(p.Name, p.Value is JToken j ? j.ToObject<object>() : p.Value)).ToArray();
+        public static MySqlParameter[] Pars(RequestParam[] pars) => (pars ?? new RequestParam[0]).Select(p => Par(p.Name, p.Value)).ToArray();
 
         /// <summary>The rows of a query as name/value objects; each row read is counted in <paramref name="progress"/>.</summary>
         public List<Dictionary<string, object>> Rows(string sql, MySqlParameter[] pars, int take = 0, TProgressQueue progress = null)
@@ -97,19 +100,62 @@ namespace TLibs
             return rows;
         }
 
+        /// <summary>The first value of the first row; null when there is no row or the value is NULL.</summary>
         public object Scalar(string sql, params MySqlParameter[] pars)
         {
             using (MySqlConnection cn = Open())
             using (MySqlCommand cmd = Command(cn, sql, pars))
-                return cmd.ExecuteScalar();
+            {
+                object o = cmd.ExecuteScalar();
+                return o is DBNull ? null : o;
+            }
+        }
+
+        public object ExecuteScalar(string sql, params MySqlParameter[] pars) => Scalar(sql, pars);
+
+        /// <summary>Runs a statement; gives the id it inserted and the rows it changed.</summary>
+        public bool CommandExecled(string sql, out long lastId, out int affected, params MySqlParameter[] pars)
+        {
+            using (MySqlConnection cn = Open())
+            using (MySqlCommand cmd = Command(cn, sql, pars))
+            {
+                affected = cmd.ExecuteNonQuery();
+                lastId = cmd.LastInsertedId;
+                return affected > 0;
+            }
         }
 
         public int NonQuery(string sql, params MySqlParameter[] pars)
         {
-            using (MySqlConnection cn = Open())
-            using (MySqlCommand cmd = Command(cn, sql, pars))
-                return cmd.ExecuteNonQuery();
+            CommandExecled(sql, out _, out int affected, pars);
+            return affected;
         }
+
+        public int ExecuteCommand(string sql, params MySqlParameter[] pars) => NonQuery(sql, pars);
+
+        /// <summary>A reader that closes its connection when it is disposed.</summary>
+        public MySqlDataReader ExecuteReader(string sql, params MySqlParameter[] pars) => Command(Open(), sql, pars).ExecuteReader(CommandBehavior.CloseConnection);
+
+        public MySqlDataReader ExecuteQuery(string sql, params MySqlParameter[] pars) => ExecuteReader(sql, pars);
+
+        /// <summary>
+        /// A statement carried by its parameters: the value of the one named Sql is the statement, the first
+        /// <paramref name="count"/> others become its parameters.
+        /// </summary>
+        public void Sql_Pars(MySqlParameter[] pars, int count, out MySqlParameter[] param, out StringBuilder sb)
+        {
+            MySqlParameter[] used = pars.Take(count).ToArray();
+            sb = new StringBuilder(used.FirstOrDefault(p => p.ParameterName.TrimStart('@', '?') == "Sql")?.Value?.ToString() ?? throw new Exception("Required: Sql"));
+            param = used.Where(p => p.ParameterName.TrimStart('@', '?') != "Sql").ToArray();
+        }
+
+        public void Sql_Pars(RequestParam[] pars, int count, out MySqlParameter[] param, out StringBuilder sb) =>
+            Sql_Pars(pars.Select(p => MySqlDb.SqlParam(p.Name, TWebApi.TWebUtil.SqlDataTypes[p.Type], TWebApi.TWebUtil.ParamValue[p.Type](p.Value))).ToArray(), count, out param, out sb);
+
+        /// <summary>Records a user's action in the activity table, without waiting for it.</summary>
+        public Task SaveAsyncActHistory(uint userId, byte userType, byte actForm, byte actType, string info) => Task.Run(() => NonQuery(
+            "INSERT INTO activity (UserId, UserType, ActForm, ActType, Info) VALUES (?u, ?t, ?f, ?a, ?i)",
+            Par("?u", userId), Par("?t", userType), Par("?f", actForm), Par("?a", actType), Par("?i", info)));
     }
 
     public static class TBase

@@ -12,7 +12,8 @@ namespace TLibs
     public class RequestParam
     {
         public string Name;
-        public object Value;
+        public int Type;
+        public string Value;
         public int SByte;
     }
 
@@ -198,8 +199,14 @@ namespace TLibs
     /// <summary>Rows read so far by a query that has a request id; Current is the latest.</summary>
     public class TProgressQueue
     {
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<long, TProgressQueue> All = new System.Collections.Concurrent.ConcurrentDictionary<long, TProgressQueue>();
         public static TProgressQueue Current;
         public long Position;
+
+        /// <summary>The progress of a request id, made the current one when it is new.</summary>
+        public static TProgressQueue Of(long id) => All.GetOrAdd(id, _ => Current = new TProgressQueue());
+
+        public static bool TryGet(long id, out TProgressQueue p) => All.TryGetValue(id, out p);
     }
 
     public class TFldsFromId

@@ -14,6 +14,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Http;
 using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
 using Newtonsoft.Json;
@@ -25,6 +26,58 @@ namespace TWebApi
     public static class TService
     {
         public static void log(string text) => Console.Error.WriteLine(DateTime.Now.ToString("s") + " " + text);
+    }
+
+    /// <summary>The pieces' JSON requests and answers, and the one handler of their errors.</summary>
+    public static class TWebUtil
+    {
+        public static readonly Jil.Options JsonOptions = Jil.Options.ISO8601ExcludeNulls;
+
+        /// <summary>RequestParam.Type: 0 text, 1 int, 2 unsigned int, 3 decimal, 4 date and time.</summary>
+        public static readonly MySql.Data.MySqlClient.MySqlDbType[] SqlDataTypes =
+            { MySql.Data.MySqlClient.MySqlDbType.VarChar, MySql.Data.MySqlClient.MySqlDbType.Int32, MySql.Data.MySqlClient.MySqlDbType.UInt32, MySql.Data.MySqlClient.MySqlDbType.Decimal, MySql.Data.MySqlClient.MySqlDbType.DateTime };
+
+        public static readonly Func<string, object>[] ParamValue =
+        {
+            s => s,
+            s => int.Parse(s, CultureInfo.InvariantCulture),
+            s => uint.Parse(s, CultureInfo.InvariantCulture),
+            s => decimal.Parse(s, CultureInfo.InvariantCulture),
+            s => DateTime.Parse(s, CultureInfo.InvariantCulture),
+        };
+
+        public static async Task<T> RequestJson<T>(this HttpRequestMessage request) => JsonConvert.DeserializeObject<T>(await request.Content.ReadAsStringAsync(), new MySqlParameterConverter());
+
+        /// <summary>A MySqlParameter as {"ParameterName": "@Id", "Value": 5}.</summary>
+        class MySqlParameterConverter : JsonConverter<MySql.Data.MySqlClient.MySqlParameter>
+        {
+            public override MySql.Data.MySqlClient.MySqlParameter ReadJson(JsonReader reader, Type objectType, MySql.Data.MySqlClient.MySqlParameter existing, bool hasExisting, JsonSerializer serializer)
+            {
+                JObject o = JObject.Load(reader);
+                return new MySql.Data.MySqlClient.MySqlParameter((string)o["ParameterName"], ((JValue)o["Value"])?.Value);
+            }
+
+            public override void WriteJson(JsonWriter writer, MySql.Data.MySqlClient.MySqlParameter value, JsonSerializer serializer) => throw new NotSupportedException();
+        }
+
+        public static IHttpActionResult OkJson(object data) => new TJsonResult(HttpStatusCode.OK, Jil.JSON.Serialize(data, JsonOptions));
+
+        /// <summary>Every error: 400 with {"Message": ...}.</summary>
+
+        public static IHttpActionResult Error(Exception ex) =>
+            new TJsonResult(HttpStatusCode.BadRequest, JsonConvert.SerializeObject(new { Message = (ex is AggregateException a ? a.InnerException : ex).Message }));
+
+        public static IHttpActionResult NotFound() => new TJsonResult(HttpStatusCode.NotFound, "null");
+    }
+
+    public class TJsonResult : IHttpActionResult
+    {
+        readonly HttpStatusCode status;
+        readonly string json;
+        public TJsonResult(HttpStatusCode status, string json) { this.status = status; this.json = json; }
+
+        public Task<HttpResponseMessage> ExecuteAsync(CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
     }
 
     /// <summary>Request bodies: JSON objects become JObject, arrays of strings string[], other values as they are.</summary>

@@ -27,7 +27,7 @@ namespace PayrollServer.Tests
         static Host()
         {
             typeof(WebApiApplication).GetMethod("Application_Start", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new WebApiApplication(), null);
-            new Startup().Configuration(new Owin.AppBuilder());
+            new Startup().Configuration(new Microsoft.Owin.Extensions.AppBuilder());
             HttpConfiguration config = new HttpConfiguration();
             WebApiConfig.Register(config);
             config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always;

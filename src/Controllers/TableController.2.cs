@@ -112,14 +112,15 @@ namespace PayrollServer.Controllers
 
         public class RequestQuery
         {
-            public byte[] Sql;
-            public RequestParam[] Pars;
+            public string Sql;
+            public MySqlParameter[] Pars;
+            public string Fields;
         }
 
         public class RequestQueryProgress
         {
-            public byte[] Sql;
-            public RequestParam[] Pars;
+            public string Sql;
+            public MySqlParameter[] Pars;
             public int ProgressId;
         }
 
@@ -140,8 +141,9 @@ namespace PayrollServer.Controllers
         public class RequestFieldsFromId
         {
             public string TableName;
-            public string Fields;
+            public string[] Fields;
             public uint Id;
+            public MySqlParameter[] Pars;
         }
 
         public class RequestIdCheckExist
@@ -279,187 +281,6 @@ namespace PayrollServer.Controllers
                     {
                         return Ok<object>(null);
                     }
-                }
-            }
-            catch (Exception ex)
-            {
-                return ExceptionError(ex);
-            }
-        }
-
-        //   Generic method to login to the system. 
-        [HttpPost]
-        public async Task<IHttpActionResult> Login()
-        {
-            try
-            {
-                Program.PrepareSqls(S);
-                RequestLoginData req = await TWebUtil.RequestJson<RequestLoginData>(Request);
-                string sql = Program.UserSql[req.Select];
-                if (req.Select == 0)
-                    sql = sql.F(req.TableName);
-                sql = sql.Replace("#", TApp.Database).Replace("`", "") + " AND " + req.PpField + " = @Pp " + req.Cond;
-                using (MySqlDataReader rdr = S.ExecuteQuery(sql, TConnection.CreateParameter("Cc", MySqlDbType.String, req.Cc), TConnection.CreateParameter("Pp", MySqlDbType.String, TConnection.Encrypt(req.Pp))))
-                {
-                    if (Fx.HasRows(rdr))
-                    {
-                        uint rights = rdr.GetUInt32(0);
-                        if (req.Revalidate)
-                        {
-                            return Ok(Jil.JSON.Serialize(new string[] { rights.ToString() }, TWebUtil.JsonOptions));
-                        }
-                        else
-                        {
-                            int count = rdr.FieldCount;
-                            string[] output = new string[count + 3];
-                            decimal level = rights * 0.01m;
-                            decimal subLevel = Math.Truncate((level - Math.Truncate(level)) * 100);
-                            output[0] = subLevel + " " + rights;
-                            for (int i = 1; i < count; i++)
-                                output[i] = rdr.GetValue(i).ToString();
-                            uint userId = Convert.ToUInt32(output[1]);
-                            string userName = output[2];
-                            S.Setting("UpdateSetting", TApp.Database, req.TableName + ".LoginUserType.LatestQuery", userId, userName);
-                            output[count - 1] = output[count - 1].ToUpper();
-                            output[count - 2] = output[count - 2].ToUpper();
-                            output[count] = Program.Sessions.Count.ToString();
-                            output[count + 1] = TApp.Database;
-                            string[] keys = req.AppSettings.Split(new char[] { ',' });
-                            string settings = string.Empty;
-                            for (int i = 0; i < keys.Length; i++)
-                                settings = settings + "," + Program.GetAppSetting(keys[i], "");
-                            output[count + 2] = settings.Length == 0 ? string.Empty : settings.Substring(1);
-                            return Ok(Jil.JSON.Serialize(output, TWebUtil.JsonOptions));
-                        }
-                    }
-                    else
-                    {
-                        return Ok<object>(null);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                return ExceptionError(ex);
-            }
-        }
-
-        //   Generic method to search for a specific record Id.
-        [HttpPost]
-        public async Task<IHttpActionResult> SearchId()
-        {
-            try
-            {
-                RequestSearchId req = await TWebUtil.RequestJson<RequestSearchId>(Request);
-                string sql = req.Sql.Replace('`', ' ');
-                switch (sql.Length)
-                {
-                    case 0:
-                        {
-                            sql = "SELECT " + req.OtherFields + " FROM " + req.TableName + " WHERE " + req.Cond;
-                            break;
-                        }
-
-                    case 1:
-                        {
-                            sql = "SELECT * FROM " + req.TableName + " WHERE " + req.Cond;
-                            break;
-                        }
-
-                    default:
-                        {
-                            string c = sql[0] != '(' ? string.Empty : sql[0] + " ";
-                            sql = sql + " AS T1 " + c + " WHERE " + req.Cond;
-                            break;
-                        }
-                }
-
-                MySqlParameter[] pars;
-                if (req.Pars == null)
-                {
-                    pars = new MySqlParameter[1];
-                    pars[0] = new MySqlParameter("Id", req.Id);
-                }
-                else
-                {
-                    pars = TWebUtil.Merge(req.Pars, 1);
-                    pars[req.Pars.Length] = new MySqlParameter("Id", req.Id);
-                }
-
-                using (MySqlDataReader rdr = S.ExecuteQuery(sql, pars))
-                {
-                    if (Fx.HasRows(rdr))
-                    {
-                        int count = rdr.FieldCount;
-                        string[] output = new string[count];
-                        for (int i = 0; i < count; i++)
-                            output[i] = rdr.GetValue(i).ToString();
-                        return Ok(Jil.JSON.Serialize(output, TWebUtil.JsonOptions));
-                    }
-
-                    return Ok<object>(null);
-                }
-            }
-            catch (Exception ex)
-            {
-                return ExceptionError(ex);
-            }
-        }
-
-        //   Generic method to search for a specific record Code.
-        [HttpPost]
-        public async Task<IHttpActionResult> SearchCode()
-        {
-            try
-            {
-                RequestSearchCode req = await TWebUtil.RequestJson<RequestSearchCode>(Request);
-                string sql = req.Sql.Replace('`', ' ');
-                switch (sql.Length)
-                {
-                    case 0:
-                        {
-                            sql = "SELECT " + req.OtherFields + " FROM " + req.TableName + " WHERE " + req.Cond;
-                            break;
-                        }
-
-                    case 1:
-                        {
-                            sql = "SELECT * FROM " + req.TableName + " WHERE " + req.Cond;
-                            break;
-                        }
-
-                    default:
-                        {
-                            string and = sql[0] != '(' ? string.Empty : sql[0] + " ";
-                            sql = sql + " AS T1 " + and + " WHERE " + req.Cond;
-                            break;
-                        }
-                }
-
-                MySqlParameter[] pars;
-                if (req.Pars == null)
-                {
-                    pars = new MySqlParameter[1];
-                    pars[0] = new MySqlParameter("Cc", req.Code);
-                }
-                else
-                {
-                    pars = TWebUtil.Merge(req.Pars, 1);
-                    pars[req.Pars.Length] = new MySqlParameter("Cc", req.Code);
-                }
-
-                using (MySqlDataReader rdr = S.ExecuteQuery(sql, pars))
-                {
-                    if (Fx.HasRows(rdr))
-                    {
-                        int count = rdr.FieldCount;
-                        string[] output = new string[count];
-                        for (int i = 0; i < count; i++)
-                            output[i] = rdr.GetValue(i).ToString();
-                        return Ok(Jil.JSON.Serialize(output, TWebUtil.JsonOptions));
-                    }
-
-                    return Okay();
                 }
             }
             catch (Exception ex)

@@ -1,4 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using MySql.Data.MySqlClient;
+using TLibs;
+using TWebApi;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -10,8 +15,23 @@ namespace PayrollServer.Controllers
     {
         static Task<string> ReadAsStringAsync(HttpRequestMessage request) => request.Content.ReadAsStringAsync();
 
-        /// <summary>Every route's errors: 400 with the message.</summary>
-        IHttpActionResult HandleException(Exception ex) => BadRequest((ex is AggregateException a ? a.InnerException : ex).Message);
+        const string DATABASE_LIST_QRY = "SELECT SCHEMA_NAME, DEFAULT_CHARACTER_SET_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = DATABASE()";
+        const string DATABASE_SETTINGS_QRY = "SELECT Name, Value, COUNT(*) OVER () FROM `";
+        const string DATABASE_SETTINGS_TABLE = "`.sys_config ORDER BY Name";
+
+        static IHttpActionResult HandleException(Exception ex) => TWebUtil.Error(ex);
+        static IHttpActionResult ExceptionError(Exception ex) => HandleException(ex);
+        static IHttpActionResult ErrOk(Exception ex) => HandleException(ex);
+        static IHttpActionResult ExceptionToResult(Exception ex) => HandleException(ex);
+
+        /// <summary>The first row of a query as text, or an empty array.</summary>
+        static string[] SingleRowFromQuery(string sql, MySqlParameter[] pars)
+        {
+            List<string[]> rows = new List<string[]>();
+            using (MySqlDataReader reader = S.ExecuteReader(sql, pars ?? new MySqlParameter[0]))
+                reader.Rows(rows);
+            return rows.FirstOrDefault() ?? new string[0];
+        }
 
         /// <summary>Files of a database kept for a while (uploads to import, exports): under the system's temporary folder.</summary>
         static string GetTemporaryFolder(string database, string t0 = null, string t1 = null) => Path.Combine(Path.GetTempPath(), "PayrollServer", database, t0 ?? "", t1 ?? "");
