@@ -58,10 +58,16 @@ namespace TLibs
         public string ConnectionString => (settings ?? Default.settings).ConnectionString;
         public string Database => (settings ?? Default.settings).Database;
 
+        /// <summary>Modes added to the session's sql_mode (MSSQL lets SQL Server brackets run).</summary>
+        public string SqlMode;
+
         public MySqlConnection Open()
         {
             MySqlConnection cn = new MySqlConnection(ConnectionString);
             cn.Open();
+            string mode = SqlMode ?? Default?.SqlMode;
+            if (!string.IsNullOrEmpty(mode))
+                Command(cn, "SET SESSION sql_mode=CONCAT(@@sql_mode, ',', ?mode)", Par("?mode", mode)).ExecuteNonQuery();
             return cn;
         }
 
@@ -113,6 +119,8 @@ namespace TLibs
 
         public object ExecuteScalar(string sql, params MySqlParameter[] pars) => Scalar(sql, pars);
 
+        public object ExecScalar(string sql, params MySqlParameter[] pars) => Scalar(sql, pars);
+
         /// <summary>Runs a statement; gives the id it inserted and the rows it changed.</summary>
         public bool CommandExecled(string sql, out long lastId, out int affected, params MySqlParameter[] pars)
         {
@@ -133,10 +141,16 @@ namespace TLibs
 
         public int ExecuteCommand(string sql, params MySqlParameter[] pars) => NonQuery(sql, pars);
 
+        public bool ExecNonQuery(string sql, params MySqlParameter[] pars) => CommandExecled(sql, out _, out _, pars);
+
+        public bool Exec(string sql, out long lastId, out int affected, params MySqlParameter[] pars) => CommandExecled(sql, out lastId, out affected, pars);
+
         /// <summary>A reader that closes its connection when it is disposed.</summary>
         public MySqlDataReader ExecuteReader(string sql, params MySqlParameter[] pars) => Command(Open(), sql, pars).ExecuteReader(CommandBehavior.CloseConnection);
 
         public MySqlDataReader ExecuteQuery(string sql, params MySqlParameter[] pars) => ExecuteReader(sql, pars);
+
+        public MySqlDataReader ExecReader(string sql, params MySqlParameter[] pars) => ExecuteReader(sql, pars);
 
         /// <summary>
         /// A statement carried by its parameters: the value of the one named Sql is the statement, the first

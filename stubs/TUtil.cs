@@ -11,9 +11,20 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using MySql.Data.MySqlClient;
 
+namespace Framework
+{
+    public static class File
+    {
+        /// <summary>The size of a file, 0 when there is none.</summary>
+        public static long Size(string path) => System.IO.File.Exists(path) ? new FileInfo(path).Length : 0;
+
+        public static byte[] ReadAllBytes(string path) => System.IO.File.ReadAllBytes(path);
+    }
+}
+
 namespace TLibs
 {
-    public enum ActType : byte { None, New, Update, Delete }
+    public enum ActType : byte { None, New, Update, Delete, NonQuery }
 
     public class RecordException : Exception
     {
@@ -34,6 +45,39 @@ namespace TLibs
     public static class SJ
     {
         public static readonly Jil.Options B = Jil.Options.ISO8601ExcludeNulls;
+    }
+
+    public static class TJSON
+    {
+        public static readonly Jil.Options utf8NoBOM = Jil.Options.ISO8601;
+    }
+
+    public static class TSql
+    {
+        public static bool NonQuery(TConnection cn, string sql, params MySqlParameter[] pars) => cn.ExecNonQuery(sql, pars);
+
+        public static object Scalar(TConnection cn, string sql, params MySqlParameter[] pars) => cn.Scalar(sql, pars);
+
+        public static MySqlDataReader DataReader(TConnection cn, string sql, params MySqlParameter[] pars) => cn.ExecuteReader(sql, pars);
+    }
+
+    public static class TConcat
+    {
+        public static string Array(string[] parts) => string.Concat(parts);
+    }
+
+    public static class TSys
+    {
+        public static class Str
+        {
+            public static float ToSingle(string s) => string.IsNullOrWhiteSpace(s) ? 0f : float.Parse(s, CultureInfo.InvariantCulture);
+        }
+    }
+
+    public static class Pub
+    {
+        /// <summary>The time of day as hhmm, such as 1435.</summary>
+        public static int OutSrc() => DateTime.Now.Hour * 100 + DateTime.Now.Minute;
     }
 
     public static class SqlPar
@@ -81,6 +125,10 @@ namespace TLibs
         }
 
         public static void ToRows(this IDataReader r, List<string[]> rows) => Rows(r, rows);
+
+        public static float ToSingle(this IDataRecord r, int i) => r.IsDBNull(i) ? 0f : Convert.ToSingle(r.GetValue(i), CultureInfo.InvariantCulture);
+
+        public static uint ToUInt32(this string s) => uint.Parse(s, CultureInfo.InvariantCulture);
     }
 
     public struct IdRec

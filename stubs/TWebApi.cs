@@ -67,7 +67,14 @@ namespace TWebApi
         public static IHttpActionResult Error(Exception ex) =>
             new TJsonResult(HttpStatusCode.BadRequest, JsonConvert.SerializeObject(new { Message = (ex is AggregateException a ? a.InnerException : ex).Message }));
 
+        public static IHttpActionResult ServerError(Exception ex) => Error(ex);
+
         public static IHttpActionResult NotFound() => new TJsonResult(HttpStatusCode.NotFound, "null");
+    }
+
+    public static class ResponseExtensions
+    {
+        public static readonly Jil.Options SettingsPrettyPrint = Jil.Options.ISO8601PrettyPrint;
     }
 
     public class TJsonResult : IHttpActionResult

@@ -122,7 +122,7 @@ namespace PayrollServer.Tests
             Assert.Equal(id, (uint)Json("api/table/RowIdFromField", new { TableName = "dept", Field = "Code", Value = "R" + Tag }));
             Assert.Equal(0u, (uint)Json("api/table/RowIdFromField", new { TableName = "dept", Field = "Code", Value = "none" + Tag }));
             Assert.Equal("Row", (string)Json("api/table/RowFieldFromId", new { TableName = "dept", Field = "Name", Id = id }));
-            JToken both = Json("api/table/RowFieldsFromId", new { TableName = "dept", Fields = new[] { "Code", "Name" }, Pars = new[] { new { ParameterName = "@Id", Value = id } } });
+            JToken both = Json("api/table/RowFieldsFromId", new { TableName = "dept", Fields = "Code,Name", Pars = new[] { new { ParameterName = "@Id", Value = id } } });
             Assert.Equal(new[] { "R" + Tag, "Row" }, both.Select(x => (string)x));
         }
     }

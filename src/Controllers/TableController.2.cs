@@ -141,7 +141,7 @@ namespace PayrollServer.Controllers
         public class RequestFieldsFromId
         {
             public string TableName;
-            public string[] Fields;
+            public string Fields;
             public uint Id;
             public MySqlParameter[] Pars;
         }
@@ -161,7 +161,7 @@ namespace PayrollServer.Controllers
 
         public class RequestNonQuery
         {
-            public byte[] Sql;
+            public string Sql;
             public RequestParam[] Pars;
             public byte Multiple;
             public byte ExecAfter;

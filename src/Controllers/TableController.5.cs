@@ -201,7 +201,7 @@ namespace PayrollServer.Controllers
             try
             {
                 TableController.RequestFieldsFromId requestFieldsFromId = await TWebUtil.RequestJson<TableController.RequestFieldsFromId>(Request);
-                string sql = "SELECT " + string.Join(",", requestFieldsFromId.Fields.Select(x=> "`" + EscapeName(x) + "`")) + " FROM `" + EscapeName(requestFieldsFromId.TableName) + "` WHERE `Id`=@Id;";
+                string sql = "SELECT " + string.Join(",", requestFieldsFromId.Fields.Split(',').Select(x=> "`" + EscapeName(x) + "`")) + " FROM `" + EscapeName(requestFieldsFromId.TableName) + "` WHERE `Id`=@Id;";
 
                 return TWebUtil.OkJson((Array)SingleRowFromQuery(sql, requestFieldsFromId.Pars));
             }

@@ -24,7 +24,7 @@ namespace PayrollServer.Controllers
                 using var rd = S.ExecReader($"Select {ri.Fields} From {ri.TableName} Where Id=@Id", par);
                 int i = rd.FieldCount;
                 string[] fs;
-                if (rd.HasRows)
+                if (rd.Read())
                 {
                     fs = new string[i];
                     for (int fd = 0; fd < i; fd += 1) fs[fd] = rd.GetValue(fd).ToString() ?? string.Empty;

@@ -24,26 +24,18 @@ namespace PayrollServer.Controllers
             return Name;
         }
 
-        private struct RequestMarkValue
-        {
-            public string TableName { get; set; }
-            public string Field { get; set; }
-            public string UserField { get; set; }
-            public string User { get; set; }
-            public uint[] IdArr { get; set; }
-            public int Value { get; set; }
-        }
-        private async Task<IHttpActionResult> OnMarkValue()
+        public async Task<IHttpActionResult> OnMarkValue()
         {
 
             try
             {
                 RequestMarkValue req = await TWebUtil.RequestJson<RequestMarkValue>(Request);
 
-                MySqlParameter[] pars = new MySqlParameter[3];
+                MySqlParameter[] pars = new MySqlParameter[4];
                 pars[0] = new MySqlParameter("@Inactive", MySqlDbType.Int16) { Value = 1 };
                 pars[1] = new MySqlParameter("@Value", MySqlDbType.Int16) { Value = req.Value };
                 pars[2] = new MySqlParameter("@User", MySqlDbType.VarChar) { Value = req.User };
+                pars[3] = new MySqlParameter("@Id", MySqlDbType.UInt32);
 
                 string[] sArr =
                     {
@@ -55,7 +47,7 @@ namespace PayrollServer.Controllers
 
                 foreach (uint Id in req.IdArr)
                 {
-                    pars[2].Value = Id;
+                    pars[3].Value = Id;
                     bool Ret_ = TSql.NonQuery(S, cmd, pars);
                 }
 
@@ -66,21 +58,8 @@ namespace PayrollServer.Controllers
                 return TWebUtil.Error(ex);
             }
         }
-        private struct RequestMarkTime
-        {
-            public string TableName { get; set; }
-            public string Field { get; set; }
-            public string UserField { get; set; }
-            public string User { get; set; }
-            public IdCheckedRec[] Items { get; set; }
-        }
-        private struct IdCheckedRec
-        {
-            public uint Id { get; set; }
-            public byte Checked { get; set; }
-        }
 
-        private async Task<IHttpActionResult> OnMarkTime()
+        public async Task<IHttpActionResult> OnMarkTime()
         {
             try
             {
@@ -88,10 +67,11 @@ namespace PayrollServer.Controllers
 
                 int outsrc = Pub.OutSrc();
 
-                MySqlParameter[] pars = new MySqlParameter[3];
+                MySqlParameter[] pars = new MySqlParameter[4];
                 pars[0] = new MySqlParameter("@Inactive", MySqlDbType.Int16) { Value = 1 };
                 pars[1] = new MySqlParameter("@OutSrc", MySqlDbType.Int16) { Value = 0 };
                 pars[2] = new MySqlParameter("@User", MySqlDbType.VarChar) { Value = req.User };
+                pars[3] = new MySqlParameter("@Id", MySqlDbType.UInt32);
 
                 string[] sArr =
                     {
@@ -104,8 +84,8 @@ namespace PayrollServer.Controllers
 
                 foreach (IdCheckedRec rec in req.Items)
                 {
-                    pars[1].Value = rec.Id;
-                    pars[2].Value = rec.Checked == 1 ? outsrc : 0;
+                    pars[3].Value = rec.Id;
+                    pars[1].Value = rec.Checked == 1 ? outsrc : 0;
 
                     bool Ret_ = TSql.NonQuery(S, cmd, pars);
                 }
@@ -117,14 +97,8 @@ namespace PayrollServer.Controllers
                 return TWebUtil.Error(ex);
             }
         }
-        private struct RequestCountSubAccts
-        {
-            public string TableName { get; set; }
-            public int Parent { get; set; }
 
-        }
-
-        private async Task<IHttpActionResult> OnCountSubAccts()
+        public async Task<IHttpActionResult> OnCountSubAccts()
         {
             try
             {
@@ -144,15 +118,8 @@ namespace PayrollServer.Controllers
                 return TWebUtil.Error(ex);
             }
         }
-        private struct RequestSaveSignatories
-        {
-            public string UserId { get; set; }
-            public string UserType { get; set; }
-            public string ActForm { get; set; }
-            public string[][] Data { get; set; }
-        }
 
-        private async Task<IHttpActionResult> OnSaveSignatories()
+        public async Task<IHttpActionResult> OnSaveSignatories()
         {
             try
             {
@@ -191,14 +158,8 @@ namespace PayrollServer.Controllers
             }
         }
 
-        private struct RequestGetSignatories
-        {
-            public string UserId { get; set; }
-            public string UserType { get; set; }
-            public string ActForm { get; set; }
-        }
 
-        private async Task<IHttpActionResult> OnGetSignatories()
+        public async Task<IHttpActionResult> OnGetSignatories()
         {
             try
             {
@@ -215,11 +176,11 @@ namespace PayrollServer.Controllers
                     {
                         Output.Add(new NoNamePosition
                         {
-                            No = Read.GetInt32(0),
+                            No = (byte)Read.GetInt32(0),
                             Name = Read.GetString(1),
                             Position = Read.GetString(2),
                             Heading = Read.GetString(3),
-                            Width = Read.ToSingle(4)
+                            Width = (ushort)Read.ToSingle(4)
                         });
                     }
 
@@ -230,16 +191,8 @@ namespace PayrollServer.Controllers
                 return TWebUtil.Error(ex);
             }
         }
-        private struct RequestNewCode
-        {
-            public string Prefix { get; set; }
-            public string TableName { get; set; }
-            public string Cond { get; set; }
-            public int Digits { get; set; }
 
-        }
-
-        private async Task<IHttpActionResult> OnNewCode()
+        public async Task<IHttpActionResult> OnNewCode()
         {
             try
             {

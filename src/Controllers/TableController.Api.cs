@@ -24,6 +24,32 @@ namespace PayrollServer.Controllers
         static IHttpActionResult ErrOk(Exception ex) => HandleException(ex);
         static IHttpActionResult ExceptionToResult(Exception ex) => HandleException(ex);
 
+        const byte WriteNonQuery = (byte)ActType.NonQuery;
+
+        static void Log(TConnection cn, uint userId, byte userType, byte actForm, byte actType, string info) => cn.SaveAsyncActHistory(userId, userType, actForm, actType, info);
+
+        /// <summary>A code for a new row: the name's first three letters and the number after the greatest code they begin, such as "KIT004".</summary>
+        static string GetAutoIdStr(TConnection cn, string table, string name)
+        {
+            string prefix = new string(name.Where(char.IsLetter).Take(3).ToArray()).ToUpperInvariant();
+            object last = cn.Scalar($"SELECT MAX(CAST(SUBSTRING(Code, ?n) AS UNSIGNED)) FROM {table} WHERE Code LIKE ?p", new MySqlParameter("?n", prefix.Length + 1), new MySqlParameter("?p", prefix + "%"));
+            return prefix + (Convert.ToUInt32(last ?? 0) + 1).ToString("000");
+        }
+
+        /// <summary>
+        /// The local path of an image file in the database's upload folder; when it is missing, the Data of row
+        /// <paramref name="imageId"/> of <paramref name="imageTable"/> is written there first.
+        /// </summary>
+        static string GetHttpUrl(TConnection cn, string saveFolder, string database, string imageTable, uint imageId, string fileName)
+        {
+            if (!IsRelativeSubPath(database ?? "") || !IsRelativeSubPath(saveFolder ?? "") || !IsRelativeSubPath(fileName ?? ""))
+                throw new Exception(QQ.InvalidParameter + ": " + nameof(fileName));
+            string path = Path.Combine(GetUploadFolder(database ?? cn.Database, saveFolder, null), fileName);
+            if (!File.Exists(path) && imageId > 0 && cn.Scalar($"SELECT Data FROM {imageTable} WHERE Id=?Id", new MySqlParameter("?Id", imageId)) is byte[] data)
+                File.WriteAllBytes(path, data);
+            return path;
+        }
+
         /// <summary>The first row of a query as text, or an empty array.</summary>
         static string[] SingleRowFromQuery(string sql, MySqlParameter[] pars)
         {

@@ -83,7 +83,7 @@ namespace PayrollServer.Controllers
         #region Static & Constructor
 
         private static readonly TConnection S = DbConfig.GetConnectionToOwner();
-        private static ConcurrentDictionary<int, string> Cmds = new ConcurrentDictionary<int, string>();
+        private static ConcurrentDictionary<int, string> ff = new ConcurrentDictionary<int, string>();
 
         public TableController() { }
 
