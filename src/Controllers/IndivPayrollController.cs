@@ -19,7 +19,7 @@ public class IndivPayrollController : ApiController
     private readonly int FirstCol = 2;
 
     private bool Govt;
-    private SetupRec S = null!;
+    private SetupRec S;
     private string Query = string.Empty;
     private MySqlParameter[] Para = [];
     private int next;
@@ -333,4 +333,5 @@ public class IndivPayrollController : ApiController
     private readonly List<string> ColHdr = [];
     private readonly List<string[]> WriteList = [];
     public class RequestIndivPayroll { public uint Emp; public int Date1, Date2; public byte Govt; }
+    private IHttpActionResult Error(Exception e) => TWebUtil.Error(e);
 }
