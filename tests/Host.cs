@@ -35,6 +35,9 @@ namespace PayrollServer.Tests
             Client = new HttpClient(new HttpServer(config)) { BaseAddress = new Uri("http://localhost/") };
             Scalar("INSERT INTO users (Code, Name, Pp) VALUES ('tester', 'Tester', SHA2('secret123', 256)) ON DUPLICATE KEY UPDATE Pp=SHA2('secret123', 256)");
             UserId = Convert.ToUInt32(Scalar("SELECT Id FROM users WHERE Code='tester'"));
+            Scalar("CREATE TABLE IF NOT EXISTS test_rows (Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, Dept_Id INT UNSIGNED, Printed TINYINT DEFAULT 0, PrintedHistory TEXT);" +
+                "CREATE TABLE IF NOT EXISTS test_tran (Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, User VARCHAR(50), TranNo INT UNSIGNED, TranTime DATETIME);" +
+                "CREATE TABLE IF NOT EXISTS test_marks (id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, Parent SMALLINT, Marked SMALLINT, MarkedBy VARCHAR(20), OutSrc SMALLINT, dtaddedited DATETIME, inactive TINYINT DEFAULT 0)");
         }
 
         public static readonly HttpClient Client;

@@ -18,11 +18,7 @@ namespace PayrollServer.Tests
     {
         static readonly string Tag = Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        public TableControllerTests()
-        {
-            Start();
-            Scalar("CREATE TABLE IF NOT EXISTS test_rows (Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, Dept_Id INT UNSIGNED, Printed TINYINT DEFAULT 0, PrintedHistory TEXT)");
-        }
+        public TableControllerTests() { Start(); }
 
         static uint NewDept(string code, string name = "Dept") =>
             (uint)Json("newrecord", new { Tbl = "dept", Rec = new { Id = 0, Code = code, Name = name } })["Id"];

@@ -14,12 +14,7 @@ namespace PayrollServer.Tests
     {
         static readonly string Tag = Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        public TablePiecesTests()
-        {
-            Start();
-            Scalar("CREATE TABLE IF NOT EXISTS test_rows (Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, Dept_Id INT UNSIGNED, Printed TINYINT DEFAULT 0, PrintedHistory TEXT)");
-            Scalar("CREATE TABLE IF NOT EXISTS test_tran (Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, User VARCHAR(50), TranNo INT UNSIGNED, TranTime DATETIME)");
-        }
+        public TablePiecesTests() { Start(); }
 
         static uint Dept(string code, string name = "Piece") =>
             Convert.ToUInt32(Scalar("INSERT INTO dept (Code, Name) VALUES (?c, ?n); SELECT LAST_INSERT_ID()", new MySqlParameter("?c", code), new MySqlParameter("?n", name)));

@@ -18,11 +18,7 @@ namespace PayrollServer.Tests
     {
         static readonly string Tag = Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        public UploadAndMarkTests()
-        {
-            Start();
-            Scalar("CREATE TABLE IF NOT EXISTS test_marks (id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, Parent SMALLINT, Marked SMALLINT, MarkedBy VARCHAR(20), OutSrc SMALLINT, dtaddedited DATETIME, inactive TINYINT DEFAULT 0)");
-        }
+        public UploadAndMarkTests() { Start(); }
 
         static JToken Inner(string action, object body) => JToken.Parse((string)Json("api/table/" + action, body));
 
