@@ -31,12 +31,10 @@ namespace Owin
 
     public static class OwinExtensions
     {
-        public static IAppBuilder MapSignalR(this IAppBuilder app) => app.MapSignalR("/signalr", new HubConfiguration());
-
-        public static IAppBuilder MapSignalR(this IAppBuilder app, string path, HubConfiguration configuration)
+        public static IAppBuilder MapSignalR(this IAppBuilder app)
         {
-            app.Properties["signalr.path"] = path;
-            HubHost.Map(path);
+            app.Properties["signalr.path"] = "/signalr";
+            HubHost.Map("/signalr");
             return app;
         }
     }
@@ -67,10 +65,7 @@ namespace Microsoft.AspNet.SignalR.Configuration
 
 namespace Microsoft.AspNet.SignalR
 {
-    public class HubConfiguration
-    {
-        public bool EnableDetailedErrors { get; set; }
-    }
+    public class HubConfiguration { }
 
     public static class GlobalHost
     {
@@ -93,7 +88,6 @@ namespace Microsoft.AspNet.SignalR
         public HubCallerContext Context { get; set; }
         public IHubCallerConnectionContext<dynamic> Clients { get; set; }
         public virtual Task OnConnected() => Task.CompletedTask;
-        public virtual Task OnReconnected() => Task.CompletedTask;
         public virtual Task OnDisconnected(bool stopCalled) => Task.CompletedTask;
         public void Dispose() { }
     }

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Collections.Specialized;
 using System.Configuration;
 using System.Linq;
-using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using MySql.Data.MySqlClient;

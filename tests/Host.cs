@@ -64,6 +64,9 @@ namespace PayrollServer.Tests
             return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
         }
 
+        /// <summary>A piece's action, which answers JSON text inside a JSON string.</summary>
+        public static JToken Inner(string action, object body) => JToken.Parse((string)Json("api/table/" + action, body));
+
         /// <summary>Posts and expects 400 with the message.</summary>
         public static void Fails(string url, object body, string message)
         {

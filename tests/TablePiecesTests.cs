@@ -19,9 +19,6 @@ namespace PayrollServer.Tests
         static uint Dept(string code, string name = "Piece") =>
             Convert.ToUInt32(Scalar("INSERT INTO dept (Code, Name) VALUES (?c, ?n); SELECT LAST_INSERT_ID()", new MySqlParameter("?c", code), new MySqlParameter("?n", name)));
 
-        /// <summary>The pieces answer JSON text inside a JSON string.</summary>
-        static JToken Inner(string action, object body) => JToken.Parse((string)Json("api/table/" + action, body));
-
         static object[] Pars(string sql, uint id) => new object[] { new { ParameterName = "Sql", Value = sql }, new { ParameterName = "@Id", Value = id } };
 
         [Fact]

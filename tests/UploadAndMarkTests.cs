@@ -20,8 +20,6 @@ namespace PayrollServer.Tests
 
         public UploadAndMarkTests() { Start(); }
 
-        static JToken Inner(string action, object body) => JToken.Parse((string)Json("api/table/" + action, body));
-
         static uint Mark(int parent) => Convert.ToUInt32(Scalar("INSERT INTO test_marks (Parent) VALUES (?p); SELECT LAST_INSERT_ID()", new MySqlParameter("?p", parent)));
 
         [Fact]
