@@ -2,7 +2,6 @@
 // TableController routes, over MySql.Data. SQL that a client sends travels encrypted (Security);
 // identifiers it names are checked before they reach SQL text, values go as parameters.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -266,11 +265,9 @@ namespace TLibs
         // value of a named one as an identifier, or, right after a "?", its name as a bound parameter.
         // A fragment of code set ExceptValue writes every named value but Value, as parameters joined by its text.
         public const string B = "?";
-        static readonly ConcurrentDictionary<int, string> Commands = new ConcurrentDictionary<int, string>();
         readonly TConnection cn;
         readonly Dictionary<string, object> cmds = new Dictionary<string, object>();
         readonly StringBuilder sql = new StringBuilder();
-        public int CommandId;
 
         public TDbExecute(TConnection cn) { this.cn = cn; }
 
@@ -305,12 +302,8 @@ namespace TLibs
             return this;
         }
 
-        public Task SetCommandIdAsync()
-        {
-            CommandId = Commands.Count + 1;
-            Commands[CommandId] = sql.ToString();
-            return Task.CompletedTask;
-        }
+        /// <summary>The command is complete; nothing in this project reads a command id.</summary>
+        public Task SetCommandIdAsync() => Task.CompletedTask;
 
         /// <summary>Value when every named value is given, else ExceptValue.</summary>
         public TFrozenParam.TFrozenParamCodeSet CheckCodeSet(params string[] names) =>

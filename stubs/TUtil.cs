@@ -124,8 +124,6 @@ namespace TLibs
                 rows.Add(Enumerable.Range(0, r.FieldCount).Select(i => r[i].ToString1()).ToArray());
         }
 
-        public static void ToRows(this IDataReader r, List<string[]> rows) => Rows(r, rows);
-
         public static float ToSingle(this IDataRecord r, int i) => r.IsDBNull(i) ? 0f : Convert.ToSingle(r.GetValue(i), CultureInfo.InvariantCulture);
 
         public static uint ToUInt32(this string s) => uint.Parse(s, CultureInfo.InvariantCulture);

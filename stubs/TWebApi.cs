@@ -178,7 +178,7 @@ namespace TWebApi
         public static int ToInt(this object o) => o == null || o is DBNull ? 0 : Convert.ToInt32(o, CultureInfo.InvariantCulture);
 
         /// <summary>A date as its yyyymmdd number.</summary>
-        public static int ToInt(this DateTime d) => d.Year * 10000 + d.Month * 100 + d.Day;
+        public static int ToInt(this DateTime d) => CompilerServices.YmdInt(d);
 
         public static string LowVal(this string s) => s?.ToLowerInvariant();
 
