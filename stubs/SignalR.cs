@@ -131,8 +131,6 @@ namespace Microsoft.AspNet.SignalR.Hosting
 
         public static string Path { get; private set; }
 
-        public static IEnumerable<string> HubNames => hubs?.Keys ?? Enumerable.Empty<string>();
-
         public static void Map(string path)
         {
             hubs = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
@@ -178,8 +176,6 @@ namespace Microsoft.AspNet.SignalR.Hosting
             c.LastSeen = DateTime.UtcNow;
             return list;
         }
-
-        public static bool IsConnected(string connectionId) => Connections.ContainsKey(connectionId);
 
         public static void Disconnect(string connectionId, bool stopCalled)
         {

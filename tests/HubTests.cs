@@ -43,7 +43,7 @@ namespace PayrollServer.Tests
         [Fact]
         public void StartupMapsHubWithTimeouts()
         {
-            Assert.Contains("PayrollServerHub", HubHost.HubNames);
+            HubHost.Disconnect(HubHost.Connect("PayrollServerHub"), true);
             Assert.Equal(TimeSpan.FromSeconds(10), GlobalHost.Configuration.DisconnectTimeout);
             Assert.Null(GlobalHost.Configuration.KeepAlive);
         }
@@ -121,7 +121,7 @@ namespace PayrollServer.Tests
             try
             {
                 Thread.Sleep(3000);
-                Assert.False(HubHost.IsConnected(id));
+                Assert.Throws<ArgumentException>(() => HubHost.Poll(id, TimeSpan.Zero));
                 Assert.False(recs.Contains(id));
             }
             finally
