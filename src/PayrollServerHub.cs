@@ -24,6 +24,7 @@ namespace PayrollServer
 		= new ConcurrentDictionary<string, ClientRec>();
 
 		static volatile uint gTicketNo = 1000;
+		static readonly object gTicketLock = new object();
 
 		static TConnection connection = new TConnection();
 
@@ -81,8 +82,10 @@ namespace PayrollServer
 		}
 
 		static uint NextTicketNo() {
-			gTicketNo = gTicketNo % 999 + 1000;
-			return gTicketNo;
+			lock (gTicketLock) {
+				gTicketNo = gTicketNo % 999 + 1000;
+				return gTicketNo;
+			}
 		}
 
 		static string SqlErrToText(Exception e)

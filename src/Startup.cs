@@ -14,20 +14,20 @@ namespace PayrollServer
             {
 				TService.log("Startup"); 
 
-				app.MapSignalR();
-				
 				HubConfiguration hubConfiguration = new HubConfiguration();
 
 				int? keepalive = null;
 				GlobalHost
 				.Configuration
 				.DisconnectTimeout = TimeSpan.FromSeconds(10);
-				GlobalHost.Configuration.KeepAlive = TimeSpan.FromSeconds(5);
+				GlobalHost.Configuration.KeepAlive = TimeSpan.FromSeconds(3);
 				
 				Microsoft.AspNet.SignalR.Configuration.IConfigurationManager cfg = GlobalHost.Configuration;
 
 				cfg
 				.KeepAlive = keepalive == null ? (TimeSpan?)null : TimeSpan.FromSeconds((int)keepalive);
+
+				app.MapSignalR();
 			}
 			catch (Exception e)
             {

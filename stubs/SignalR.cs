@@ -58,8 +58,22 @@ namespace Microsoft.AspNet.SignalR.Configuration
 
     public class DefaultConfigurationManager : IConfigurationManager
     {
-        public TimeSpan DisconnectTimeout { get; set; } = TimeSpan.FromSeconds(30);
-        public TimeSpan? KeepAlive { get; set; } = TimeSpan.FromSeconds(10);
+        TimeSpan disconnectTimeout = TimeSpan.FromSeconds(30);
+        TimeSpan? keepAlive = TimeSpan.FromSeconds(10);
+
+        /// <summary>Setting it sets KeepAlive to a third of it.</summary>
+        public TimeSpan DisconnectTimeout
+        {
+            get => disconnectTimeout;
+            set { disconnectTimeout = value; keepAlive = TimeSpan.FromTicks(value.Ticks / 3); }
+        }
+
+        /// <summary>Null turns keep-alive off; otherwise it must be no more than a third of DisconnectTimeout.</summary>
+        public TimeSpan? KeepAlive
+        {
+            get => keepAlive;
+            set => keepAlive = value > TimeSpan.FromTicks(disconnectTimeout.Ticks / 3) ? throw new ArgumentOutOfRangeException(nameof(value), "KeepAlive must be no more than a third of DisconnectTimeout.") : value;
+        }
     }
 }
 

@@ -127,6 +127,7 @@ namespace PayrollServer.Tests
             finally
             {
                 GlobalHost.Configuration.DisconnectTimeout = TimeSpan.FromSeconds(10);
+                GlobalHost.Configuration.KeepAlive = null;
             }
         }
     }
