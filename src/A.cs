@@ -22,7 +22,7 @@ namespace A
     {
         public static void S(string server, string database, string user, string password)
         {
-            TConnection.Default = new TConnection(TApp.Setting("DbServer"), uint.Parse(TApp.Setting("DbPort")), TApp.Setting("DbUser"), TApp.Setting("DbPassword"), TApp.Setting("DbName")) { SqlMode = TApp.Setting("DbSqlMode") };
+            TConnection.Default = new TConnection(TApp.Setting("DbServer"), uint.Parse(TApp.Setting("DbPort")), TApp.Setting("DbUser"), TApp.Setting("DbPassword"), TApp.Setting("DbName"));
         }
     }
 

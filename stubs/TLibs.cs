@@ -57,16 +57,10 @@ namespace TLibs
         public string ConnectionString => (settings ?? Default.settings).ConnectionString;
         public string Database => (settings ?? Default.settings).Database;
 
-        /// <summary>Modes added to the session's sql_mode (MSSQL lets SQL Server brackets run).</summary>
-        public string SqlMode;
-
         public MySqlConnection Open()
         {
             MySqlConnection cn = new MySqlConnection(ConnectionString);
             cn.Open();
-            string mode = SqlMode ?? Default?.SqlMode;
-            if (!string.IsNullOrEmpty(mode))
-                Command(cn, "SET SESSION sql_mode=CONCAT(@@sql_mode, ',', ?mode)", Par("?mode", mode)).ExecuteNonQuery();
             return cn;
         }
 

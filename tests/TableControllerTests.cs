@@ -165,15 +165,22 @@ namespace PayrollServer.Tests
         [Fact]
         public void UploadedFilesAreFoundAndDownloaded()
         {
-            var (status, body) = Send(HttpMethod.Post, "uploadfile", Files(("report.txt", "pay slip")));
+            var (status, body) = Send(HttpMethod.Post, "uploadfile", Files(("report.txt", "pay slip"), ("report.logo.png", "logo")));
             Assert.Equal(HttpStatusCode.OK, status);
             string folder = JToken.Parse(body).ToString();
             Assert.Equal("\"true\"", Post("retrievefile", new { Folder = folder, File = "report.txt" }).Body);
             Assert.Equal("\"false\"", Post("retrievefile", new { Folder = folder, File = "../report.txt" }).Body);
-            string zip = (string)Json("downloadfile", new { Database = "payroll", Folder = folder, File = "report" });
-            using (ZipArchive archive = new ZipArchive(new MemoryStream(Convert.FromBase64String(zip))))
+            ZipArchive Download(string userId) => new ZipArchive(new MemoryStream(Convert.FromBase64String((string)Json("downloadfile", new { Database = "payroll", Folder = folder, File = "report", UserId = userId }))));
+            using (ZipArchive archive = Download(null))
             using (StreamReader r = new StreamReader(archive.GetEntry("report.txt").Open()))
                 Assert.Equal("pay slip", r.ReadToEnd());
+            // A user's logo comes from the upload folder, under its own name.
+            string uploads = Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "Uploads", Setting("DbName"))).FullName;
+            File.WriteAllText(Path.Combine(uploads, "logo" + Tag + ".png"), "user logo");
+            uint user = (uint)new Random().Next(100000, 999999);
+            Scalar("INSERT INTO Sys_AppSignature (User_Id, Kind, CreatedHeader, ModifiedHeader) VALUES (?u, 'logo', 'png', ?m)", new MySqlParameter("?u", user), new MySqlParameter("?m", "logo" + Tag));
+            using (ZipArchive archive = Download(user.ToString()))
+                Assert.Contains("logo" + Tag + ".png", archive.Entries.Select(e => e.FullName));
             Assert.Equal("\"{}\"", Post("downloadfile", new { UserId = UserId.ToString() }).Body);
             Assert.Contains(QQAssistant.FormatNotSupported, Post("uploadfile", new { }).Body);
         }
@@ -182,6 +189,7 @@ namespace PayrollServer.Tests
         public void UploadResultSavesTheRecordItCarries()
         {
             string json = Encrypted(Newtonsoft.Json.JsonConvert.SerializeObject(new { Tbl = "dept", Rec = new { Id = 0, Code = "U" + Tag, Name = "Uploaded" } }));
+            Assert.Equal(HttpStatusCode.Unauthorized, Send(HttpMethod.Post, "uploadresult", Files(("json_data", json)), false).Status);
             var (status, body) = Send(HttpMethod.Post, "uploadresult", Files(("json_data", json)));
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal("U" + Tag, (string)JToken.Parse(body)["Code"]);

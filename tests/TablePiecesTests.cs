@@ -40,6 +40,8 @@ namespace PayrollServer.Tests
             Assert.Equal("One field", Scalar("SELECT Name FROM dept WHERE Id=" + id));
             Json("api/table/PostUpdateFields", new { TableName = "dept", Id = id, Pars = new object[] { new { Name = "Sql", Value = "UPDATE dept SET Code=@Code, Name=@Name" }, new { Name = "@Code", Type = 0, Value = "P" + Tag + "x" }, new { Name = "@Name", Type = 0, Value = "Fields" } } });
             Assert.Equal("P" + Tag + "x", Scalar("SELECT Code FROM dept WHERE Id=" + id));
+            Assert.Equal(HttpStatusCode.BadRequest, Post("api/table/PostUpdateField", new { TableName = "dept AS d", Id = id, Par = new { Name = "Name", Type = 0, Value = "Aliased" } }).Status);
+            Assert.Equal("Fields", Scalar("SELECT Name FROM dept WHERE Id=" + id));
             var (status, body) = Post("api/table/PostUpdateField", new { TableName = "dept", Id = id, Par = new { Name = "Name", Type = 1, Value = "not a number" } });
             Assert.Equal(HttpStatusCode.BadRequest, status);
         }
@@ -66,15 +68,24 @@ namespace PayrollServer.Tests
             uint id = (uint)Inner("PostNewTranId", Req());
             Assert.Equal(no.ToString(), Scalar("SELECT TranNo FROM test_tran WHERE Id=" + id).ToString());
             Assert.Equal("NoTran:" + no, (string)Inner("PostNewTranId", Req()));
+            Assert.Equal(HttpStatusCode.BadRequest, Post("api/table/PostNewTranId", new { TranTable = "test_tran AS t", TranType = 1, TranField = "TranNo", TranNo = no, StationField = "", User = 7 }).Status);
             Assert.Equal("test_tran", (string)Inner("PostTranExist", new { Field = "TranNo", TranTables = "test_tran Id", Cond = "User='7'", Id = no }));
 
             byte type = (byte)new Random().Next(100, 250);
             object NoReq() => new { TranTable = "test_tran", TranType = type, StationField = "", User = 9 };
             uint first = (uint)Inner("PostNewTranNo", NoReq());
+            Assert.Equal(HttpStatusCode.BadRequest, Post("api/table/PostNewTranNo", new { TranTable = "test_tran AS t", TranType = type, StationField = "", User = 9 }).Status);
             Scalar("DELETE FROM test_tran WHERE TranNo=?n", new MySqlParameter("?n", first));
             Assert.Equal(first, (uint)Inner("PostNewTranNo", NoReq()));
             Scalar("INSERT INTO test_tran (User, TranNo) VALUES ('9', ?n)", new MySqlParameter("?n", first));
             Assert.Equal(first + 1, (uint)Inner("PostNewTranNo", NoReq()));
+        }
+
+        [Fact]
+        public void WritingActionsNeedCredentials()
+        {
+            foreach (string action in new[] { "PostUpdateField", "PostUpdateFields", "PostDeleteRecord", "PostNewTranId", "PostNewTranNo", "RequestInsert", "FileUploadUser", "NonQueryTest", "OnMarkValue", "OnMarkTime", "OnSaveSignatories" })
+                Assert.Equal(HttpStatusCode.Unauthorized, Post("api/table/" + action, new { }, false).Status);
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace PayrollServer.Controllers
             try
             {
                 RequestSearchNext Rq = (RequestSearchNext)await Request.RequestJson<RequestSearchNext>();
-                string Sql = Encoding.UTF8.GetString(Rq.Sql ?? new byte[0]).Replace('"', '\'');
+                string Sql = Encoding.UTF8.GetString(Rq.Sql == null ? new byte[0] : Security.Decrypt(Rq.Sql)).Replace('"', '\'');
                 string AnOp = (Rq.Operator == "") ? "" :
                               "AND [Id] IN (SELECT [Id] FROM [<TABLE_NAME>] WHERE [<FIELD>] #operator# <CONDITION>)";
                 switch (
@@ -30,17 +30,17 @@ namespace PayrollServer.Controllers
                 )
                 {
                     case 0:
-                        Sql = "SELECT [Id]" + Rq.OtherFields + " FROM [" + Rq.TableName + "] AS [T]\nWHERE [Code] " +
+                        Sql = "SELECT [Id]" + Rq.OtherFields + " FROM [" + SqlName(Rq.TableName) + "] AS [T]\nWHERE [Code] " +
                               Rq.Operator + " @0" + Rq.Cond + "\n" + AnOp + ";";
                         break;
                     case 1:
-                        Sql = "SELECT TOP 1 [Id]\nFROM [" + Rq.TableName + "] AS [T]\nWHERE [Code] " +
+                        Sql = "SELECT TOP 1 [Id]\nFROM [" + SqlName(Rq.TableName) + "] AS [T]\nWHERE [Code] " +
                               Rq.Operator + " @0" + Rq.Cond + "\n" + AnOp + ";";
                         break;
                     default:
                         {
                             string Tops = (Sql[1] != '.') ? string.Empty : Sql[0] + "].[";
-                            Sql = Sql + "] WHERE [" + Tops + "@0" + Rq.Operator + " @0" + Rq.Cond +
+                            Sql = Sql + "] WHERE [" + Tops + "Code] " + Rq.Operator + " @0" + Rq.Cond +
                                   " AND [" + Tops + "Id] > 0\n" + AnOp + ";";
                         }
                         break;

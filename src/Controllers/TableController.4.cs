@@ -14,6 +14,7 @@ namespace PayrollServer.Controllers
 {
     public partial class TableController : ApiController
     {
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> PostUpdateField()
         {
             try
@@ -21,8 +22,8 @@ namespace PayrollServer.Controllers
                 var req = await TWebUtil.RequestJson<RequestUpdateField>(Request);
                 int type = req.Par.Type;
 
-                S.ExecuteCommand($"UPDATE {req.TableName} SET " +
-                                 $"{req.Par.Name}=@P1 " +
+                S.ExecuteCommand($"UPDATE {SqlName(req.TableName)} SET " +
+                                 $"{SqlName(req.Par.Name)}=@P1 " +
                                  $"WHERE Id={req.Id}",
                                  MySqlDb.SqlParam("P1", TWebUtil.SqlDataTypes[type], TWebUtil.ParamValue[type](req.Par.Value)));
                 return Ok();
@@ -33,6 +34,7 @@ namespace PayrollServer.Controllers
             }
         }
 
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> PostUpdateFields()
         {
             try
@@ -53,6 +55,7 @@ namespace PayrollServer.Controllers
             }
         }
 
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> PostDeleteRecord()
         {
             try
@@ -68,7 +71,7 @@ namespace PayrollServer.Controllers
                     {
                         ntf = nts[i].Split(' ');
                         string f = ntf.Length == 2 ? req.TableName : ntf[2];
-                        if (S.ExecuteScalar($"SELECT {ntf[1]} from {ntf[0]} WHERE {f} = @P1 AND {req.TranCond}", id) != null)
+                        if (S.ExecuteScalar($"SELECT {SqlName(ntf[1])} from {SqlName(ntf[0])} WHERE {SqlName(f)} = @P1 AND {req.TranCond}", id) != null)
                             return Ok(JSON.Serialize($"ReferenceTo:{ntf[0]}.", SJ.B));
                     }
                 }
@@ -78,7 +81,7 @@ namespace PayrollServer.Controllers
 
                 long lastId;
                 int n;
-                bool r = S.CommandExecled($"DELETE FROM {req.TableName} WHERE Id={req.Id}" + req.Cond, out lastId, out n);
+                bool r = S.CommandExecled($"DELETE FROM {SqlName(req.TableName)} WHERE Id={req.Id}" + req.Cond, out lastId, out n);
 
                 if (req.ExecAfter != 0)
                     Program.ExecAfter[req.ExecAfter](S, req.ExecPars, 1, SqlTranType.Delete, req.Id);
@@ -92,6 +95,7 @@ namespace PayrollServer.Controllers
             }
         }
 
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> PostNewTranId()
         {
             try
@@ -103,9 +107,9 @@ namespace PayrollServer.Controllers
                 uint id = TLib.WaitForUpgradeableRead($"TRAN{req.TranType.ToString().PadLeft(3, '0')}{req.StationId.ToString().PadLeft(3, '0')}", l =>
                 {
                     bool s = req.StationField.Length == 0;
-                    string f = s ? string.Empty : $" and {req.StationField} = @StationId";
+                    string f = s ? string.Empty : $" and {SqlName(req.StationField)} = @StationId";
 
-                    if (S.ExecuteScalar($"Select Id from {req.TranTable} where {req.TranField} = @TranNo" + f,
+                    if (S.ExecuteScalar($"Select Id from {SqlName(req.TranTable)} where {SqlName(req.TranField)} = @TranNo" + f,
                                         mTranNo, mStationId) != null)
                         return 0u;
 
@@ -133,6 +137,7 @@ namespace PayrollServer.Controllers
             }
         }
 
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> PostNewTranNo()
         {
             try
@@ -145,7 +150,7 @@ namespace PayrollServer.Controllers
                 uint id = TLib.WaitForUpgradeableRead($"TRAN{req.TranType.ToString().PadLeft(3, '0')}{req.StationId.ToString().PadLeft(3, '0')}", l =>
                 {
                     bool s = req.StationField.Length == 0;
-                    string f = s ? string.Empty : $" and {req.StationField} = @StationId";
+                    string f = s ? string.Empty : $" and {SqlName(req.StationField)} = @StationId";
                     
                     object o;
                     uint n;
@@ -153,7 +158,7 @@ namespace PayrollServer.Controllers
                     {
                         n = Convert.ToUInt32(o);
                         mTranNo.Value = n;
-                        if (S.ExecuteScalar($"Select Id from {req.TranTable} where TranNo = @TranNo" + f, mTranNo, mStationId) == null)
+                        if (S.ExecuteScalar($"Select Id from {SqlName(req.TranTable)} where TranNo = @TranNo" + f, mTranNo, mStationId) == null)
                             return n;
                     }
 
@@ -190,7 +195,7 @@ namespace PayrollServer.Controllers
                 {
                     ntf = nts[i].Split(' ');
                     string f = ntf.Length == 2 ? req.Field : ntf[2];
-                    if (S.ExecuteScalar($"SELECT {ntf[1]} from {ntf[0]} WHERE {f} = @P1 AND {req.Cond}", id) != null)
+                    if (S.ExecuteScalar($"SELECT {SqlName(ntf[1])} from {SqlName(ntf[0])} WHERE {SqlName(f)} = @P1 AND {req.Cond}", id) != null)
                         return Ok(JSON.Serialize(ntf[0], SJ.B));
                 }
                 return Ok();

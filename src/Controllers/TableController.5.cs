@@ -69,7 +69,7 @@ namespace PayrollServer.Controllers
             try
             {
                 TableController.RequestQuery requestQuery = await TWebUtil.RequestJson<TableController.RequestQuery>(Request);
-                string[] strArray = requestQuery.Sql.Split(';');
+                string[] strArray = requestQuery.Sql.TrimEnd(';', ' ', '\t', '\r', '\n').Split(';');
                 MySqlParameter[] pars = requestQuery.Pars ?? new MySqlParameter[0];
                 List<List<string[]>> stringsR = new List<List<string[]>>();
                 foreach (string sql1 in strArray)

@@ -3,6 +3,7 @@ using MySql.Data.MySqlClient;
 using PayrollServer;
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -21,7 +22,7 @@ namespace PayrollServer.Controllers
             {
                 var ri = await TWebUtil.RequestJson<RequestFieldsFromId>(this.Request);
                 var par = new[] { new MySqlParameter("@Id", MySqlDbType.Int32) { Value = ri!.Id } };
-                using var rd = S.ExecReader($"Select {ri.Fields} From {ri.TableName} Where Id=@Id", par);
+                using var rd = S.ExecReader($"Select {string.Join(",", ri.Fields.Split(',').Select(SqlName))} From {SqlName(ri.TableName)} Where Id=@Id", par);
                 int i = rd.FieldCount;
                 string[] fs;
                 if (rd.Read())
@@ -41,7 +42,7 @@ namespace PayrollServer.Controllers
             try
             {
                 var ri = await TWebUtil.RequestJson<RequestIdCheckExist>(this.Request);
-                var rd = S.ExecScalar($"Select Id From {ri!.Table} Where {ri.Cond}");
+                var rd = S.ExecScalar($"Select Id From {SqlName(ri!.Table)} Where {ri.Cond}");
                 return TWebUtil.OkJson(rd == null ? 0 : 1);
             }
             catch (Exception e) { return TWebUtil.ServerError(e); }
@@ -51,13 +52,14 @@ namespace PayrollServer.Controllers
         /// Insert table
         /// </summary>
         /// <returns></returns>
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> RequestInsert()
         {
             try
             {
                 var ri = await TWebUtil.RequestJson<RequestIdName>(this.Request);
                 var par = new MySqlParameter("@Name", MySqlDbType.VarChar) { Value = ri!.Name };
-                if (S.ExecScalar($"Select Id From {ri.TableName} Where Name=@Name", par) is object rd) return this.Ok<string>(JSON.Serialize(Convert.ToUInt32(rd), ResponseExtensions.SettingsPrettyPrint));
+                if (S.ExecScalar($"Select Id From {SqlName(ri.TableName)} Where Name=@Name", par) is object rd) return this.Ok<string>(JSON.Serialize(Convert.ToUInt32(rd), ResponseExtensions.SettingsPrettyPrint));
                 long n;
                 if (ri.AutoCode)
                 {
@@ -77,6 +79,7 @@ namespace PayrollServer.Controllers
         /// 처리 결과 또는 오류 내용은 T 키로 저장되어 ReqPopup으로 조회.
         /// </summary>
         /// <returns></returns>
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> FileUploadUser()
         {
             int fi = 0;
@@ -137,7 +140,8 @@ namespace PayrollServer.Controllers
                 string p = TableController.GetHttpUrl(S, ri!.SaveFolder, ri.Database, ri.ImageTable, ri.ImageId, ri.FileName);
                 if (Framework.File.Size(p) == 0) return this.Ok<object?>(null);
                 var ba = Framework.File.ReadAllBytes(p);
-                var si = Image.FromStream(new System.IO.MemoryStream(ba)).Size;
+                Size si;
+                using (var ms = new System.IO.MemoryStream(ba)) using (var im = Image.FromStream(ms)) si = im.Size;
                 return this.Ok(new[] { si.Width.ToString(), si.Height.ToString(), Convert.ToBase64String(ba) });
             }
             catch (Exception e) { return TWebUtil.ServerError(e); }
@@ -148,6 +152,7 @@ namespace PayrollServer.Controllers
         /// 반환 포맷 [Insert된 Id, 영향받은 행수].
         /// </summary>
         /// <returns></returns>
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> NonQueryTest()
         {
             try

@@ -24,6 +24,7 @@ namespace PayrollServer.Controllers
             return Name;
         }
 
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> OnMarkValue()
         {
 
@@ -59,6 +60,7 @@ namespace PayrollServer.Controllers
             }
         }
 
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> OnMarkTime()
         {
             try
@@ -109,7 +111,7 @@ namespace PayrollServer.Controllers
                     return Ok<string>(Jil.JSON.Serialize(0, TJSON.utf8NoBOM));
                 }
 
-                object SubAccts = TSql.Scalar(S, ("SELECT count(id) FROM [" + SqlName(req.TableName) + "] WHERE inactive=0 AND Parent = @Parent"), new MySqlParameter("@Parent", MySqlDbType.Int16) { Value = req.Parent });
+                object SubAccts = TSql.Scalar(S, ("SELECT count(id) FROM `" + SqlName(req.TableName) + "` WHERE inactive=0 AND Parent = @Parent"), new MySqlParameter("@Parent", MySqlDbType.Int16) { Value = req.Parent });
 
                 return Ok<string>(Jil.JSON.Serialize(SubAccts.ToInt(), TJSON.utf8NoBOM));
             }
@@ -119,6 +121,7 @@ namespace PayrollServer.Controllers
             }
         }
 
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> OnSaveSignatories()
         {
             try
@@ -202,7 +205,7 @@ namespace PayrollServer.Controllers
                 MySqlParameter find = new MySqlParameter("@Find", MySqlDbType.VarChar) { Value = Prefix + "%" };
 
                 TLibs.TConnection db = TableController.S;
-                object Last = db.Scalar(("SELECT MAX(code) FROM [" + SqlName(req.TableName) + "] WHERE code LIKE @Find " + req.Cond + " AND LENGTH(code) = " + (Prefix.Length + req.Digits)), find);
+                object Last = db.Scalar(("SELECT MAX(code) FROM `" + SqlName(req.TableName) + "` WHERE code LIKE @Find " + req.Cond + " AND LENGTH(code) = " + (Prefix.Length + req.Digits)), find);
                 uint count = Last != null ? Last.ToString().Substring(Prefix.Length).ToUInt32() : 0;
 
                 string FinalAcct = string.Empty;

@@ -45,7 +45,7 @@ namespace PayrollServer.Controllers
             if (!IsRelativeSubPath(database ?? "") || !IsRelativeSubPath(saveFolder ?? "") || !IsRelativeSubPath(fileName ?? ""))
                 throw new Exception(QQ.InvalidParameter + ": " + nameof(fileName));
             string path = Path.Combine(GetUploadFolder(database ?? cn.Database, saveFolder, null), fileName);
-            if (!File.Exists(path) && imageId > 0 && cn.Scalar($"SELECT Data FROM {imageTable} WHERE Id=?Id", new MySqlParameter("?Id", imageId)) is byte[] data)
+            if (!File.Exists(path) && imageId > 0 && cn.Scalar($"SELECT Data FROM {SqlName(imageTable)} WHERE Id=?Id", new MySqlParameter("?Id", imageId)) is byte[] data)
                 File.WriteAllBytes(path, data);
             return path;
         }

@@ -848,7 +848,7 @@ namespace PayrollServer.Controllers
             }
         }
 
-        [Route("uploadresult"), HttpPost]
+        [Route("uploadresult"), HttpPost, BasicAuthenticationFilter]
         public async Task<IHttpActionResult> uploadResult()
         {
             try
@@ -962,7 +962,8 @@ namespace PayrollServer.Controllers
                                     t2 = og;
                                     for (t3 = 0; t3 < t2.Length; t3++)
                                     {
-                                        files.Add(t2[t3]);
+                                        if (!files.Contains(t2[t3]))
+                                            files.Add(t2[t3]);
                                     }
                                 }
                                 else
@@ -984,7 +985,8 @@ namespace PayrollServer.Controllers
                                     t2 = og;
                                     for (t3 = 0; t3 < t2.Length; t3++)
                                     {
-                                        files.Add(t2[t3]);
+                                        if (!files.Contains(t2[t3]))
+                                            files.Add(t2[t3]);
                                     }
                                 }
                             }
@@ -997,7 +999,7 @@ namespace PayrollServer.Controllers
                                     {
                                         for (t3 = 0; t3 < t2.Length; t3++)
                                         {
-                                            zip.AddFile(ZipStorer.Compression.Deflate, t2[t3], t2[t3].Substring(exportFolder.Length + 1), null);
+                                            zip.AddFile(ZipStorer.Compression.Deflate, t2[t3], t2[t3].StartsWith(exportFolder) ? t2[t3].Substring(exportFolder.Length + 1) : Path.GetFileName(t2[t3]), null);
                                         }
                                     }
                                     string res = mf.MemFile.ToBase64();
@@ -1032,7 +1034,7 @@ namespace PayrollServer.Controllers
                         {
                             byte[] data = File.ReadAllBytes(f0);
                             res0 = data.ToBase64();
-                            lgo.FileName = f0;
+                            sig.FileName = f0;
                         }
                     }
                 }
