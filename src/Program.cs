@@ -348,7 +348,8 @@ namespace PayrollServer {
                 var errors = new StringBuilder();
 
                 while (reader.Read()) {
-                    string en = Norm(reader.GetValue(f.EmpNo).ToString());
+                    string en = Norm(CellText(reader.GetValue(f.EmpNo)));
+                    if (en.Length == 0) continue;
 
                     decimal late = Convert.ToDecimal(reader.GetValue(f.Late));
                     decimal ut = Convert.ToDecimal(reader.GetValue(f.Undertime));
@@ -874,7 +875,7 @@ namespace PayrollServer {
             byte type = byte.Parse(q["ded_id"]);
             byte origin = byte.Parse(q["payroll_month"]);
             byte subTrackNo = byte.Parse(q["sub_track_no"]);
-            Dictionary<uint, DeductRec> rcr = ReadDeductions(conn, fp, tp, origin);
+            Dictionary<uint, DeductRec> rcr = ReadDeductions(conn, fp, tp, type);
             SaveDeductions(conn, rcr, type, origin, subTrackNo);
             return string.Empty;
         }
