@@ -797,18 +797,18 @@ namespace PayrollServer.Controllers
                 int firstId = Num.S(1164);
                 while (reader.Read())
                 {
-                    taxBrackets.Add(new TaxBracket()
-                    {
-                        Over = reader.GetInt32(Num.S(1168)),
-                        BaseTax = reader.GetInt32(Num.S(1172)),
-                        Rate = reader.GetByte(Num.S(1176))
-                    });
                     int id = reader.GetInt32(Num.S(1180));
                     if (id != firstId)
                     {
                         if (firstId != 0) break;
                         firstId = id;
                     }
+                    taxBrackets.Add(new TaxBracket()
+                    {
+                        Over = reader.GetInt32(Num.S(1168)),
+                        BaseTax = reader.GetInt32(Num.S(1172)),
+                        Rate = reader.GetByte(Num.S(1176))
+                    });
                 }
             }
 
@@ -820,13 +820,13 @@ namespace PayrollServer.Controllers
                 int firstId = Num.S(1192);
                 while (reader.Read())
                 {
-                    statusExemptions[reader.GetByte(Num.S(1196))] = reader.GetDecimal(Num.S(1200));
                     int id = reader.GetInt32(Num.S(1204));
                     if (id != firstId)
                     {
                         if (firstId != 0) break;
                         firstId = id;
                     }
+                    statusExemptions[reader.GetByte(Num.S(1196))] = reader.GetDecimal(Num.S(1200));
                 }
             }
 
@@ -1051,6 +1051,12 @@ namespace PayrollServer.Controllers
                 int firstId = Num.S(1580);
                 while (reader.Read())
                 {
+                    int id = reader.GetInt32(Num.S(1608));
+                    if (id != firstId)
+                    {
+                        if (firstId != 0) break;
+                        firstId = id;
+                    }
                     fundBrackets.Add(new FundBracket()
                     {
                         From = reader.GetDecimal(Num.S(1584)),
@@ -1060,12 +1066,6 @@ namespace PayrollServer.Controllers
                         EmployerRate = reader.GetByte(Num.S(1600)),
                         EmployerCap = reader.GetDecimal(Num.S(1604))
                     });
-                    int id = reader.GetInt32(Num.S(1608));
-                    if (id != firstId)
-                    {
-                        if (firstId != 0) break;
-                        firstId = id;
-                    }
                 }
             }
 
