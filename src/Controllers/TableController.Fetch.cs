@@ -20,7 +20,7 @@ namespace PayrollServer.Controllers
                 string sql = requestQuery.Sql;
                 MySqlParameter[] pars = requestQuery.Pars ?? new MySqlParameter[0];
                 List<string[]> stringsR = new List<string[]>();
-                using (MySqlDataReader reader = S.ExecuteReader(sql, pars))
+                using (MySqlDataReader reader = Cn.ExecuteReader(sql, pars))
                     reader.Rows(stringsR);
                 return TWebUtil.OkJson(stringsR);
             }
@@ -38,7 +38,7 @@ namespace PayrollServer.Controllers
                 string sql = requestQueryProgress.Sql;
                 MySqlParameter[] pars = requestQueryProgress.Pars ?? new MySqlParameter[0];
                 ProgressLoader.S.SetProgress(requestQueryProgress.ProgressId, 0U, 1U);
-                using (MySqlDataReader reader = S.ExecuteReader(sql, pars))
+                using (MySqlDataReader reader = Cn.ExecuteReader(sql, pars))
                 {
                     int length = reader.Length();
                     List<string[]> stringsR = new List<string[]>();
@@ -74,7 +74,7 @@ namespace PayrollServer.Controllers
                 List<List<string[]>> stringsR = new List<List<string[]>>();
                 foreach (string sql1 in strArray)
                 {
-                    using (MySqlDataReader reader = S.ExecuteReader(sql1, pars))
+                    using (MySqlDataReader reader = Cn.ExecuteReader(sql1, pars))
                     {
                         int length = reader.Length();
                         List<string[]> stringsR1 = new List<string[]>();
@@ -103,7 +103,7 @@ namespace PayrollServer.Controllers
                 TableController.RequestQuery requestQuery = await TWebUtil.RequestJson<TableController.RequestQuery>(Request);
                 string sql = requestQuery.Sql;
                 MySqlParameter[] pars = requestQuery.Pars ?? new MySqlParameter[0];
-                using (MySqlDataReader reader = S.ExecuteReader(sql, pars))
+                using (MySqlDataReader reader = Cn.ExecuteReader(sql, pars))
                 {
                     int length = reader.Length();
                     string[] input;
@@ -131,7 +131,7 @@ namespace PayrollServer.Controllers
                 TableController.RequestQuery requestQuery = await TWebUtil.RequestJson<TableController.RequestQuery>(Request);
                 string sql = requestQuery.Sql;
                 MySqlParameter[] pars = requestQuery.Pars ?? new MySqlParameter[0];
-                using (MySqlDataReader reader = S.ExecuteReader(sql, pars))
+                using (MySqlDataReader reader = Cn.ExecuteReader(sql, pars))
                 {
                     List<string> stringList = new List<string>();
                     while (reader.Read())
@@ -152,7 +152,7 @@ namespace PayrollServer.Controllers
                 TableController.RequestQuery requestQuery = await TWebUtil.RequestJson<TableController.RequestQuery>(Request);
                 string sql = requestQuery.Sql;
                 MySqlParameter[] pars = requestQuery.Pars ?? new MySqlParameter[0];
-                object input = S.ExecuteScalar(sql, pars);
+                object input = Cn.ExecuteScalar(sql, pars);
                 return input is null ? Ok<object>(null) : Ok (Jil.JSON.Serialize(input.ToString1(), Options.ISO8601ExcludeNulls));
             }
             catch (Exception ex)
@@ -167,7 +167,7 @@ namespace PayrollServer.Controllers
             {
                 TableController.RequestIdFromField requestIdFromField = await TWebUtil.RequestJson<TableController.RequestIdFromField>(Request);
 
-                object id = S.ExecuteScalar("SELECT `Id` FROM `" + EscapeName(requestIdFromField.TableName) + "` WHERE `" + EscapeName(requestIdFromField.Field) + "`=@Val;", new MySqlParameter("@Val", MySqlDbType.String)
+                object id = Cn.ExecuteScalar("SELECT `Id` FROM `" + EscapeName(requestIdFromField.TableName) + "` WHERE `" + EscapeName(requestIdFromField.Field) + "`=@Val;", new MySqlParameter("@Val", MySqlDbType.String)
                 {
                     Value = requestIdFromField.Value
                 });
@@ -185,7 +185,7 @@ namespace PayrollServer.Controllers
             {
                 TableController.RequestFieldFromId requestFieldFromId = await TWebUtil.RequestJson<TableController.RequestFieldFromId>(Request);
 
-                return TWebUtil.OkJson(S.ExecuteScalar("SELECT `" + EscapeName(requestFieldFromId.Field) + "` FROM `" + EscapeName(requestFieldFromId.TableName) + "` WHERE `Id`=@Id;", new MySqlParameter("@Id", MySqlDbType.Int32)
+                return TWebUtil.OkJson(Cn.ExecuteScalar("SELECT `" + EscapeName(requestFieldFromId.Field) + "` FROM `" + EscapeName(requestFieldFromId.TableName) + "` WHERE `Id`=@Id;", new MySqlParameter("@Id", MySqlDbType.Int32)
                 {
                     Value = requestFieldFromId.Id
                 })?.ToString1() ?? string.Empty);

@@ -54,7 +54,7 @@ namespace PayrollServer.Controllers
         static string[] SingleRowFromQuery(string sql, MySqlParameter[] pars)
         {
             List<string[]> rows = new List<string[]>();
-            using (MySqlDataReader reader = S.ExecuteReader(sql, pars ?? new MySqlParameter[0]))
+            using (MySqlDataReader reader = Cn.ExecuteReader(sql, pars ?? new MySqlParameter[0]))
                 reader.Rows(rows);
             return rows.FirstOrDefault() ?? new string[0];
         }

@@ -49,7 +49,7 @@ namespace PayrollServer.Controllers
                 foreach (uint Id in req.IdArr)
                 {
                     pars[3].Value = Id;
-                    bool Ret_ = TSql.NonQuery(S, cmd, pars);
+                    bool Ret_ = TSql.NonQuery(Cn, cmd, pars);
                 }
 
                 return Ok<object>(null);
@@ -89,7 +89,7 @@ namespace PayrollServer.Controllers
                     pars[3].Value = rec.Id;
                     pars[1].Value = rec.Checked == 1 ? outsrc : 0;
 
-                    bool Ret_ = TSql.NonQuery(S, cmd, pars);
+                    bool Ret_ = TSql.NonQuery(Cn, cmd, pars);
                 }
 
                 return Ok<string>(Jil.JSON.Serialize(string.Format("Count={0}", req.Items.Length), TJSON.utf8NoBOM));
@@ -111,7 +111,7 @@ namespace PayrollServer.Controllers
                     return Ok<string>(Jil.JSON.Serialize(0, TJSON.utf8NoBOM));
                 }
 
-                object SubAccts = TSql.Scalar(S, ("SELECT count(id) FROM `" + SqlName(req.TableName) + "` WHERE inactive=0 AND Parent = @Parent"), new MySqlParameter("@Parent", MySqlDbType.Int16) { Value = req.Parent });
+                object SubAccts = TSql.Scalar(Cn, ("SELECT count(id) FROM `" + SqlName(req.TableName) + "` WHERE inactive=0 AND Parent = @Parent"), new MySqlParameter("@Parent", MySqlDbType.Int16) { Value = req.Parent });
 
                 return Ok<string>(Jil.JSON.Serialize(SubAccts.ToInt(), TJSON.utf8NoBOM));
             }
@@ -137,7 +137,7 @@ namespace PayrollServer.Controllers
                 MySqlParameter Heading = new MySqlParameter("@Heading", MySqlDbType.VarChar) { Value = string.Empty };
                 MySqlParameter Width = new MySqlParameter("@Width", MySqlDbType.Int16) { Value = 0 };
 
-                TSql.NonQuery(S, "DELETE FROM tblactformsig WHERE Inactive = 0 AND UserId = @UserId AND UserType = @UserType AND ActForm = @ActForm", UserId, UserType, ActForm);
+                TSql.NonQuery(Cn, "DELETE FROM tblactformsig WHERE Inactive = 0 AND UserId = @UserId AND UserType = @UserType AND ActForm = @ActForm", UserId, UserType, ActForm);
 
                 string[][] Data = req.Data;
                 for (int i = 0; i < Data.Length; i++)
@@ -150,7 +150,7 @@ namespace PayrollServer.Controllers
                     Heading.Value = sArr[3];
                     Width.Value = TSys.Str.ToSingle(sArr[4]);
 
-                    TSql.NonQuery(S, "INSERT INTO tblactformsig(UserId,UserType,ActForm,No,Name,Position,Heading,Width,UserAdded,DTAdded) VALUES(@UserId,@UserType,@ActForm,@No,@Name,@Position,@Heading,@Width,@UserId,NOW())", UserId, UserType, ActForm, No, Name, Position, Heading, Width);
+                    TSql.NonQuery(Cn, "INSERT INTO tblactformsig(UserId,UserType,ActForm,No,Name,Position,Heading,Width,UserAdded,DTAdded) VALUES(@UserId,@UserType,@ActForm,@No,@Name,@Position,@Heading,@Width,@UserId,NOW())", UserId, UserType, ActForm, No, Name, Position, Heading, Width);
                 }
 
                 return Ok<object>(null);
@@ -174,7 +174,7 @@ namespace PayrollServer.Controllers
 
                 List<NoNamePosition> Output = new List<NoNamePosition>();
 
-                using (MySqlDataReader Read = TSql.DataReader(S, "SELECT No,Name,Position,Heading,Width FROM tblactformsig WHERE Inactive = 0 AND UserId = @UserId AND UserType = @UserType AND ActForm = @ActForm ORDER BY No", UserId, UserType, ActForm))
+                using (MySqlDataReader Read = TSql.DataReader(Cn, "SELECT No,Name,Position,Heading,Width FROM tblactformsig WHERE Inactive = 0 AND UserId = @UserId AND UserType = @UserType AND ActForm = @ActForm ORDER BY No", UserId, UserType, ActForm))
                     while (Read.Read())
                     {
                         Output.Add(new NoNamePosition
@@ -204,7 +204,7 @@ namespace PayrollServer.Controllers
                 string Prefix = req.Prefix;
                 MySqlParameter find = new MySqlParameter("@Find", MySqlDbType.VarChar) { Value = Prefix + "%" };
 
-                TLibs.TConnection db = TableController.S;
+                TLibs.TConnection db = TableController.Cn;
                 object Last = db.Scalar(("SELECT MAX(code) FROM `" + SqlName(req.TableName) + "` WHERE code LIKE @Find " + req.Cond + " AND LENGTH(code) = " + (Prefix.Length + req.Digits)), find);
                 uint count = Last != null ? Last.ToString().Substring(Prefix.Length).ToUInt32() : 0;
 
@@ -217,7 +217,7 @@ namespace PayrollServer.Controllers
                     FinalAcct = Prefix + count.ToString().PadLeft(req.Digits, '0');
                     Code.Value = FinalAcct;
 
-                } while (TableController.S.Scalar(("SELECT id FROM " + SqlName(req.TableName) + " WHERE code = @Code " + req.Cond), Code) != null);
+                } while (TableController.Cn.Scalar(("SELECT id FROM " + SqlName(req.TableName) + " WHERE code = @Code " + req.Cond), Code) != null);
 
                 return Ok<string>(Jil.JSON.Serialize(FinalAcct, TJSON.utf8NoBOM));
             }

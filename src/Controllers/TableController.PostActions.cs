@@ -22,7 +22,7 @@ namespace PayrollServer.Controllers
                 var req = await TWebUtil.RequestJson<RequestUpdateField>(Request);
                 int type = req.Par.Type;
 
-                S.ExecuteCommand($"UPDATE {SqlName(req.TableName)} SET " +
+                Cn.ExecuteCommand($"UPDATE {SqlName(req.TableName)} SET " +
                                  $"{SqlName(req.Par.Name)}=@P1 " +
                                  $"WHERE Id={req.Id}",
                                  MySqlDb.SqlParam("P1", TWebUtil.SqlDataTypes[type], TWebUtil.ParamValue[type](req.Par.Value)));
@@ -43,9 +43,9 @@ namespace PayrollServer.Controllers
                 MySqlParameter[] param;
                 StringBuilder sb;
 
-                S.Sql_Pars(req.Pars, req.Pars.Length, out param, out sb);
+                Cn.Sql_Pars(req.Pars, req.Pars.Length, out param, out sb);
                 sb.Append($" WHERE Id={req.Id}");
-                S.ExecuteCommand(sb.ToString(), param);
+                Cn.ExecuteCommand(sb.ToString(), param);
 
                 return Ok();
             }
@@ -71,22 +71,22 @@ namespace PayrollServer.Controllers
                     {
                         ntf = nts[i].Split(' ');
                         string f = ntf.Length == 2 ? req.TableName : ntf[2];
-                        if (S.ExecuteScalar($"SELECT {SqlName(ntf[1])} from {SqlName(ntf[0])} WHERE {SqlName(f)} = @P1 AND {req.TranCond}", id) != null)
+                        if (Cn.ExecuteScalar($"SELECT {SqlName(ntf[1])} from {SqlName(ntf[0])} WHERE {SqlName(f)} = @P1 AND {req.TranCond}", id) != null)
                             return Ok(JSON.Serialize($"ReferenceTo:{ntf[0]}.", SJ.B));
                     }
                 }
 
                 if (req.BeforeDelete != 0)
-                    Program.BeforeDelete[req.BeforeDelete](S, req.Id);
+                    Program.BeforeDelete[req.BeforeDelete](Cn, req.Id);
 
                 long lastId;
                 int n;
-                bool r = S.CommandExecled($"DELETE FROM {SqlName(req.TableName)} WHERE Id={req.Id}" + req.Cond, out lastId, out n);
+                bool r = Cn.CommandExecled($"DELETE FROM {SqlName(req.TableName)} WHERE Id={req.Id}" + req.Cond, out lastId, out n);
 
                 if (req.ExecAfter != 0)
-                    Program.ExecAfter[req.ExecAfter](S, req.ExecPars, 1, SqlTranType.Delete, req.Id);
+                    Program.ExecAfter[req.ExecAfter](Cn, req.ExecPars, 1, SqlTranType.Delete, req.Id);
 
-                S.SaveAsyncActHistory(req.UserId, req.UserType, req.ActForm, (byte)ActType.Delete, $"记录ID：{req.Id} " + req.ActInfo);
+                Cn.SaveAsyncActHistory(req.UserId, req.UserType, req.ActForm, (byte)ActType.Delete, $"记录ID：{req.Id} " + req.ActInfo);
                 return Ok(JSON.Serialize(n, SJ.B));
             }
             catch (Exception ex)
@@ -109,7 +109,7 @@ namespace PayrollServer.Controllers
                     bool s = req.StationField.Length == 0;
                     string f = s ? string.Empty : $" and {SqlName(req.StationField)} = @StationId";
 
-                    if (S.ExecuteScalar($"Select Id from {SqlName(req.TranTable)} where {SqlName(req.TranField)} = @TranNo" + f,
+                    if (Cn.ExecuteScalar($"Select Id from {SqlName(req.TranTable)} where {SqlName(req.TranField)} = @TranNo" + f,
                                         mTranNo, mStationId) != null)
                         return 0u;
 
@@ -120,7 +120,7 @@ namespace PayrollServer.Controllers
                         long n;
                         int count;
 
-                        S.CommandExecled($"Insert into {req.TranTable} (User,TranNo{s1},TranTime) " +
+                        Cn.CommandExecled($"Insert into {req.TranTable} (User,TranNo{s1},TranTime) " +
                                          $"VALUES (@User,@TranNo{s2},now())", out n, out count, mTranNo, mStationId, mUser);
                         return (uint)n;
                     }
@@ -154,22 +154,22 @@ namespace PayrollServer.Controllers
                     
                     object o;
                     uint n;
-                    if ((o = S.ExecuteScalar($"Select max(TranNo) from TranHistory where Type = @Type and User = @User" + f, mType, mStationId, mUser)) != null)
+                    if ((o = Cn.ExecuteScalar($"Select max(TranNo) from TranHistory where Type = @Type and User = @User" + f, mType, mStationId, mUser)) != null)
                     {
                         n = Convert.ToUInt32(o);
                         mTranNo.Value = n;
-                        if (S.ExecuteScalar($"Select Id from {SqlName(req.TranTable)} where TranNo = @TranNo" + f, mTranNo, mStationId) == null)
+                        if (Cn.ExecuteScalar($"Select Id from {SqlName(req.TranTable)} where TranNo = @TranNo" + f, mTranNo, mStationId) == null)
                             return n;
                     }
 
                     using (l)
                     {
-                        n = Convert.ToUInt32(S.ExecuteScalar($"Select max(TranNo) from TranHistory where Type = @Type" + f, mType, mStationId)) + 1;
+                        n = Convert.ToUInt32(Cn.ExecuteScalar($"Select max(TranNo) from TranHistory where Type = @Type" + f, mType, mStationId)) + 1;
                         string s1 = s ? string.Empty : $",{req.StationField}";
                         string s2 = s ? string.Empty : ",@StationId";
 
                         mTranNo.Value = n;
-                        S.ExecuteCommand($"Insert into TranHistory (Type,User{s1},TranNo,TranTime) values (@Type,@User{s2},@TranNo,now())", mType, mStationId, mUser, mTranNo);
+                        Cn.ExecuteCommand($"Insert into TranHistory (Type,User{s1},TranNo,TranTime) values (@Type,@User{s2},@TranNo,now())", mType, mStationId, mUser, mTranNo);
                         return n;
                     }
                 });
@@ -195,7 +195,7 @@ namespace PayrollServer.Controllers
                 {
                     ntf = nts[i].Split(' ');
                     string f = ntf.Length == 2 ? req.Field : ntf[2];
-                    if (S.ExecuteScalar($"SELECT {SqlName(ntf[1])} from {SqlName(ntf[0])} WHERE {SqlName(f)} = @P1 AND {req.Cond}", id) != null)
+                    if (Cn.ExecuteScalar($"SELECT {SqlName(ntf[1])} from {SqlName(ntf[0])} WHERE {SqlName(f)} = @P1 AND {req.Cond}", id) != null)
                         return Ok(JSON.Serialize(ntf[0], SJ.B));
                 }
                 return Ok();
@@ -214,13 +214,13 @@ namespace PayrollServer.Controllers
                 MySqlParameter[] param;
                 StringBuilder sb;
 
-                S.Sql_Pars(req.Pars, req.Pars.Length, out param, out sb);
+                Cn.Sql_Pars(req.Pars, req.Pars.Length, out param, out sb);
 
                 string sql;
                 List<string[]> list = new List<string[]>();
                 string[] fields = req.Fields.Split(',');
 
-                using (var reader = S.ExecuteReader(sb.ToString(), param))
+                using (var reader = Cn.ExecuteReader(sb.ToString(), param))
                     while (reader.Read())
                     {
                         string[] nv = new string[fields.Length];

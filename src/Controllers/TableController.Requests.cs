@@ -237,7 +237,7 @@ namespace PayrollServer.Controllers
             try
             {
                 await Task.CompletedTask;
-                using (MySqlDataReader rdr = S.ExecuteQuery(DATABASE_LIST_QRY))
+                using (MySqlDataReader rdr = Cn.ExecuteQuery(DATABASE_LIST_QRY))
                 {
                     if (Fx.HasRows(rdr))
                     {
@@ -266,7 +266,7 @@ namespace PayrollServer.Controllers
             try
             {
                 await Task.CompletedTask;
-                using (MySqlDataReader rdr = S.ExecuteQuery(DATABASE_SETTINGS_QRY + TApp.Database + DATABASE_SETTINGS_TABLE))
+                using (MySqlDataReader rdr = Cn.ExecuteQuery(DATABASE_SETTINGS_QRY + TApp.Database + DATABASE_SETTINGS_TABLE))
                 {
                     if (Fx.HasRows(rdr))
                     {

@@ -22,7 +22,7 @@ namespace PayrollServer.Controllers
             {
                 var ri = await TWebUtil.RequestJson<RequestFieldsFromId>(this.Request);
                 var par = new[] { new MySqlParameter("@Id", MySqlDbType.Int32) { Value = ri!.Id } };
-                using var rd = S.ExecReader($"Select {string.Join(",", ri.Fields.Split(',').Select(SqlName))} From {SqlName(ri.TableName)} Where Id=@Id", par);
+                using var rd = Cn.ExecReader($"Select {string.Join(",", ri.Fields.Split(',').Select(SqlName))} From {SqlName(ri.TableName)} Where Id=@Id", par);
                 int i = rd.FieldCount;
                 string[] fs;
                 if (rd.Read())
@@ -42,7 +42,7 @@ namespace PayrollServer.Controllers
             try
             {
                 var ri = await TWebUtil.RequestJson<RequestIdCheckExist>(this.Request);
-                var rd = S.ExecScalar($"Select Id From {SqlName(ri!.Table)} Where {ri.Cond}");
+                var rd = Cn.ExecScalar($"Select Id From {SqlName(ri!.Table)} Where {ri.Cond}");
                 return TWebUtil.OkJson(rd == null ? 0 : 1);
             }
             catch (Exception e) { return TWebUtil.ServerError(e); }
@@ -59,16 +59,16 @@ namespace PayrollServer.Controllers
             {
                 var ri = await TWebUtil.RequestJson<RequestIdName>(this.Request);
                 var par = new MySqlParameter("@Name", MySqlDbType.VarChar) { Value = ri!.Name };
-                if (S.ExecScalar($"Select Id From {SqlName(ri.TableName)} Where Name=@Name", par) is object rd) return this.Ok<string>(JSON.Serialize(Convert.ToUInt32(rd), ResponseExtensions.SettingsPrettyPrint));
+                if (Cn.ExecScalar($"Select Id From {SqlName(ri.TableName)} Where Name=@Name", par) is object rd) return this.Ok<string>(JSON.Serialize(Convert.ToUInt32(rd), ResponseExtensions.SettingsPrettyPrint));
                 long n;
                 if (ri.AutoCode)
                 {
-                    var c = TableController.GetAutoIdStr(S, ri.TableName, ri.Name.Trim());
-                    S.Exec($"Insert {ri.TableName}(Code,Name) Values(@Code,@Name)", out n, out var _,
+                    var c = TableController.GetAutoIdStr(Cn, ri.TableName, ri.Name.Trim());
+                    Cn.Exec($"Insert {ri.TableName}(Code,Name) Values(@Code,@Name)", out n, out var _,
                         new MySqlParameter("@Code", MySqlDbType.VarChar) { Value = c },
                         par);
                 }
-                else S.Exec($"Insert {ri.TableName}(Name) Values(@Name)", out n, out var _, par);
+                else Cn.Exec($"Insert {ri.TableName}(Name) Values(@Name)", out n, out var _, par);
                 return this.Ok<string>(JSON.Serialize((uint)n, ResponseExtensions.SettingsPrettyPrint));
             }
             catch (Exception e) { return TWebUtil.ServerError(e); }
@@ -93,14 +93,14 @@ namespace PayrollServer.Controllers
                     var n = provider.FormData;
                     fi = int.Parse(n["T"]!);
                     int ex = int.Parse(n["E"]!);
-                    ff[fi] = Convert.ToString(Program.ExecAfterUpload[ex](S, file.LocalFileName, n)); // 1 파일만.
+                    UploadResults[fi] = Convert.ToString(Program.ExecAfterUpload[ex](Cn, file.LocalFileName, n)); // 1 파일만.
                     break;
                 }
                 return this.Ok<object?>(null);
             }
             catch (Exception e)
             {
-                if (fi != 0) ff[fi] = string.Concat("Error: ", e.Message, e.InnerException == null ? string.Empty : "\n" + e.InnerException.Message, TApp.IsDebug ? "\n" + e.StackTrace.Replace("\r\n", "\n") : string.Empty);
+                if (fi != 0) UploadResults[fi] = string.Concat("Error: ", e.Message, e.InnerException == null ? string.Empty : "\n" + e.InnerException.Message, TApp.IsDebug ? "\n" + e.StackTrace.Replace("\r\n", "\n") : string.Empty);
                 return TWebUtil.OkJson(string.Empty);
             }
         }
@@ -110,7 +110,7 @@ namespace PayrollServer.Controllers
             try
             {
                 var ri = await TWebUtil.RequestJson<int>(this.Request);
-                if (!ff.TryGetValue(ri, out string s)) s = string.Empty;
+                if (!UploadResults.TryGetValue(ri, out string s)) s = string.Empty;
                 return this.Ok(JSON.Serialize(s, ResponseExtensions.SettingsPrettyPrint));
             }
             catch (Exception e) { return TWebUtil.ServerError(e); }
@@ -126,7 +126,7 @@ namespace PayrollServer.Controllers
             try
             {
                 var ri = await TWebUtil.RequestJson<RequestRetrieveFile>(this.Request);
-                var p = TableController.GetHttpUrl(S, ri!.SaveFolder, ri.Database, ri.ImageTable, ri.ImageId, ri.FileName);
+                var p = TableController.GetHttpUrl(Cn, ri!.SaveFolder, ri.Database, ri.ImageTable, ri.ImageId, ri.FileName);
                 return this.Ok<string>(JSON.Serialize(HttpUtility.UrlPathEncode(p), ResponseExtensions.SettingsPrettyPrint));
             }
             catch (Exception e) { return TWebUtil.ServerError(e); }
@@ -137,7 +137,7 @@ namespace PayrollServer.Controllers
             try
             {
                 var ri = await TWebUtil.RequestJson<RequestRetrieveFile>(this.Request);
-                string p = TableController.GetHttpUrl(S, ri!.SaveFolder, ri.Database, ri.ImageTable, ri.ImageId, ri.FileName);
+                string p = TableController.GetHttpUrl(Cn, ri!.SaveFolder, ri.Database, ri.ImageTable, ri.ImageId, ri.FileName);
                 if (Framework.File.Size(p) == 0) return this.Ok<object?>(null);
                 var ba = Framework.File.ReadAllBytes(p);
                 Size si;
@@ -176,13 +176,13 @@ namespace PayrollServer.Controllers
                     {
                         int fi = sq.LastIndexOf(';');
                         if (fi == -1) break;
-                        bool b = S.ExecNonQuery(sq.Substring(0, fi), ps);
+                        bool b = Cn.ExecNonQuery(sq.Substring(0, fi), ps);
                         sq = sq.Substring(1 + fi);
                     }
                 }
-                S.Exec(sq, out var aii, out int ac, ps);
-                if (ri.ExecAfter != 0) Program.ExecAfter[ri.ExecAfter](S, ri.Pars, ri.ExecPar, SqlTranType.NonQuery, (uint)aii);
-                if (ri.UserId != 0) TableController.Log(S, ri.UserId, ri.UserType, ri.ActForm, TableController.WriteNonQuery, (aii == 0 ? string.Empty : $"Inserted:{aii}") + ri.ActInfo);
+                Cn.Exec(sq, out var aii, out int ac, ps);
+                if (ri.ExecAfter != 0) Program.ExecAfter[ri.ExecAfter](Cn, ri.Pars, ri.ExecPar, SqlTranType.NonQuery, (uint)aii);
+                if (ri.UserId != 0) TableController.Log(Cn, ri.UserId, ri.UserType, ri.ActForm, TableController.WriteNonQuery, (aii == 0 ? string.Empty : $"Inserted:{aii}") + ri.ActInfo);
                 return this.Ok<string>(JSON.Serialize(new[] { aii, ac }, ResponseExtensions.SettingsPrettyPrint));
             }
             catch (Exception e) { return TWebUtil.ServerError(e); }

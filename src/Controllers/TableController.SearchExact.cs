@@ -56,7 +56,7 @@ namespace PayrollServer.Controllers
                     Pars[Rq.Pars.Length] = new MySqlParameter("@0", Rq.Code);
                 }
 
-                using (MySqlDataReader Rs = S.ExecuteReader(Sql, Pars))
+                using (MySqlDataReader Rs = Cn.ExecuteReader(Sql, Pars))
                     if (Rs.Read())
                     {
                         int Count = Rs.FieldCount;

@@ -82,8 +82,8 @@ namespace PayrollServer.Controllers
 
         #region Static & Constructor
 
-        private static readonly TConnection S = DbConfig.GetConnectionToOwner();
-        private static ConcurrentDictionary<int, string> ff = new ConcurrentDictionary<int, string>();
+        private static readonly TConnection Cn = DbConfig.GetConnectionToOwner();
+        private static ConcurrentDictionary<int, string> UploadResults = new ConcurrentDictionary<int, string>();
 
         public TableController() { }
 
@@ -106,7 +106,7 @@ namespace PayrollServer.Controllers
         {
             try
             {
-                TSysConfig scf = new TSysConfig(S);
+                TSysConfig scf = new TSysConfig(Cn);
                 dynamic res = await scf.GetConfigValueAsync("CompanyNoLogo");
                 return Ok(res as string ?? "");
             }
@@ -121,7 +121,7 @@ namespace PayrollServer.Controllers
         {
             try
             {
-                TSysConfig scf = new TSysConfig(S);
+                TSysConfig scf = new TSysConfig(Cn);
                 dynamic res = await scf.GetConfigValueAsync("Company");
                 return Ok(res as string ?? "");
             }
@@ -140,7 +140,7 @@ namespace PayrollServer.Controllers
                 RequestLoginData req = TJson.Deserialize<RequestLoginData>(body);
                 if (req == null)
                     throw new Exception("Invalid request.");
-                TLoginResult res = TDbUser.Login(S, req.Cc, req.Pp, req.TableName, req.PpField, req.Select, req.Cond, req.AppSettings, req.Revalidate);
+                TLoginResult res = TDbUser.Login(Cn, req.Cc, req.Pp, req.TableName, req.PpField, req.Select, req.Cond, req.AppSettings, req.Revalidate);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -162,7 +162,7 @@ namespace PayrollServer.Controllers
                     throw new Exception(QQ.InvalidParameter + ": " + nameof(req.TableName));
                 if (req.Sql != null)
                     req.Sql = Security.Decrypt(req.Sql);
-                TDropdownItems tbl = TDbExecute.SearchId(S, req.TableName, req.Id, req.Sql, null, req.OtherFields, req.Cond, null, req.Pars);
+                TDropdownItems tbl = TDbExecute.SearchId(Cn, req.TableName, req.Id, req.Sql, null, req.OtherFields, req.Cond, null, req.Pars);
                 return Ok(tbl);
             }
             catch (Exception ex)
@@ -184,7 +184,7 @@ namespace PayrollServer.Controllers
                     throw new Exception(QQ.InvalidParameter + ": " + nameof(req.TableName));
                 if (req.Sql != null)
                     req.Sql = Security.Decrypt(req.Sql);
-                TDropdownItems tbl = TDbExecute.SearchCode(S, req.TableName, req.Code, req.Sql, "", "", req.OtherFields, req.Cond, null, req.Pars);
+                TDropdownItems tbl = TDbExecute.SearchCode(Cn, req.TableName, req.Code, req.Sql, "", "", req.OtherFields, req.Cond, null, req.Pars);
                 return Ok(tbl);
             }
             catch (Exception ex)
@@ -206,7 +206,7 @@ namespace PayrollServer.Controllers
                     throw new Exception(QQ.InvalidParameter + ": " + nameof(req.TableName));
                 if (req.Sql != null)
                     req.Sql = Security.Decrypt(req.Sql);
-                TDropdownItems tbl = TDbExecute.SearchNext(S, req.TableName, req.Code, req.Sql, req.OtherFields, req.Operator, req.Cond, null, req.Pars);
+                TDropdownItems tbl = TDbExecute.SearchNext(Cn, req.TableName, req.Code, req.Sql, req.OtherFields, req.Operator, req.Cond, null, req.Pars);
                 return Ok(tbl);
             }
             catch (Exception ex)
@@ -228,7 +228,7 @@ namespace PayrollServer.Controllers
                     throw new Exception(QQ.InvalidParameter + ": " + nameof(req.TableName));
                 if (req.Sql != null)
                     req.Sql = Security.Decrypt(req.Sql);
-                TDropdownItems tbl = TDbExecute.SearchLike(S, req.TableName, req.Field, req.Value, req.Sql, 100, req.OtherFields, req.IsWhere == 1, req.Cond, null, req.Pars);
+                TDropdownItems tbl = TDbExecute.SearchLike(Cn, req.TableName, req.Field, req.Value, req.Sql, 100, req.OtherFields, req.IsWhere == 1, req.Cond, null, req.Pars);
                 return Ok(tbl);
             }
             catch (Exception ex)
@@ -271,7 +271,7 @@ namespace PayrollServer.Controllers
                 pars[0] = new RequestParam { Name = "?UserId", Value = req.UserId.ToString(), SByte = 0 };
                 pars[1] = new RequestParam { Name = "?OldPp", Value = req.OldPp, SByte = 0 };
                 pars[2] = new RequestParam { Name = "?NewPp", Value = req.NewPp, SByte = 0 };
-                object res = TDbExecute.NonQuery(S, sql, pars);
+                object res = TDbExecute.NonQuery(Cn, sql, pars);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -302,7 +302,7 @@ namespace PayrollServer.Controllers
                     TDataParam p = new TDataParam(req);
                     TChildToSave c = new TChildToSave();
                     TChildRecord rc = c as TChildRecord;
-                    TSaveSubAccount sa = TDbExecute.NewRecord(S, p.Tbl, p.Rec, c, rc, p.Pars);
+                    TSaveSubAccount sa = TDbExecute.NewRecord(Cn, p.Tbl, p.Rec, c, rc, p.Pars);
                     dynamic code = await sa.Ctl.GetCodeByIdAsync();
                     TUploadResult res = new TUploadResult();
                     res.Id = p.Rec.GetAt<uint>(1);
@@ -340,7 +340,7 @@ namespace PayrollServer.Controllers
                     TDataParam p = new TDataParam(req);
                     TChildToSave c = new TChildToSave();
                     TChildRecord rc = c as TChildRecord;
-                    TSaveSubAccount sa = TDbExecute.UpdateRecord(S, p.Tbl, p.Rec, c, rc, p.Pars);
+                    TSaveSubAccount sa = TDbExecute.UpdateRecord(Cn, p.Tbl, p.Rec, c, rc, p.Pars);
                     dynamic code = await sa.Ctl.GetCodeByIdAsync();
                     TUploadResult res = new TUploadResult();
                     res.Id = uint.Parse(p.Rec.MainRecordRow.AscValue0.ToStr());
@@ -370,14 +370,14 @@ namespace PayrollServer.Controllers
                 if (pName != null && pName.GetValue(req) is string)
                 {
                     TSaveResult sr = new TSaveResult();
-                    sr = TDbExecute.UpdateField(S, req);
+                    sr = TDbExecute.UpdateField(Cn, req);
                     return Ok((object)sr);
                 }
                 else
                 {
                     TFieldsRecord p = new TFieldsRecord(req);
                     TSaveResult sr = new TSaveResult();
-                    sr = TDbExecute.UpdateFields(S, p.FldTable, p.Id, p.Recs, p.Pars, p.UpdateIfExists, p.Modified);
+                    sr = TDbExecute.UpdateFields(Cn, p.FldTable, p.Id, p.Recs, p.Pars, p.UpdateIfExists, p.Modified);
                     return Ok((object)sr);
                 }
             }
@@ -397,7 +397,7 @@ namespace PayrollServer.Controllers
                 if (req == null)
                     throw new Exception("Invalid request.");
                 TFieldsRecord p = new TFieldsRecord(req);
-                TDbExecute.UpdateFields(S, p.FldTable, p.Id, p.Recs, p.Pars, p.UpdateIfExists, p.Modified);
+                TDbExecute.UpdateFields(Cn, p.FldTable, p.Id, p.Recs, p.Pars, p.UpdateIfExists, p.Modified);
                 return Ok();
             }
             catch (Exception ex)
@@ -416,7 +416,7 @@ namespace PayrollServer.Controllers
                 if (req == null)
                     throw new Exception("Invalid request.");
                 TDeleteRecord p = new TDeleteRecord(req as string[]);
-                TDbExecute.DeleteRecord(S, p.Tbl, p.Rec, p.Rec1);
+                TDbExecute.DeleteRecord(Cn, p.Tbl, p.Rec, p.Rec1);
                 return Ok();
             }
             catch (Exception ex)
@@ -440,7 +440,7 @@ namespace PayrollServer.Controllers
                     throw new Exception(QQ.Required + ": " + nameof(req.Field));
                 if (!req.Datex.IsDate())
                     throw new Exception(QQ.InvalidParameter + ": " + nameof(req.Datex));
-                int tranid = TDbExecute.NewTranId(S, req.TableName, req.Field, TDateTime.ToInt(req.Datex));
+                int tranid = TDbExecute.NewTranId(Cn, req.TableName, req.Field, TDateTime.ToInt(req.Datex));
                 return Ok(tranid);
             }
             catch (Exception ex)
@@ -464,7 +464,7 @@ namespace PayrollServer.Controllers
                     throw new Exception(QQ.Required + ": " + nameof(req.Field));
                 if (!req.Datex.IsDate())
                     throw new Exception(QQ.InvalidParameter + ": " + nameof(req.Datex));
-                long res = TDbExecute.NewTranNo(S, req.TableName, req.Field, TDateTime.ToInt(req.Datex));
+                long res = TDbExecute.NewTranNo(Cn, req.TableName, req.Field, TDateTime.ToInt(req.Datex));
                 return Ok(res);
             }
             catch (Exception ex)
@@ -488,7 +488,7 @@ namespace PayrollServer.Controllers
                     throw new Exception(QQ.Required + ": " + nameof(req.Field));
                 if (!req.Value.IsNonWhiteSpaceString())
                     throw new Exception(QQ.Required + ": " + nameof(req.Value));
-                int res = TDbExecute.TranExist(S, req.TableName, req.Field, req.Value);
+                int res = TDbExecute.TranExist(Cn, req.TableName, req.Field, req.Value);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -532,7 +532,7 @@ namespace PayrollServer.Controllers
                     if (req.Json_Seq >= 0)
                         seq = req.Json_Seq;
                 }
-                object res = await TDbExecute.ToJsonObjectAsync(S, req, S.VendorName);
+                object res = await TDbExecute.ToJsonObjectAsync(Cn, req, Cn.VendorName);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -594,7 +594,7 @@ namespace PayrollServer.Controllers
                     if (req.Json_Seq >= 0)
                         seq = req.Json_Seq;
                 }
-                object res = await TDbExecute.ToJsonObjectAsync(S, req);
+                object res = await TDbExecute.ToJsonObjectAsync(Cn, req);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -614,7 +614,7 @@ namespace PayrollServer.Controllers
                     throw new Exception("Invalid request.");
                 if (req.Take != 1)
                     throw new Exception(nameof(req.Take) + " must be 1.");
-                object res = await TDbExecute.ToJsonFlatObjectAsync(S, req);
+                object res = await TDbExecute.ToJsonFlatObjectAsync(Cn, req);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -634,7 +634,7 @@ namespace PayrollServer.Controllers
                     throw new Exception("Invalid request.");
                 if (req.Take != 1)
                     throw new Exception(nameof(req.Take) + " must be 1.");
-                object res = await TDbExecute.ToJsonColAsync(S, req);
+                object res = await TDbExecute.ToJsonColAsync(Cn, req);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -654,7 +654,7 @@ namespace PayrollServer.Controllers
                     throw new Exception("Invalid request.");
                 if (req.Take != 1)
                     throw new Exception(nameof(req.Take) + " must be 1.");
-                object res = await TDbExecute.ToJsonScalarAsync(S, req);
+                object res = await TDbExecute.ToJsonScalarAsync(Cn, req);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -681,7 +681,7 @@ namespace PayrollServer.Controllers
                 }
                 if (req == null)
                     throw new Exception("Invalid request.");
-                object res = await TDbExecute.GetIdFromFldAsync(S, req);
+                object res = await TDbExecute.GetIdFromFldAsync(Cn, req);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -708,7 +708,7 @@ namespace PayrollServer.Controllers
                 }
                 if (req == null)
                     throw new Exception("Invalid request.");
-                object res = await TDbExecute.GetFldFromIdAsync(S, req);
+                object res = await TDbExecute.GetFldFromIdAsync(Cn, req);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -726,7 +726,7 @@ namespace PayrollServer.Controllers
                 TFldsFromId req = TJson.Deserialize<TFldsFromId>(body);
                 if (req == null)
                     throw new Exception("Invalid request.");
-                object res = await TDbExecute.GetFldsFromIdAsync(S, req);
+                object res = await TDbExecute.GetFldsFromIdAsync(Cn, req);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -760,7 +760,7 @@ namespace PayrollServer.Controllers
                 req.NonName(nameof(TChkExist.TableName));
                 req.NonName(nameof(TChkExist.Field));
                 req.NonName(nameof(TChkExist.Value));
-                TDbExecute tce = new TDbExecute(S);
+                TDbExecute tce = new TDbExecute(Cn);
                 tce.Cmd(TDbExecute.B + nameof(TChkExist.TableName), x[0]).Tabnl(0);
                 tce.Cmd(TDbExecute.B + nameof(TChkExist.Field), x[1]).Tabnl(0);
                 tce.Cmd(TDbExecute.B + nameof(TChkExist.Value), x[2]).Tabnl(1);
@@ -789,7 +789,7 @@ namespace PayrollServer.Controllers
                     throw new Exception("Invalid request.");
                 if (!req.TableName.IsQualifiedName())
                     throw new Exception(QQ.InvalidParameter + ": " + nameof(TIdCodeNameSql.TableName));
-                TRecord res = await TDbExecute.IdNameAsync(S, req);
+                TRecord res = await TDbExecute.IdNameAsync(Cn, req);
                 return Ok((object)res);
             }
             catch (Exception ex)
@@ -807,7 +807,7 @@ namespace PayrollServer.Controllers
                 TFrozenNonQueryRequest req = TJson.Deserialize<TFrozenNonQueryRequest>(body);
                 if (req == null)
                     throw new Exception("Invalid request.");
-                object res = TDbExecute.NonQuery(S, req, S.VendorName);
+                object res = TDbExecute.NonQuery(Cn, req, Cn.VendorName);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -826,7 +826,7 @@ namespace PayrollServer.Controllers
                     throw new Exception(QQAssistant.FormatNotSupported);
                 string r = TDate.NowToStr();
                 string t = Guid.NewGuid().ToStr();
-                string s = GetTemporaryFolder(S.Database, r, t);
+                string s = GetTemporaryFolder(Cn.Database, r, t);
                 Directory.CreateDirectory(s);
                 MultipartFileStreamProvider prov = new MultipartFileStreamProvider(s);
                 await httpcon.ReadAsMultipartAsync(prov);
@@ -857,7 +857,7 @@ namespace PayrollServer.Controllers
                     throw new Exception(QQAssistant.FormatNotSupported);
                 string json = null;
                 string guid = Guid.NewGuid().ToStr();
-                string tempFolder = GetTemporaryFolder(S.Database, guid, guid);
+                string tempFolder = GetTemporaryFolder(Cn.Database, guid, guid);
                 Directory.CreateDirectory(tempFolder);
                 MultipartFileStreamProvider msp = new MultipartFileStreamProvider(tempFolder);
                 await Request.Content.ReadAsMultipartAsync(msp);
@@ -875,7 +875,7 @@ namespace PayrollServer.Controllers
                 TChildRecord c = new TChildRecord();
                 c.DisplayField = QQ.Import;
                 c.TableName = p.Tbl;
-                TSaveSubAccount sa = TDbExecute.New_Record(S, p, c);
+                TSaveSubAccount sa = TDbExecute.New_Record(Cn, p, c);
                 dynamic code = await sa.Ctl.GetCodeByIdAsync();
                 TUploadResult res = new TUploadResult();
                 res.Id = p.Rec.GetAt<uint>(1);
@@ -902,7 +902,7 @@ namespace PayrollServer.Controllers
                 string file = await rec.GetAsync<string>("File");
                     if (folder.IsNonWhiteSpaceString() && file.IsNonWhiteSpaceString() && IsRelativeSubPath(folder) && IsRelativeSubPath(file))
                     {
-                        string s = GetTemporaryFolder(S.Database, t0: folder) + @"\" + file;
+                        string s = GetTemporaryFolder(Cn.Database, t0: folder) + @"\" + file;
                         if (File.Exists(s))
                             return Ok("true");
                     }
@@ -931,7 +931,7 @@ namespace PayrollServer.Controllers
                 string[] t2;
                 if (databaseName.IsNonWhiteSpaceString() && folder.IsNonWhiteSpaceString() && file.IsNonWhiteSpaceString() && IsRelativeSubPath(folder) && IsRelativeSubPath(file))
                 {
-                    string exportFolder = GetTemporaryFolder(S.Database, t0: folder);
+                    string exportFolder = GetTemporaryFolder(Cn.Database, t0: folder);
                     if (Directory.Exists(exportFolder))
                     {
                         List<string> files = Directory.GetFiles(exportFolder).ToList();
@@ -950,9 +950,9 @@ namespace PayrollServer.Controllers
                                     {
                                         RecordKey rk = new RecordKey();
                                         rk.Add(new RecordColumn { Name = "User_Id", Value = userId.ToInt() });
-                                        TRecordLogo lgo = new TRecordLogo(S, "Sys_AppSignature", rk);
+                                        TRecordLogo lgo = new TRecordLogo(Cn, "Sys_AppSignature", rk);
                                         await lgo.LoadAsync();
-                                        foreach (string f1 in Directory.GetFiles(GetUploadFolder(S.Database, null, null), "*.*", SearchOption.AllDirectories))
+                                        foreach (string f1 in Directory.GetFiles(GetUploadFolder(Cn.Database, null, null), "*.*", SearchOption.AllDirectories))
                                         {
                                             if (TFile.GetFileNameWithoutDotAndExtension(f1) == lgo.RecordRow.ModifiedHeader.ToStr() && TFile.GetExtensionNoDot(f1) == lgo.RecordRow.CreatedHeader.ToStr())
                                                 files.Add(f1);
@@ -973,9 +973,9 @@ namespace PayrollServer.Controllers
                                     {
                                         RecordKey rk = new RecordKey();
                                         rk.Add(new RecordColumn { Name = "User_Id", Value = userId.ToInt() });
-                                        TRecordSignature sig = new TRecordSignature(S, "Sys_AppSignature", rk);
+                                        TRecordSignature sig = new TRecordSignature(Cn, "Sys_AppSignature", rk);
                                         await sig.LoadAsync();
-                                        foreach (string f1 in Directory.GetFiles(GetUploadFolder(S.Database, null, null), "*.*", SearchOption.AllDirectories))
+                                        foreach (string f1 in Directory.GetFiles(GetUploadFolder(Cn.Database, null, null), "*.*", SearchOption.AllDirectories))
                                         {
                                             if (TFile.GetFileNameWithoutDotAndExtension(f1) == sig.RecordRow.ModifiedHeader.ToStr() && TFile.GetExtensionNoDot(f1) == sig.RecordRow.CreatedHeader.ToStr() )
                                                 files.Add(f1);
@@ -1015,9 +1015,9 @@ namespace PayrollServer.Controllers
                     RecordKey rk = new RecordKey();
                     rk.Add(new RecordColumn { Name = "User_Id", Value = userId.ToInt() });
                     string res0 = null;
-                    TRecordLogo lgo = new TRecordLogo(S, "Sys_AppSignature", rk);
+                    TRecordLogo lgo = new TRecordLogo(Cn, "Sys_AppSignature", rk);
                     await lgo.LoadAsync();
-                    foreach (string f0 in Directory.GetFiles(GetUploadFolder(S.Database, null, null), "*.*", SearchOption.AllDirectories))
+                    foreach (string f0 in Directory.GetFiles(GetUploadFolder(Cn.Database, null, null), "*.*", SearchOption.AllDirectories))
                     {
                         if (TFile.GetFileNameWithoutDotAndExtension(f0) == lgo.RecordRow.ModifiedHeader.ToStr() && TFile.GetExtensionNoDot(f0) == lgo.RecordRow.CreatedHeader.ToStr())
                         {
@@ -1026,9 +1026,9 @@ namespace PayrollServer.Controllers
                             lgo.FileName = f0;
                         }
                     }
-                    TRecordSignature sig = new TRecordSignature(S, "Sys_AppSignature", rk);
+                    TRecordSignature sig = new TRecordSignature(Cn, "Sys_AppSignature", rk);
                     await sig.LoadAsync();
-                    foreach (string f0 in Directory.GetFiles(GetUploadFolder(S.Database, null, null), "*.*", SearchOption.AllDirectories))
+                    foreach (string f0 in Directory.GetFiles(GetUploadFolder(Cn.Database, null, null), "*.*", SearchOption.AllDirectories))
                     {
                         if (TFile.GetFileNameWithoutDotAndExtension(f0) == sig.RecordRow.ModifiedHeader.ToStr() && TFile.GetExtensionNoDot(f0) == sig.RecordRow.CreatedHeader.ToStr())
                         {
@@ -1119,7 +1119,7 @@ namespace PayrollServer.Controllers
                 TPrintingRecord req = TJson.Deserialize<TPrintingRecord>(body);
                 if (req == null)
                     throw new Exception("Invalid request.");
-                int r = TDbExecute.MarkPrinting(S, req.TableName, req.Printed, req.PrintedHistory, req.PrintFormat, req.IdName, req.Pars);
+                int r = TDbExecute.MarkPrinting(Cn, req.TableName, req.Printed, req.PrintedHistory, req.PrintFormat, req.IdName, req.Pars);
                 return Ok(r);
             }
             catch (Exception ex)
@@ -1146,7 +1146,7 @@ namespace PayrollServer.Controllers
                     throw new Exception(QQ.InvalidParameter + ": " + nameof(field));
                 if (value == 0)
                     throw new Exception(QQ.Required + ": " + nameof(value));
-                TDbExecute tce = new TDbExecute(S);
+                TDbExecute tce = new TDbExecute(Cn);
                 tce.Cmd(TDbExecute.B + nameof(TMarkDateMin.TableName), tableName).Tabnl(0);
                 tce.Cmd(TDbExecute.B + nameof(TMarkDateMin.Field), field).Tabnl(0);
                 tce.Cmd(TDbExecute.B + nameof(TMarkDateMin.Value), value).Tabnl(0);
@@ -1173,7 +1173,7 @@ namespace PayrollServer.Controllers
                 TParentRecord req = TJson.Deserialize<TParentRecord>(body);
                 if (req == null)
                     throw new Exception("Invalid request.");
-                int res = await TDbExecute.CountSubAcctsAsync(S, req.IdName, req.MkOf, req.TableName, req.Id, req.SubAcct, req.Child1, req.Child2, req.Child3, req.Child4, req.Child5, req.Child6, req.Child7, req.Child8, req.Child9, req.Child10, req.Lv, req.Manlv);
+                int res = await TDbExecute.CountSubAcctsAsync(Cn, req.IdName, req.MkOf, req.TableName, req.Id, req.SubAcct, req.Child1, req.Child2, req.Child3, req.Child4, req.Child5, req.Child6, req.Child7, req.Child8, req.Child9, req.Child10, req.Lv, req.Manlv);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -1197,7 +1197,7 @@ namespace PayrollServer.Controllers
                     req.ReceivedByDates = null;
                     req.ReceivedBy = null;
                 }
-                object res = await TDbExecute.SaveSignatoriesAsync(S, req);
+                object res = await TDbExecute.SaveSignatoriesAsync(Cn, req);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -1215,7 +1215,7 @@ namespace PayrollServer.Controllers
                 TSignatureRecord req = TJson.Deserialize<TSignatureRecord>(body);
                 if (req == null)
                     throw new Exception("Invalid request.");
-                object res = await TDbExecute.GetSignatoriesAsync(S, req.IdName, req.MkOf, req.TableName, req.FormName??req.SubTitle?.Replace("{0}. ", ""), req.Id, req.SubAcct, req.Child1, req.Child2, req.Child3, req.Child4, req.Child5, req.Child6, req.Child7, req.Child8, req.Child9, req.Child10);
+                object res = await TDbExecute.GetSignatoriesAsync(Cn, req.IdName, req.MkOf, req.TableName, req.FormName??req.SubTitle?.Replace("{0}. ", ""), req.Id, req.SubAcct, req.Child1, req.Child2, req.Child3, req.Child4, req.Child5, req.Child6, req.Child7, req.Child8, req.Child9, req.Child10);
                 return Ok(res);
             }
             catch (Exception ex)
@@ -1239,7 +1239,7 @@ namespace PayrollServer.Controllers
                     throw new Exception(QQ.InvalidParameter + ": " + TNewCode.TableName);
                 if (!codeField.IsName())
                     throw new Exception(QQ.InvalidParameter + ": " + TNewCode.CodeField);
-                string res = TDbExecute.NewCode(S, tableName, codeField);
+                string res = TDbExecute.NewCode(Cn, tableName, codeField);
                 return Ok(res);
             }
             catch (Exception ex)
