@@ -14,7 +14,7 @@ namespace PayrollServer.Controllers
 {
     public class GeneralPayrollController : ApiController
     {
-        private static readonly TConnection connection = global::A.QT.S();
+        private static readonly TConnection connection = DbConfig.GetConnectionToOwner();
 
         #region Input parameters
 
@@ -118,9 +118,9 @@ namespace PayrollServer.Controllers
                 isGovernment = request.Govt == Num.S(5696);
                 maxPay = request.MaxPay;
 
-                setup = global::A.EJ.S(connection, isGovernment);
-                dateParam = global::A.SI.S(Str.S(2956), (MySqlDbType)Num.S(5700), payDate);
-                classParam = global::A.SI.S(Str.S(1534), (MySqlDbType)Num.S(5704), payrollClass);
+                setup = Program.RetrieveSetup(connection, isGovernment);
+                dateParam = MySqlDb.SqlParam(Str.S(2956), (MySqlDbType)Num.S(5700), payDate);
+                classParam = MySqlDb.SqlParam(Str.S(1534), (MySqlDbType)Num.S(5704), payrollClass);
                 classFilter = payrollClass == 0 ? string.Empty : Str.S(18771);
                 classFilterAlt = payrollClass == 0 ? string.Empty : Str.S(18806);
 
@@ -130,11 +130,11 @@ namespace PayrollServer.Controllers
                 LoadPayrollRows();
                 BuildOutput();
 
-                return Ok(JSON.Serialize(output, global::A.HTM.S));
+                return Ok(JSON.Serialize(output, Options.ISO8601ExcludeNulls));
             }
             catch (Exception exc)
             {
-                return global::A.IX.S(exc);
+                return TWebUtil.Error(exc);
             }
         }
 
@@ -155,12 +155,12 @@ namespace PayrollServer.Controllers
                 isGovernment = request.Govt == Num.S(5744);
                 maxPay = request.MaxPay;
 
-                DateTime now = global::A.FX.S();
-                int today = global::A.YX.S(now);
+                DateTime now = DateTime.Now;
+                int today = now.ToInt();
                 if (request.LockDate < today || request.LockDate == today && request.LockHour <= now.Hour)
-                    return global::A.GJ.S(Str.S(18845));
+                    return TWebUtil.Error(new Exception(Str.S(18845)));
 
-                setup = global::A.EJ.S(connection, isGovernment);
+                setup = Program.RetrieveSetup(connection, isGovernment);
 
                 switch (request.PayIndex - Num.S(5748))
                 {
@@ -175,8 +175,8 @@ namespace PayrollServer.Controllers
                         break;
                 }
 
-                dateParam = global::A.SI.S(Str.S(2956), (MySqlDbType)Num.S(5764), payDate);
-                classParam = global::A.SI.S(Str.S(1534), (MySqlDbType)Num.S(5768), payrollClass);
+                dateParam = MySqlDb.SqlParam(Str.S(2956), (MySqlDbType)Num.S(5764), payDate);
+                classParam = MySqlDb.SqlParam(Str.S(1534), (MySqlDbType)Num.S(5768), payrollClass);
                 classFilter = payrollClass == 0 ? string.Empty : Str.S(18771);
                 classFilterAlt = payrollClass == 0 ? string.Empty : Str.S(18806);
 
@@ -192,7 +192,7 @@ namespace PayrollServer.Controllers
                 }
                 else
                 {
-                    periodFilter = global::A.OE.S(Str.S(18966), (byte)Num.S(5816));
+                    periodFilter = string.Concat(Str.S(18966), (byte)Num.S(5816));
                 }
 
                 employees.Clear();
@@ -229,11 +229,11 @@ namespace PayrollServer.Controllers
                 LoadPayrollRows();
                 BuildOutput();
 
-                return Ok(JSON.Serialize(output, global::A.HTM.S));
+                return Ok(JSON.Serialize(output, Options.ISO8601ExcludeNulls));
             }
             catch (Exception exc)
             {
-                return global::A.IX.S(exc);
+                return TWebUtil.Error(exc);
             }
         }
 
@@ -244,7 +244,7 @@ namespace PayrollServer.Controllers
         private void LoadEmployeeClasses()
         {
             employeeClasses = Array.Empty<EmployeeClass>();
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(1113), new MySqlParameter[Num.S(372)]))
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(1113), new MySqlParameter[Num.S(372)]))
             {
                 if (reader.Read())
                 {
@@ -290,7 +290,7 @@ namespace PayrollServer.Controllers
         private void LoadIncome()
         {
             byte[] incomeTypes = Array.Empty<byte>();
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(1349), new MySqlParameter[Num.S(460)]))
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(1349), new MySqlParameter[Num.S(460)]))
             {
                 if (reader.Read())
                 {
@@ -304,7 +304,7 @@ namespace PayrollServer.Controllers
 
             decimal[] premiumFactors = new decimal[Num.S(484)];
             premiumFactors[Num.S(488)] = new decimal(Num.S(492));
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(1436), new MySqlParameter[Num.S(496)]))
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(1436), new MySqlParameter[Num.S(496)]))
             {
                 if (reader.Read())
                 {
@@ -319,15 +319,15 @@ namespace PayrollServer.Controllers
 
             MySqlParameter[] parameters = new MySqlParameter[Num.S(528)];
             parameters[Num.S(532)] = dateParam;
-            parameters[Num.S(536)] = global::A.SI.S(Str.S(1527), (MySqlDbType)Num.S(540), Num.S(544));
-            parameters[Num.S(548)] = global::A.SI.S(Str.S(1534), (MySqlDbType)Num.S(552), payrollClass);
-            parameters[Num.S(556)] = global::A.SI.S(Str.S(182), (MySqlDbType)Num.S(560), Num.S(564));
-            parameters[Num.S(568)] = global::A.SI.S(Str.S(1545), (MySqlDbType)Num.S(572), Num.S(576));
+            parameters[Num.S(536)] = MySqlDb.SqlParam(Str.S(1527), (MySqlDbType)Num.S(540), Num.S(544));
+            parameters[Num.S(548)] = MySqlDb.SqlParam(Str.S(1534), (MySqlDbType)Num.S(552), payrollClass);
+            parameters[Num.S(556)] = MySqlDb.SqlParam(Str.S(182), (MySqlDbType)Num.S(560), Num.S(564));
+            parameters[Num.S(568)] = MySqlDb.SqlParam(Str.S(1545), (MySqlDbType)Num.S(572), Num.S(576));
 
-            global::A.CA.S(connection, global::A.WH.S(Str.S(1558), classFilter), parameters);
+            connection.NonQuery(string.Concat(Str.S(1558), classFilter), parameters);
 
             Dictionary<uint, List<FixedIncome>> fixedIncomes = new Dictionary<uint, List<FixedIncome>>();
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.WH.S(Str.S(1635), classFilter), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(1635), classFilter), parameters))
             {
                 while (reader.Read())
                 {
@@ -349,7 +349,7 @@ namespace PayrollServer.Controllers
             }
 
             Dictionary<uint, List<OvertimeItem>> overtimeItems = new Dictionary<uint, List<OvertimeItem>>();
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.WH.S(Str.S(1754), classFilter), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(1754), classFilter), parameters))
             {
                 while (reader.Read())
                 {
@@ -372,7 +372,7 @@ namespace PayrollServer.Controllers
             }
 
             Dictionary<uint, List<AbsenceItem>> absenceItems = new Dictionary<uint, List<AbsenceItem>>();
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.WH.S(Str.S(1892), classFilter), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(1892), classFilter), parameters))
             {
                 while (reader.Read())
                 {
@@ -418,7 +418,7 @@ namespace PayrollServer.Controllers
             incomeParameters[Num.S(704)] = dateParam;
             incomeParameters[Num.S(708)] = classParam;
 
-            using (MySqlDataReader reader = global::A.ZH.S(connection, incomeSql, incomeParameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(incomeSql, incomeParameters))
             {
                 while (reader.Read())
                 {
@@ -456,7 +456,7 @@ namespace PayrollServer.Controllers
                                 {
                                     ClassId = classId,
                                     Account = account,
-                                    Amount = units == 0 || overrideAmount is DBNull ? amount : global::A.DA.S(overrideAmount)
+                                    Amount = units == 0 || overrideAmount is DBNull ? amount : Convert.ToDecimal(overrideAmount)
                                 });
                             }
                         }
@@ -492,7 +492,7 @@ namespace PayrollServer.Controllers
                                         {
                                             ClassId = classId,
                                             Account = account,
-                                            Amount = units == 0 || overrideAmount is DBNull ? amount : global::A.DA.S(overrideAmount)
+                                            Amount = units == 0 || overrideAmount is DBNull ? amount : Convert.ToDecimal(overrideAmount)
                                         });
                                     }
                                 }
@@ -523,7 +523,7 @@ namespace PayrollServer.Controllers
                                     {
                                         ClassId = classId,
                                         Account = account,
-                                        Amount = units == 0 || overrideAmount is DBNull ? amount : global::A.DA.S(overrideAmount)
+                                        Amount = units == 0 || overrideAmount is DBNull ? amount : Convert.ToDecimal(overrideAmount)
                                     });
                                 }
                             }
@@ -536,7 +536,7 @@ namespace PayrollServer.Controllers
                         {
                             ClassId = classId,
                             Account = account,
-                            Amount = units == 0 || overrideAmount is DBNull ? amount : global::A.DA.S(overrideAmount)
+                            Amount = units == 0 || overrideAmount is DBNull ? amount : Convert.ToDecimal(overrideAmount)
                         });
                     }
                 }
@@ -554,8 +554,8 @@ namespace PayrollServer.Controllers
                     byte type = incomeTypes[item.Account];
                     parameters[Num.S(868)].Value = item.ClassId;
                     parameters[Num.S(872)].Value = item.Account;
-                    parameters[Num.S(876)].Value = type == Num.S(880) || type == Num.S(884) ? global::A.RA.S(item.Amount) : item.Amount;
-                    global::A.CA.S(connection, Str.S(2764), parameters);
+                    parameters[Num.S(876)].Value = type == Num.S(880) || type == Num.S(884) ? -item.Amount : item.Amount;
+                    connection.NonQuery(Str.S(2764), parameters);
                 }
             }
             incomes.Clear();
@@ -612,11 +612,11 @@ namespace PayrollServer.Controllers
 
         private void SaveAdjustments()
         {
-            MySqlParameter dateParameter = global::A.SI.S(Str.S(2956), (MySqlDbType)Num.S(896), payDate);
-            MySqlParameter employeeParameter = global::A.SI.S(Str.S(1527), (MySqlDbType)Num.S(900), Num.S(904));
-            MySqlParameter classParameter = global::A.SI.S(Str.S(1534), (MySqlDbType)Num.S(908), Num.S(912));
-            MySqlParameter accountParameter = global::A.SI.S(Str.S(182), (MySqlDbType)Num.S(916), Num.S(920));
-            MySqlParameter amountParameter = global::A.SI.S(Str.S(1545), (MySqlDbType)Num.S(924), Num.S(928));
+            MySqlParameter dateParameter = MySqlDb.SqlParam(Str.S(2956), (MySqlDbType)Num.S(896), payDate);
+            MySqlParameter employeeParameter = MySqlDb.SqlParam(Str.S(1527), (MySqlDbType)Num.S(900), Num.S(904));
+            MySqlParameter classParameter = MySqlDb.SqlParam(Str.S(1534), (MySqlDbType)Num.S(908), Num.S(912));
+            MySqlParameter accountParameter = MySqlDb.SqlParam(Str.S(182), (MySqlDbType)Num.S(916), Num.S(920));
+            MySqlParameter amountParameter = MySqlDb.SqlParam(Str.S(1545), (MySqlDbType)Num.S(924), Num.S(928));
 
             foreach (KeyValuePair<uint, AbsenceGroup> entry in absenceAdjustments)
             {
@@ -631,9 +631,9 @@ namespace PayrollServer.Controllers
                     {
                         decimal amount;
                         if (!adjustment.IsDaily)
-                            amount = global::A.RA.S(Math.Round(adjustment.Units * (adjustment.UseCola ? rates.HourlyRateCola : rates.HourlyRateBasic), Num.S(936)));
+                            amount = -Math.Round(adjustment.Units * (adjustment.UseCola ? rates.HourlyRateCola : rates.HourlyRateBasic), Num.S(936));
                         else
-                            amount = global::A.RA.S(Math.Round(adjustment.Units * (adjustment.UseCola ? rates.DailyRateCola : rates.DailyRateBasic), Num.S(940)));
+                            amount = -Math.Round(adjustment.Units * (adjustment.UseCola ? rates.DailyRateCola : rates.DailyRateBasic), Num.S(940));
 
                         accountParameter.Value = adjustment.Account;
                         amountParameter.Value = amount;
@@ -643,7 +643,7 @@ namespace PayrollServer.Controllers
                         parameters[Num.S(956)] = classParameter;
                         parameters[Num.S(960)] = accountParameter;
                         parameters[Num.S(964)] = amountParameter;
-                        global::A.CA.S(connection, Str.S(2764), parameters);
+                        connection.NonQuery(Str.S(2764), parameters);
                     }
                 }
             }
@@ -671,7 +671,7 @@ namespace PayrollServer.Controllers
                         parameters[Num.S(992)] = classParameter;
                         parameters[Num.S(996)] = accountParameter;
                         parameters[Num.S(1000)] = amountParameter;
-                        global::A.CA.S(connection, Str.S(2764), parameters);
+                        connection.NonQuery(Str.S(2764), parameters);
                     }
                 }
             }
@@ -689,15 +689,15 @@ namespace PayrollServer.Controllers
 
             MySqlParameter[] parameters = new MySqlParameter[Num.S(1004)];
             parameters[Num.S(1008)] = dateParam;
-            parameters[Num.S(1012)] = global::A.SI.S(Str.S(1527), (MySqlDbType)Num.S(1016), Num.S(1020));
-            parameters[Num.S(1024)] = global::A.SI.S(Str.S(1534), (MySqlDbType)Num.S(1028), payrollClass);
-            parameters[Num.S(1032)] = global::A.SI.S(Str.S(409), (MySqlDbType)Num.S(1036), Num.S(1040));
-            parameters[Num.S(1044)] = global::A.SI.S(Str.S(2965), (MySqlDbType)Num.S(1048), Num.S(1052));
-            parameters[Num.S(1056)] = global::A.SI.S(Str.S(1545), (MySqlDbType)Num.S(1060), Num.S(1064));
+            parameters[Num.S(1012)] = MySqlDb.SqlParam(Str.S(1527), (MySqlDbType)Num.S(1016), Num.S(1020));
+            parameters[Num.S(1024)] = MySqlDb.SqlParam(Str.S(1534), (MySqlDbType)Num.S(1028), payrollClass);
+            parameters[Num.S(1032)] = MySqlDb.SqlParam(Str.S(409), (MySqlDbType)Num.S(1036), Num.S(1040));
+            parameters[Num.S(1044)] = MySqlDb.SqlParam(Str.S(2965), (MySqlDbType)Num.S(1048), Num.S(1052));
+            parameters[Num.S(1056)] = MySqlDb.SqlParam(Str.S(1545), (MySqlDbType)Num.S(1060), Num.S(1064));
 
-            global::A.CA.S(connection, global::A.WH.S(Str.S(2982), classFilter), parameters);
+            connection.NonQuery(string.Concat(Str.S(2982), classFilter), parameters);
 
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.WH.S(Str.S(3059), classFilter), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(3059), classFilter), parameters))
             {
                 while (reader.Read())
                 {
@@ -733,7 +733,7 @@ namespace PayrollServer.Controllers
                 }
             }
 
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.GC.S(Str.S(3197), periodFilter, classFilterAlt), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(3197), periodFilter, classFilterAlt), parameters))
             {
                 while (reader.Read())
                 {
@@ -742,7 +742,7 @@ namespace PayrollServer.Controllers
                     byte sequence = reader.GetByte(Num.S(1104));
                     decimal amount = reader.GetDecimal(Num.S(1108));
                     byte classId = reader.GetByte(Num.S(1112));
-                    decimal balance = reader.GetDecimal(Num.S(1116)) - global::A.JY.S(reader.GetValue(Num.S(1120)));
+                    decimal balance = reader.GetDecimal(Num.S(1116)) - Convert.ToDecimal(reader.GetValue(Num.S(1120)));
 
                     if (items.TryGetValue(employeeId, out list))
                     {
@@ -777,7 +777,7 @@ namespace PayrollServer.Controllers
                     parameters[Num.S(1144)].Value = item.Account;
                     parameters[Num.S(1148)].Value = item.Sequence;
                     parameters[Num.S(1152)].Value = item.Amount;
-                    global::A.CA.S(connection, Str.S(3681), parameters);
+                    connection.NonQuery(Str.S(3681), parameters);
                 }
             }
             items.Clear();
@@ -792,7 +792,7 @@ namespace PayrollServer.Controllers
             taxBrackets.Clear();
             MySqlParameter[] bracketParameters = new MySqlParameter[Num.S(1156)];
             bracketParameters[Num.S(1160)] = dateParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(3911), bracketParameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(3911), bracketParameters))
             {
                 int firstId = Num.S(1164);
                 while (reader.Read())
@@ -815,7 +815,7 @@ namespace PayrollServer.Controllers
             statusExemptions.Clear();
             MySqlParameter[] exemptionParameters = new MySqlParameter[Num.S(1184)];
             exemptionParameters[Num.S(1188)] = dateParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(4129), exemptionParameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(4129), exemptionParameters))
             {
                 int firstId = Num.S(1192);
                 while (reader.Read())
@@ -833,7 +833,7 @@ namespace PayrollServer.Controllers
             employeeTaxStatus.Clear();
             MySqlParameter[] statusParameters = new MySqlParameter[Num.S(1208)];
             statusParameters[Num.S(1212)] = dateParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(4309), statusParameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(4309), statusParameters))
             {
                 while (reader.Read())
                 {
@@ -847,7 +847,7 @@ namespace PayrollServer.Controllers
         private decimal ComputeWithholdingTax(decimal taxableIncome, byte status)
         {
             if (!statusExemptions.TryGetValue(status, out decimal exemption))
-                throw global::A.RF.S(global::A.IF.S(Str.S(4489), global::A.YF.S(connection, Str.S(4602), status)));
+                throw new RecordException(string.Format(Str.S(4489), NameOfId(connection, Str.S(4602), status)));
 
             taxableIncome = taxableIncome - exemption;
             if (taxableIncome <= new decimal(Num.S(1232)))
@@ -870,11 +870,11 @@ namespace PayrollServer.Controllers
             contributionBrackets.Clear();
             MySqlParameter[] parameters = new MySqlParameter[Num.S(1264)];
             parameters[Num.S(1268)] = dateParam;
-            int tableId = global::A.PF.S(global::A.KF.S(connection, Str.S(4609), parameters));
+            int tableId = Convert.ToInt32(connection.Scalar(Str.S(4609), parameters));
 
             MySqlParameter[] tableParameters = new MySqlParameter[Num.S(1272)];
-            tableParameters[Num.S(1276)] = global::A.SI.S(Str.S(4963), (MySqlDbType)Num.S(1280), tableId);
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(4771), tableParameters))
+            tableParameters[Num.S(1276)] = MySqlDb.SqlParam(Str.S(4963), (MySqlDbType)Num.S(1280), tableId);
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(4771), tableParameters))
             {
                 while (reader.Read())
                 {
@@ -907,11 +907,11 @@ namespace PayrollServer.Controllers
         {
             MySqlParameter[] parameters = new MySqlParameter[Num.S(1304)];
             parameters[Num.S(1308)] = dateParam;
-            int tableId = global::A.PF.S(global::A.KF.S(connection, Str.S(4982), parameters));
+            int tableId = Convert.ToInt32(connection.Scalar(Str.S(4982), parameters));
 
             MySqlParameter[] tableParameters = new MySqlParameter[Num.S(1312)];
-            tableParameters[Num.S(1316)] = global::A.SI.S(Str.S(4963), (MySqlDbType)Num.S(1320), tableId);
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(5146), tableParameters))
+            tableParameters[Num.S(1316)] = MySqlDb.SqlParam(Str.S(4963), (MySqlDbType)Num.S(1320), tableId);
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(5146), tableParameters))
             {
                 if (reader.Read())
                 {
@@ -940,7 +940,7 @@ namespace PayrollServer.Controllers
         {
             employeeShare = salary * contributionRates.EmployeeRate * new decimal(Num.S(1392), Num.S(1396), Num.S(1400), Num.S(1404) != 0, (byte)Num.S(1408));
             employerShare = salary * contributionRates.EmployerRate * new decimal(Num.S(1412), Num.S(1416), Num.S(1420), Num.S(1424) != 0, (byte)Num.S(1428))
-                + global::A.JF.S(salary * contributionRates.CompensationRate * new decimal(Num.S(1432), Num.S(1436), Num.S(1440), Num.S(1444) != 0, (byte)Num.S(1448)), contributionRates.CompensationCap);
+                + Math.Min(salary * contributionRates.CompensationRate * new decimal(Num.S(1432), Num.S(1436), Num.S(1440), Num.S(1444) != 0, (byte)Num.S(1448)), contributionRates.CompensationCap);
         }
 
         #endregion
@@ -951,11 +951,11 @@ namespace PayrollServer.Controllers
         {
             MySqlParameter[] parameters = new MySqlParameter[Num.S(1356)];
             parameters[Num.S(1360)] = dateParam;
-            int tableId = global::A.PF.S(global::A.KF.S(connection, Str.S(5300), parameters));
+            int tableId = Convert.ToInt32(connection.Scalar(Str.S(5300), parameters));
 
             MySqlParameter[] tableParameters = new MySqlParameter[Num.S(1364)];
-            tableParameters[Num.S(1368)] = global::A.SI.S(Str.S(4963), (MySqlDbType)Num.S(1372), tableId);
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(5466), tableParameters))
+            tableParameters[Num.S(1368)] = MySqlDb.SqlParam(Str.S(4963), (MySqlDbType)Num.S(1372), tableId);
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(5466), tableParameters))
             {
                 if (reader.Read())
                     shareRates = new ShareRate() { EmployeeRate = reader.GetDecimal(Num.S(1376)), EmployerRate = reader.GetDecimal(Num.S(1380)) };
@@ -978,11 +978,11 @@ namespace PayrollServer.Controllers
         {
             MySqlParameter[] parameters = new MySqlParameter[Num.S(1492)];
             parameters[Num.S(1496)] = dateParam;
-            int tableId = global::A.PF.S(global::A.KF.S(connection, Str.S(5587), parameters));
+            int tableId = Convert.ToInt32(connection.Scalar(Str.S(5587), parameters));
 
             MySqlParameter[] tableParameters = new MySqlParameter[Num.S(1500)];
-            tableParameters[Num.S(1504)] = global::A.SI.S(Str.S(4963), (MySqlDbType)Num.S(1508), tableId);
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(5751), tableParameters))
+            tableParameters[Num.S(1504)] = MySqlDb.SqlParam(Str.S(4963), (MySqlDbType)Num.S(1508), tableId);
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(5751), tableParameters))
             {
                 if (reader.Read())
                 {
@@ -1046,7 +1046,7 @@ namespace PayrollServer.Controllers
             fundBrackets.Clear();
             MySqlParameter[] bracketParameters = new MySqlParameter[Num.S(1572)];
             bracketParameters[Num.S(1576)] = dateParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(5881), bracketParameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(5881), bracketParameters))
             {
                 int firstId = Num.S(1580);
                 while (reader.Read())
@@ -1070,11 +1070,11 @@ namespace PayrollServer.Controllers
             }
 
             fundOverrides.Clear();
-            string overrideSql = global::A.GC.S(Str.S(6169), global::A.QF.S(periodFilter, Str.S(6321), ""), classFilter);
+            string overrideSql = string.Concat(Str.S(6169), periodFilter.Replace(Str.S(6321), ""), classFilter);
             MySqlParameter[] overrideParameters = new MySqlParameter[Num.S(1612)];
             overrideParameters[Num.S(1616)] = dateParam;
             overrideParameters[Num.S(1620)] = classParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, overrideSql, overrideParameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(overrideSql, overrideParameters))
             {
                 while (reader.Read())
                     fundOverrides[(uint)((int)reader.GetUInt32(Num.S(1624)) * Num.S(1628) + reader.GetByte(Num.S(1632)))] = reader.GetDecimal(Num.S(1636));
@@ -1091,8 +1091,8 @@ namespace PayrollServer.Controllers
                     if (salary <= bracket.To)
                     {
                         if (!hasOverride)
-                            employeeShare = global::A.JF.S(salary * bracket.EmployeeRate * new decimal(Num.S(1644), Num.S(1648), Num.S(1652), Num.S(1656) != 0, (byte)Num.S(1660)), bracket.EmployeeCap);
-                        employerShare = global::A.JF.S(salary * bracket.EmployerRate * new decimal(Num.S(1664), Num.S(1668), Num.S(1672), Num.S(1676) != 0, (byte)Num.S(1680)), bracket.EmployerCap);
+                            employeeShare = Math.Min(salary * bracket.EmployeeRate * new decimal(Num.S(1644), Num.S(1648), Num.S(1652), Num.S(1656) != 0, (byte)Num.S(1660)), bracket.EmployeeCap);
+                        employerShare = Math.Min(salary * bracket.EmployerRate * new decimal(Num.S(1664), Num.S(1668), Num.S(1672), Num.S(1676) != 0, (byte)Num.S(1680)), bracket.EmployerCap);
                         return;
                     }
                 }
@@ -1110,7 +1110,7 @@ namespace PayrollServer.Controllers
             MySqlParameter[] parameters = new MySqlParameter[Num.S(1688)];
             parameters[Num.S(1692)] = dateParam;
             parameters[Num.S(1696)] = classParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.WH.S(Str.S(6326), classFilter), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(6326), classFilter), parameters))
             {
                 while (reader.Read())
                     excludedEmployees.Add((uint)((int)reader.GetUInt32(Num.S(1700)) * Num.S(1704) + reader.GetByte(Num.S(1708))));
@@ -1121,7 +1121,7 @@ namespace PayrollServer.Controllers
         {
             MySqlParameter[] parameters = new MySqlParameter[Num.S(1712)];
             parameters[Num.S(1716)] = dateParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, Str.S(6458), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(Str.S(6458), parameters))
             {
                 if (reader.Read())
                 {
@@ -1158,32 +1158,32 @@ namespace PayrollServer.Controllers
             bool diffYeePhic = setup.DiffYeePhic;
 
             int periodsPerYear = Num.S(1736);
-            DateTime payDateTime = global::A.GK.S(payDate);
-            int remainingPeriods = periodsPerYear - global::A.WK.S(ref payDateTime) + Num.S(1740);
+            DateTime payDateTime = CompilerServices.YMD(payDate);
+            int remainingPeriods = periodsPerYear - SemiMonthlyPeriod(ref payDateTime) + Num.S(1740);
 
             MySqlParameter[] parameters = new MySqlParameter[Num.S(1744)];
             parameters[Num.S(1748)] = dateParam;
             parameters[Num.S(1752)] = classParam;
-            global::A.CA.S(connection, global::A.WH.S(Str.S(6630), classFilter), parameters);
+            connection.NonQuery(string.Concat(Str.S(6630), classFilter), parameters);
 
             MySqlParameter[] resultParameters = new MySqlParameter[Num.S(1756)];
-            resultParameters[Num.S(1760)] = global::A.SI.S(Str.S(2956), (MySqlDbType)Num.S(1764), payDate);
-            resultParameters[Num.S(1768)] = global::A.SI.S(Str.S(1527), (MySqlDbType)Num.S(1772), Num.S(1776));
-            resultParameters[Num.S(1780)] = global::A.SI.S(Str.S(1534), (MySqlDbType)Num.S(1784), Num.S(1788));
-            resultParameters[Num.S(1792)] = global::A.SI.S(Str.S(4602), (MySqlDbType)Num.S(1796), Num.S(1800));
-            resultParameters[Num.S(1804)] = global::A.SI.S(Str.S(6707), (MySqlDbType)Num.S(1808), Num.S(1812));
-            resultParameters[Num.S(1816)] = global::A.SI.S(Str.S(6720), (MySqlDbType)Num.S(1820), Num.S(1824));
-            resultParameters[Num.S(1828)] = global::A.SI.S(Str.S(6733), (MySqlDbType)Num.S(1832), Num.S(1836));
-            resultParameters[Num.S(1840)] = global::A.SI.S(Str.S(6748), (MySqlDbType)Num.S(1844), Num.S(1848));
-            resultParameters[Num.S(1852)] = global::A.SI.S(Str.S(6763), (MySqlDbType)Num.S(1856), Num.S(1860));
-            resultParameters[Num.S(1864)] = global::A.SI.S(Str.S(6776), (MySqlDbType)Num.S(1868), Num.S(1872));
-            resultParameters[Num.S(1876)] = global::A.SI.S(Str.S(6789), (MySqlDbType)Num.S(1880), Num.S(1884));
-            resultParameters[Num.S(1888)] = global::A.SI.S(Str.S(6802), (MySqlDbType)Num.S(1892), Num.S(1896));
-            resultParameters[Num.S(1900)] = global::A.SI.S(Str.S(6815), (MySqlDbType)Num.S(1904), Num.S(1908));
-            resultParameters[Num.S(1912)] = global::A.SI.S(Str.S(6830), (MySqlDbType)Num.S(1916), Num.S(1920));
+            resultParameters[Num.S(1760)] = MySqlDb.SqlParam(Str.S(2956), (MySqlDbType)Num.S(1764), payDate);
+            resultParameters[Num.S(1768)] = MySqlDb.SqlParam(Str.S(1527), (MySqlDbType)Num.S(1772), Num.S(1776));
+            resultParameters[Num.S(1780)] = MySqlDb.SqlParam(Str.S(1534), (MySqlDbType)Num.S(1784), Num.S(1788));
+            resultParameters[Num.S(1792)] = MySqlDb.SqlParam(Str.S(4602), (MySqlDbType)Num.S(1796), Num.S(1800));
+            resultParameters[Num.S(1804)] = MySqlDb.SqlParam(Str.S(6707), (MySqlDbType)Num.S(1808), Num.S(1812));
+            resultParameters[Num.S(1816)] = MySqlDb.SqlParam(Str.S(6720), (MySqlDbType)Num.S(1820), Num.S(1824));
+            resultParameters[Num.S(1828)] = MySqlDb.SqlParam(Str.S(6733), (MySqlDbType)Num.S(1832), Num.S(1836));
+            resultParameters[Num.S(1840)] = MySqlDb.SqlParam(Str.S(6748), (MySqlDbType)Num.S(1844), Num.S(1848));
+            resultParameters[Num.S(1852)] = MySqlDb.SqlParam(Str.S(6763), (MySqlDbType)Num.S(1856), Num.S(1860));
+            resultParameters[Num.S(1864)] = MySqlDb.SqlParam(Str.S(6776), (MySqlDbType)Num.S(1868), Num.S(1872));
+            resultParameters[Num.S(1876)] = MySqlDb.SqlParam(Str.S(6789), (MySqlDbType)Num.S(1880), Num.S(1884));
+            resultParameters[Num.S(1888)] = MySqlDb.SqlParam(Str.S(6802), (MySqlDbType)Num.S(1892), Num.S(1896));
+            resultParameters[Num.S(1900)] = MySqlDb.SqlParam(Str.S(6815), (MySqlDbType)Num.S(1904), Num.S(1908));
+            resultParameters[Num.S(1912)] = MySqlDb.SqlParam(Str.S(6830), (MySqlDbType)Num.S(1916), Num.S(1920));
 
             LoadThresholds(out int benefitLimit, out int minimumNetPay);
-            MySqlParameter deductionParameter = global::A.SI.S(Str.S(6837), (MySqlDbType)Num.S(1924), Num.S(1928));
+            MySqlParameter deductionParameter = MySqlDb.SqlParam(Str.S(6837), (MySqlDbType)Num.S(1924), Num.S(1928));
 
             foreach (KeyValuePair<uint, EmployeeKey> entry in employees)
             {
@@ -1488,7 +1488,7 @@ namespace PayrollServer.Controllers
                             deductionParameter.Value = deduction.Value.RecordId;
                             MySqlParameter[] deductionParameters = new MySqlParameter[Num.S(2264)];
                             deductionParameters[Num.S(2268)] = deductionParameter;
-                            global::A.CA.S(connection, Str.S(6842), deductionParameters);
+                            connection.NonQuery(Str.S(6842), deductionParameters);
                         }
                     }
                 }
@@ -1505,7 +1505,7 @@ namespace PayrollServer.Controllers
                 resultParameters[Num.S(2304)].Value = shareEr;
                 resultParameters[Num.S(2308)].Value = otherDeductions;
                 resultParameters[Num.S(2312)].Value = netPay;
-                global::A.CA.S(connection, Str.S(6931), resultParameters);
+                connection.NonQuery(Str.S(6931), resultParameters);
             }
         }
 
@@ -1515,7 +1515,7 @@ namespace PayrollServer.Controllers
             MySqlParameter[] parameters = new MySqlParameter[Num.S(2316)];
             parameters[Num.S(2320)] = dateParam;
             parameters[Num.S(2324)] = classParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.WH.S(Str.S(7379), classFilter), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(7379), classFilter), parameters))
             {
                 while (reader.Read())
                 {
@@ -1532,7 +1532,7 @@ namespace PayrollServer.Controllers
             MySqlParameter[] parameters = new MySqlParameter[Num.S(2344)];
             parameters[Num.S(2348)] = dateParam;
             parameters[Num.S(2352)] = classParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.GC.S(Str.S(7478), classFilter, Str.S(7612)), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(7478), classFilter, Str.S(7612)), parameters))
             {
                 while (reader.Read())
                 {
@@ -1561,16 +1561,16 @@ namespace PayrollServer.Controllers
         {
             yearToDateEarnings.Clear();
             MySqlParameter[] parameters = new MySqlParameter[Num.S(2420)];
-            parameters[Num.S(2424)] = global::A.SI.S(Str.S(7968), (MySqlDbType)Num.S(2428), yearStart);
-            parameters[Num.S(2432)] = global::A.SI.S(Str.S(2956), (MySqlDbType)Num.S(2436), payDate - Num.S(2440));
+            parameters[Num.S(2424)] = MySqlDb.SqlParam(Str.S(7968), (MySqlDbType)Num.S(2428), yearStart);
+            parameters[Num.S(2432)] = MySqlDb.SqlParam(Str.S(2956), (MySqlDbType)Num.S(2436), payDate - Num.S(2440));
             parameters[Num.S(2444)] = classParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.GC.S(Str.S(7641), classFilterAlt, Str.S(7907)), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(7641), classFilterAlt, Str.S(7907)), parameters))
             {
                 while (reader.Read())
                 {
                     uint key = reader.GetUInt32(Num.S(2448)) * (uint)Num.S(2452) + reader.GetByte(Num.S(2456));
                     byte index = reader.GetByte(Num.S(2460));
-                    decimal amount = global::A.JY.S(reader.GetValue(Num.S(2464)));
+                    decimal amount = Convert.ToDecimal(reader.GetValue(Num.S(2464)));
                     if (yearToDateEarnings.TryGetValue(key, out decimal[] values))
                     {
                         values[index] = amount;
@@ -1589,15 +1589,15 @@ namespace PayrollServer.Controllers
         {
             firstHalfEarnings.Clear();
             MySqlParameter[] parameters = new MySqlParameter[Num.S(2472)];
-            parameters[Num.S(2476)] = global::A.SI.S(Str.S(2956), (MySqlDbType)Num.S(2480), payDate - Num.S(2484));
+            parameters[Num.S(2476)] = MySqlDb.SqlParam(Str.S(2956), (MySqlDbType)Num.S(2480), payDate - Num.S(2484));
             parameters[Num.S(2488)] = classParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.GC.S(Str.S(7977), classFilterAlt, Str.S(7907)), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(7977), classFilterAlt, Str.S(7907)), parameters))
             {
                 while (reader.Read())
                 {
                     uint key = (uint)((int)reader.GetUInt32(Num.S(2492)) * Num.S(2496) + reader.GetByte(Num.S(2500)));
                     byte index = reader.GetByte(Num.S(2504));
-                    decimal amount = global::A.JY.S(reader.GetValue(Num.S(2508)));
+                    decimal amount = Convert.ToDecimal(reader.GetValue(Num.S(2508)));
                     if (firstHalfEarnings.TryGetValue(key, out decimal[] values))
                     {
                         values[index] = amount;
@@ -1654,22 +1654,22 @@ namespace PayrollServer.Controllers
         {
             yearToDateDeductions.Clear();
             MySqlParameter[] parameters = new MySqlParameter[Num.S(2560)];
-            parameters[Num.S(2564)] = global::A.SI.S(Str.S(7968), (MySqlDbType)Num.S(2568), yearStart);
-            parameters[Num.S(2572)] = global::A.SI.S(Str.S(2956), (MySqlDbType)Num.S(2576), payDate - Num.S(2580));
+            parameters[Num.S(2564)] = MySqlDb.SqlParam(Str.S(7968), (MySqlDbType)Num.S(2568), yearStart);
+            parameters[Num.S(2572)] = MySqlDb.SqlParam(Str.S(2956), (MySqlDbType)Num.S(2576), payDate - Num.S(2580));
             parameters[Num.S(2584)] = classParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.GC.S(Str.S(8205), classFilter, Str.S(8561)), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(8205), classFilter, Str.S(8561)), parameters))
             {
                 while (reader.Read())
                 {
                     uint key = reader.GetUInt32(Num.S(2588)) * (uint)Num.S(2592) + reader.GetByte(Num.S(2596));
                     yearToDateDeductions[key] = new YearToDateDeduction()
                     {
-                        Tax = global::A.JY.S(reader.GetValue(Num.S(2600))),
-                        Pension = global::A.JY.S(reader.GetValue(Num.S(2604))),
-                        Health = global::A.JY.S(reader.GetValue(Num.S(2608))),
-                        Fund = global::A.JY.S(reader.GetValue(Num.S(2612))),
-                        Share = global::A.JY.S(reader.GetValue(Num.S(2616))),
-                        Other = global::A.JY.S(reader.GetValue(Num.S(2620)))
+                        Tax = Convert.ToDecimal(reader.GetValue(Num.S(2600))),
+                        Pension = Convert.ToDecimal(reader.GetValue(Num.S(2604))),
+                        Health = Convert.ToDecimal(reader.GetValue(Num.S(2608))),
+                        Fund = Convert.ToDecimal(reader.GetValue(Num.S(2612))),
+                        Share = Convert.ToDecimal(reader.GetValue(Num.S(2616))),
+                        Other = Convert.ToDecimal(reader.GetValue(Num.S(2620)))
                     };
                 }
             }
@@ -1679,25 +1679,25 @@ namespace PayrollServer.Controllers
         {
             firstHalfDeductions.Clear();
             MySqlParameter[] parameters = new MySqlParameter[Num.S(2624)];
-            parameters[Num.S(2628)] = global::A.SI.S(Str.S(2956), (MySqlDbType)Num.S(2632), payDate - Num.S(2636));
+            parameters[Num.S(2628)] = MySqlDb.SqlParam(Str.S(2956), (MySqlDbType)Num.S(2632), payDate - Num.S(2636));
             parameters[Num.S(2640)] = classParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.GC.S(Str.S(8600), classFilter, Str.S(8561)), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(8600), classFilter, Str.S(8561)), parameters))
             {
                 while (reader.Read())
                 {
                     uint key = (uint)((int)reader.GetUInt32(Num.S(2644)) * Num.S(2648) + reader.GetByte(Num.S(2652)));
                     firstHalfDeductions[key] = new FirstHalfDeduction()
                     {
-                        Tax = global::A.JY.S(reader.GetValue(Num.S(2656))),
-                        PensionEe = global::A.JY.S(reader.GetValue(Num.S(2660))),
-                        PensionEr = global::A.JY.S(reader.GetValue(Num.S(2664))),
-                        HealthEe = global::A.JY.S(reader.GetValue(Num.S(2668))),
-                        HealthEr = global::A.JY.S(reader.GetValue(Num.S(2672))),
-                        FundEe = global::A.JY.S(reader.GetValue(Num.S(2676))),
-                        FundEr = global::A.JY.S(reader.GetValue(Num.S(2680))),
-                        ShareEe = global::A.JY.S(reader.GetValue(Num.S(2684))),
-                        ShareEr = global::A.JY.S(reader.GetValue(Num.S(2688))),
-                        Other = global::A.JY.S(reader.GetValue(Num.S(2692)))
+                        Tax = Convert.ToDecimal(reader.GetValue(Num.S(2656))),
+                        PensionEe = Convert.ToDecimal(reader.GetValue(Num.S(2660))),
+                        PensionEr = Convert.ToDecimal(reader.GetValue(Num.S(2664))),
+                        HealthEe = Convert.ToDecimal(reader.GetValue(Num.S(2668))),
+                        HealthEr = Convert.ToDecimal(reader.GetValue(Num.S(2672))),
+                        FundEe = Convert.ToDecimal(reader.GetValue(Num.S(2676))),
+                        FundEr = Convert.ToDecimal(reader.GetValue(Num.S(2680))),
+                        ShareEe = Convert.ToDecimal(reader.GetValue(Num.S(2684))),
+                        ShareEr = Convert.ToDecimal(reader.GetValue(Num.S(2688))),
+                        Other = Convert.ToDecimal(reader.GetValue(Num.S(2692)))
                     };
                 }
             }
@@ -1715,14 +1715,14 @@ namespace PayrollServer.Controllers
             headers.Add(Str.S(9095));
             AssignColumns(earningColumns, firstColumn, out earningColumnCount);
             headers.Add(Str.S(9136));
-            headers.Add(global::A.WH.S(Str.S(9155), setup.CapTax));
-            headers.Add(global::A.WH.S(Str.S(9155), setup.CapIns));
-            headers.Add(global::A.WH.S(Str.S(9155), setup.CapPhic));
-            headers.Add(global::A.WH.S(Str.S(9155), setup.CapPag));
+            headers.Add(string.Concat(Str.S(9155), setup.CapTax));
+            headers.Add(string.Concat(Str.S(9155), setup.CapIns));
+            headers.Add(string.Concat(Str.S(9155), setup.CapPhic));
+            headers.Add(string.Concat(Str.S(9155), setup.CapPag));
             deductionStartColumn = firstColumn + earningColumnCount + Num.S(2696);
             if (isPeraa)
             {
-                headers.Add(global::A.WH.S(Str.S(9155), setup.CapPer));
+                headers.Add(string.Concat(Str.S(9155), setup.CapPer));
                 deductionStartColumn += Num.S(2700);
             }
             AssignColumns(deductionColumns, deductionStartColumn, out deductionColumnCount);
@@ -1758,7 +1758,7 @@ namespace PayrollServer.Controllers
                         int position = count;
                         count = position + Num.S(2752);
                         column.Index = start + position;
-                        headers.Add(global::A.WH.S(Str.S(9155), global::A.CH.S(column.Caption, global::A.FGM.S(Num.S(2756)))));
+                        headers.Add(string.Concat(Str.S(9155), column.Caption.TrimEnd(new[] { (char)Num.S(2756) })));
                     }
                 }
             }
@@ -1773,7 +1773,7 @@ namespace PayrollServer.Controllers
             MySqlParameter[] parameters = new MySqlParameter[Num.S(2760)];
             parameters[Num.S(2764)] = dateParam;
             parameters[Num.S(2768)] = classParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.WH.S(Str.S(9274), classFilterAlt), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(9274), classFilterAlt), parameters))
             {
                 while (reader.Read())
                 {
@@ -1810,11 +1810,11 @@ namespace PayrollServer.Controllers
             deductions.Clear();
             LoadColumns(Str.S(409), ref deductionColumns);
 
-            string sql = global::A.GC.S(Str.S(9510), classFilterAlt, includeCondition ? Str.S(9810) : "");
+            string sql = string.Concat(Str.S(9510), classFilterAlt, includeCondition ? Str.S(9810) : "");
             MySqlParameter[] parameters = new MySqlParameter[Num.S(2800)];
             parameters[Num.S(2804)] = dateParam;
             parameters[Num.S(2808)] = classParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, sql, parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(sql, parameters))
             {
                 while (reader.Read())
                 {
@@ -1864,7 +1864,7 @@ namespace PayrollServer.Controllers
         private void LoadColumns(string table, ref List<Column> columns)
         {
             columns.Clear();
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.GC.S(Str.S(607), table, Str.S(648)), new MySqlParameter[Num.S(2868)]))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(607), table, Str.S(648)), new MySqlParameter[Num.S(2868)]))
             {
                 byte index = (byte)Num.S(2872);
                 while (reader.Read())
@@ -1889,7 +1889,7 @@ namespace PayrollServer.Controllers
             MySqlParameter[] parameters = new MySqlParameter[Num.S(2892)];
             parameters[Num.S(2896)] = dateParam;
             parameters[Num.S(2900)] = classParam;
-            using (MySqlDataReader reader = global::A.ZH.S(connection, global::A.GC.S(Str.S(9845), classFilterAlt, Str.S(10145)), parameters))
+            using (MySqlDataReader reader = connection.ExecuteReader(string.Concat(Str.S(9845), classFilterAlt, Str.S(10145)), parameters))
             {
                 while (reader.Read())
                 {
@@ -1930,17 +1930,17 @@ namespace PayrollServer.Controllers
                     foreach (KeyValuePair<byte, Earning> earning in employeeEarnings)
                     {
                         int column = earningColumns[earning.Key].Index;
-                        line[column] = global::A.KC.S(earning.Value.Amount, Num.S(2968), Num.S(2972) != 0, Num.S(2976) != 0);
+                        line[column] = CompilerServices.FormatAmount(earning.Value.Amount, Num.S(2968), Num.S(2972) != 0, Num.S(2976) != 0);
                         totals[column] += earning.Value.Amount;
                         grossPay = grossPay + earning.Value.Amount;
                     }
                 }
 
-                line[grossColumn] = global::A.KC.S(grossPay, Num.S(2980), Num.S(2984) != 0, Num.S(2988) != 0);
-                line[taxColumn] = global::A.KC.S(row.Tax, Num.S(2992), Num.S(2996) != 0, Num.S(3000) != 0);
-                line[pensionColumn] = global::A.KC.S(row.Pension, Num.S(3004), Num.S(3008) != 0, Num.S(3012) != 0);
-                line[healthColumn] = global::A.KC.S(row.Health, Num.S(3016), Num.S(3020) != 0, Num.S(3024) != 0);
-                line[fundColumn] = global::A.KC.S(row.Fund, Num.S(3028), Num.S(3032) != 0, Num.S(3036) != 0);
+                line[grossColumn] = CompilerServices.FormatAmount(grossPay, Num.S(2980), Num.S(2984) != 0, Num.S(2988) != 0);
+                line[taxColumn] = CompilerServices.FormatAmount(row.Tax, Num.S(2992), Num.S(2996) != 0, Num.S(3000) != 0);
+                line[pensionColumn] = CompilerServices.FormatAmount(row.Pension, Num.S(3004), Num.S(3008) != 0, Num.S(3012) != 0);
+                line[healthColumn] = CompilerServices.FormatAmount(row.Health, Num.S(3016), Num.S(3020) != 0, Num.S(3024) != 0);
+                line[fundColumn] = CompilerServices.FormatAmount(row.Fund, Num.S(3028), Num.S(3032) != 0, Num.S(3036) != 0);
                 totals[grossColumn] += grossPay;
                 totals[taxColumn] += row.Tax;
                 totals[pensionColumn] += row.Pension;
@@ -1948,7 +1948,7 @@ namespace PayrollServer.Controllers
                 totals[fundColumn] += row.Fund;
                 if (isPeraa)
                 {
-                    line[shareColumn] = global::A.KC.S(row.Share, Num.S(3040), Num.S(3044) != 0, Num.S(3048) != 0);
+                    line[shareColumn] = CompilerServices.FormatAmount(row.Share, Num.S(3040), Num.S(3044) != 0, Num.S(3048) != 0);
                     totals[shareColumn] += row.Share;
                 }
 
@@ -1958,22 +1958,22 @@ namespace PayrollServer.Controllers
                     foreach (KeyValuePair<byte, Deduction> deduction in employeeDeductions.Where(x => x.Value.Applied))
                     {
                         int column = deductionColumns[deduction.Key].Index;
-                        line[column] = global::A.KC.S(deduction.Value.Amount, Num.S(3052), Num.S(3056) != 0, Num.S(3060) != 0);
+                        line[column] = CompilerServices.FormatAmount(deduction.Value.Amount, Num.S(3052), Num.S(3056) != 0, Num.S(3060) != 0);
                         totals[column] += deduction.Value.Amount;
                         totalDeductions = totalDeductions + deduction.Value.Amount;
                     }
                 }
 
-                line[totalDeductionColumn] = global::A.KC.S(totalDeductions, Num.S(3064), Num.S(3068) != 0, Num.S(3072) != 0);
-                line[netPayColumn] = global::A.KC.S(row.NetPay, Num.S(3076), Num.S(3080) != 0, Num.S(3084) != 0);
+                line[totalDeductionColumn] = CompilerServices.FormatAmount(totalDeductions, Num.S(3064), Num.S(3068) != 0, Num.S(3072) != 0);
+                line[netPayColumn] = CompilerServices.FormatAmount(row.NetPay, Num.S(3076), Num.S(3080) != 0, Num.S(3084) != 0);
                 totals[totalDeductionColumn] += totalDeductions;
                 totals[netPayColumn] += row.NetPay;
 
                 if (maxPay == Num.S(3088))
                 {
                     decimal half = Math.Round(row.NetPay / new decimal(Num.S(3092)), Num.S(3096));
-                    line[netPayColumn + Num.S(3100)] = global::A.KC.S(half, Num.S(3104), Num.S(3108) != 0, Num.S(3112) != 0);
-                    line[netPayColumn + Num.S(3116)] = global::A.KC.S(row.NetPay - half, Num.S(3120), Num.S(3124) != 0, Num.S(3128) != 0);
+                    line[netPayColumn + Num.S(3100)] = CompilerServices.FormatAmount(half, Num.S(3104), Num.S(3108) != 0, Num.S(3112) != 0);
+                    line[netPayColumn + Num.S(3116)] = CompilerServices.FormatAmount(row.NetPay - half, Num.S(3120), Num.S(3124) != 0, Num.S(3128) != 0);
                     totals[netPayColumn + Num.S(3132)] += half;
                     totals[netPayColumn + Num.S(3136)] += row.NetPay - half;
                 }
@@ -1981,14 +1981,24 @@ namespace PayrollServer.Controllers
                 output.Add(line);
             }
 
-            global::A.XC.S(output, columnCount);
+            Program.AddBlank(output, columnCount);
             string[] totalLine = new string[columnCount];
             totalLine[Num.S(3140)] = "";
             totalLine[Num.S(3144)] = Str.S(1098);
             for (int i = firstColumn; i < columnCount; i += Num.S(3160))
-                totalLine[i] = global::A.KC.S(totals[i], Num.S(3148), Num.S(3152) != 0, Num.S(3156) != 0);
+                totalLine[i] = CompilerServices.FormatAmount(totals[i], Num.S(3148), Num.S(3152) != 0, Num.S(3156) != 0);
             output.Add(totalLine);
         }
+
+        #endregion
+
+        #region Helpers
+
+        /// <summary>The Name of the row of a table with the Id.</summary>
+        private static string NameOfId(TConnection cn, string table, object id) => Convert.ToString(cn.Scalar("SELECT Name FROM " + table + " WHERE Id=?Id", new MySqlParameter("?Id", id)));
+
+        /// <summary>The semi-monthly pay period of a date in its year: 1 for January 1-15, ..., 24 for December 16-31.</summary>
+        private static int SemiMonthlyPeriod(ref DateTime d) => (d.Month - 1) * 2 + (d.Day <= 15 ? 1 : 2);
 
         #endregion
 
