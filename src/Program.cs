@@ -42,8 +42,6 @@ namespace PayrollServer {
         public static byte Sch15th;
         public static byte Sch30th;
 
-        public static readonly Options TJson = Options.ISO8601ExcludeNulls;
-
         //main
         public static readonly Func<string>[] UserSql = {UserQuery1,UserQuery2,UserQuery3,UserQuery4};
         public static readonly Action<TConnection, uint>[] BeforeDelete = {null};
@@ -56,7 +54,7 @@ namespace PayrollServer {
         /// </summary>
         public static Func<TConnection, string, NameValueCollection, string>[] ExecAfterUpload = {UploadImage,UploadPath,UploadAttendance,UploadDeductions,UploadLogo,UploadEmployees,null,null,null,null,null};
 
-        static readonly byte[] fg = {(byte)0,(byte)15,(byte)14,(byte)16,(byte)16,(byte)16,(byte)17,(byte)16,(byte)16,(byte)16,(byte)17,(byte)16,(byte)16};
+        static readonly byte[] SubTrackDays = {0,15,14,16,16,16,17,16,16,16,17,16,16};
 
         static readonly Dictionary<string, CivilStatus> CivilStatusCodes = new Dictionary<string, CivilStatus> {
             { ZG.S(11277), CivilStatus.Single },
@@ -578,11 +576,11 @@ namespace PayrollServer {
             foreach (var pair in rcr) {
                 employeeId.Value = pair.Key;
                 DateTime firstDate = ParseDate(pair.Value.FirstDed);
-                // The day of month comes from fg, indexed by the sub-track number. The year and
+                // The day of month comes from SubTrackDays, indexed by the sub-track number. The year and
                 // month come from the first-deducted date. A sub-track number above 12 throws
-                // IndexOutOfRangeException, and an fg day the month lacks throws
+                // IndexOutOfRangeException, and a day the month lacks throws
                 // ArgumentOutOfRangeException.
-                int dateDed = YmdInt(new DateTime(firstDate.Year, firstDate.Month, fg[subTrackNo]));
+                int dateDed = YmdInt(new DateTime(firstDate.Year, firstDate.Month, SubTrackDays[subTrackNo]));
                 depDate.Value = dateDed;
 
                 // A payday row is created for the deduction date when none exists yet, so the

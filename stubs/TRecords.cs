@@ -14,7 +14,6 @@ namespace TLibs
         public string Name;
         public int Type;
         public string Value;
-        public int SByte;
     }
 
     /// <summary>A record as an ordered, case-insensitive bag of named values (a JSON object).</summary>

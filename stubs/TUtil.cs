@@ -36,17 +36,6 @@ namespace TLibs
         public static MySqlParameter SqlParam(string name, MySqlDbType type, object value) => new MySqlParameter(name, type) { Value = value ?? DBNull.Value };
     }
 
-    public static class Fx
-    {
-        /// <summary>Moves to the first row; false when there is none.</summary>
-        public static bool HasRows(MySqlDataReader rdr) => rdr.Read();
-    }
-
-    public static class SJ
-    {
-        public static readonly Jil.Options B = Jil.Options.ISO8601ExcludeNulls;
-    }
-
     public static class TJSON
     {
         public static readonly Jil.Options utf8NoBOM = Jil.Options.ISO8601;
@@ -59,11 +48,6 @@ namespace TLibs
         public static object Scalar(TConnection cn, string sql, params MySqlParameter[] pars) => cn.Scalar(sql, pars);
 
         public static MySqlDataReader DataReader(TConnection cn, string sql, params MySqlParameter[] pars) => cn.ExecuteReader(sql, pars);
-    }
-
-    public static class TConcat
-    {
-        public static string Array(string[] parts) => string.Concat(parts);
     }
 
     public static class TSys

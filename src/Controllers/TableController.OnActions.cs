@@ -44,12 +44,12 @@ namespace PayrollServer.Controllers
                         " SET ", SqlName(req.Field), " = @Value, ", SqlName(req.UserField), " = @User, dtaddedited = NOW() WHERE (inactive IS NULL OR inactive != @Inactive) AND id = @Id"
                     };
 
-                string cmd = TConcat.Array(sArr);
+                string cmd = string.Concat(sArr);
 
                 foreach (uint Id in req.IdArr)
                 {
                     pars[3].Value = Id;
-                    bool Ret_ = TSql.NonQuery(Cn, cmd, pars);
+                    TSql.NonQuery(Cn, cmd, pars);
                 }
 
                 return Ok<object>(null);
@@ -82,14 +82,14 @@ namespace PayrollServer.Controllers
                         " = @User, dtaddedited = NOW() WHERE (inactive IS NULL OR inactive != @Inactive) AND id = @Id"
                     };
 
-                string cmd = TConcat.Array(sArr);
+                string cmd = string.Concat(sArr);
 
                 foreach (IdCheckedRec rec in req.Items)
                 {
                     pars[3].Value = rec.Id;
                     pars[1].Value = rec.Checked == 1 ? outsrc : 0;
 
-                    bool Ret_ = TSql.NonQuery(Cn, cmd, pars);
+                    TSql.NonQuery(Cn, cmd, pars);
                 }
 
                 return Ok<string>(Jil.JSON.Serialize(string.Format("Count={0}", req.Items.Length), TJSON.utf8NoBOM));
@@ -204,8 +204,7 @@ namespace PayrollServer.Controllers
                 string Prefix = req.Prefix;
                 MySqlParameter find = new MySqlParameter("@Find", MySqlDbType.VarChar) { Value = Prefix + "%" };
 
-                TLibs.TConnection db = TableController.Cn;
-                object Last = db.Scalar(("SELECT MAX(code) FROM `" + SqlName(req.TableName) + "` WHERE code LIKE @Find " + req.Cond + " AND LENGTH(code) = " + (Prefix.Length + req.Digits)), find);
+                object Last = Cn.Scalar(("SELECT MAX(code) FROM `" + SqlName(req.TableName) + "` WHERE code LIKE @Find " + req.Cond + " AND LENGTH(code) = " + (Prefix.Length + req.Digits)), find);
                 uint count = Last != null ? Last.ToString().Substring(Prefix.Length).ToUInt32() : 0;
 
                 string FinalAcct = string.Empty;
@@ -217,7 +216,7 @@ namespace PayrollServer.Controllers
                     FinalAcct = Prefix + count.ToString().PadLeft(req.Digits, '0');
                     Code.Value = FinalAcct;
 
-                } while (TableController.Cn.Scalar(("SELECT id FROM " + SqlName(req.TableName) + " WHERE code = @Code " + req.Cond), Code) != null);
+                } while (Cn.Scalar(("SELECT id FROM " + SqlName(req.TableName) + " WHERE code = @Code " + req.Cond), Code) != null);
 
                 return Ok<string>(Jil.JSON.Serialize(FinalAcct, TJSON.utf8NoBOM));
             }

@@ -72,7 +72,7 @@ namespace PayrollServer.Controllers
                         ntf = nts[i].Split(' ');
                         string f = ntf.Length == 2 ? req.TableName : ntf[2];
                         if (Cn.ExecuteScalar($"SELECT {SqlName(ntf[1])} from {SqlName(ntf[0])} WHERE {SqlName(f)} = @P1 AND {req.TranCond}", id) != null)
-                            return Ok(JSON.Serialize($"ReferenceTo:{ntf[0]}.", SJ.B));
+                            return Ok(JSON.Serialize($"ReferenceTo:{ntf[0]}.", Options.ISO8601ExcludeNulls));
                     }
                 }
 
@@ -87,7 +87,7 @@ namespace PayrollServer.Controllers
                     Program.ExecAfter[req.ExecAfter](Cn, req.ExecPars, 1, SqlTranType.Delete, req.Id);
 
                 Cn.SaveAsyncActHistory(req.UserId, req.UserType, req.ActForm, (byte)ActType.Delete, $"记录ID：{req.Id} " + req.ActInfo);
-                return Ok(JSON.Serialize(n, SJ.B));
+                return Ok(JSON.Serialize(n, Options.ISO8601ExcludeNulls));
             }
             catch (Exception ex)
             {
@@ -127,9 +127,9 @@ namespace PayrollServer.Controllers
                 });
                 
                 if (id == 0)
-                    return Ok(JSON.Serialize($"NoTran:{req.TranNo}", SJ.B));
+                    return Ok(JSON.Serialize($"NoTran:{req.TranNo}", Options.ISO8601ExcludeNulls));
 
-                return Ok(JSON.Serialize(id, SJ.B));
+                return Ok(JSON.Serialize(id, Options.ISO8601ExcludeNulls));
             }
             catch (Exception ex)
             {
@@ -174,7 +174,7 @@ namespace PayrollServer.Controllers
                     }
                 });
 
-                return Ok(JSON.Serialize(id, SJ.B));
+                return Ok(JSON.Serialize(id, Options.ISO8601ExcludeNulls));
             }
             catch (Exception ex)
             {
@@ -196,7 +196,7 @@ namespace PayrollServer.Controllers
                     ntf = nts[i].Split(' ');
                     string f = ntf.Length == 2 ? req.Field : ntf[2];
                     if (Cn.ExecuteScalar($"SELECT {SqlName(ntf[1])} from {SqlName(ntf[0])} WHERE {SqlName(f)} = @P1 AND {req.Cond}", id) != null)
-                        return Ok(JSON.Serialize(ntf[0], SJ.B));
+                        return Ok(JSON.Serialize(ntf[0], Options.ISO8601ExcludeNulls));
                 }
                 return Ok();
             }
@@ -230,7 +230,7 @@ namespace PayrollServer.Controllers
                         list.Add(nv);
                     }
 
-                return Ok(Jil.JSON.Serialize(list, SJ.B));
+                return Ok(Jil.JSON.Serialize(list, Options.ISO8601ExcludeNulls));
             }
             catch (Exception ex)
             {

@@ -239,7 +239,7 @@ namespace PayrollServer.Controllers
                 await Task.CompletedTask;
                 using (MySqlDataReader rdr = Cn.ExecuteQuery(DATABASE_LIST_QRY))
                 {
-                    if (Fx.HasRows(rdr))
+                    if (rdr.Read())
                     {
                         string[] output = new string[3];
                         output[0] = rdr.GetString(0).TrimEnd().ToUpper();
@@ -268,7 +268,7 @@ namespace PayrollServer.Controllers
                 await Task.CompletedTask;
                 using (MySqlDataReader rdr = Cn.ExecuteQuery(DATABASE_SETTINGS_QRY + TApp.Database + DATABASE_SETTINGS_TABLE))
                 {
-                    if (Fx.HasRows(rdr))
+                    if (rdr.Read())
                     {
                         string[] output = new string[4];
                         output[0] = rdr.GetString(0).TrimEnd().ToUpper();

@@ -63,7 +63,7 @@ namespace PayrollServer.Controllers
                 long n;
                 if (ri.AutoCode)
                 {
-                    var c = TableController.GetAutoIdStr(Cn, ri.TableName, ri.Name.Trim());
+                    var c = GetAutoIdStr(Cn, ri.TableName, ri.Name.Trim());
                     Cn.Exec($"Insert {ri.TableName}(Code,Name) Values(@Code,@Name)", out n, out var _,
                         new MySqlParameter("@Code", MySqlDbType.VarChar) { Value = c },
                         par);
@@ -126,7 +126,7 @@ namespace PayrollServer.Controllers
             try
             {
                 var ri = await TWebUtil.RequestJson<RequestRetrieveFile>(this.Request);
-                var p = TableController.GetHttpUrl(Cn, ri!.SaveFolder, ri.Database, ri.ImageTable, ri.ImageId, ri.FileName);
+                var p = GetHttpUrl(Cn, ri!.SaveFolder, ri.Database, ri.ImageTable, ri.ImageId, ri.FileName);
                 return this.Ok<string>(JSON.Serialize(HttpUtility.UrlPathEncode(p), ResponseExtensions.SettingsPrettyPrint));
             }
             catch (Exception e) { return TWebUtil.ServerError(e); }
@@ -137,7 +137,7 @@ namespace PayrollServer.Controllers
             try
             {
                 var ri = await TWebUtil.RequestJson<RequestRetrieveFile>(this.Request);
-                string p = TableController.GetHttpUrl(Cn, ri!.SaveFolder, ri.Database, ri.ImageTable, ri.ImageId, ri.FileName);
+                string p = GetHttpUrl(Cn, ri!.SaveFolder, ri.Database, ri.ImageTable, ri.ImageId, ri.FileName);
                 if (Framework.File.Size(p) == 0) return this.Ok<object?>(null);
                 var ba = Framework.File.ReadAllBytes(p);
                 Size si;
@@ -176,13 +176,13 @@ namespace PayrollServer.Controllers
                     {
                         int fi = sq.LastIndexOf(';');
                         if (fi == -1) break;
-                        bool b = Cn.ExecNonQuery(sq.Substring(0, fi), ps);
+                        Cn.ExecNonQuery(sq.Substring(0, fi), ps);
                         sq = sq.Substring(1 + fi);
                     }
                 }
                 Cn.Exec(sq, out var aii, out int ac, ps);
                 if (ri.ExecAfter != 0) Program.ExecAfter[ri.ExecAfter](Cn, ri.Pars, ri.ExecPar, SqlTranType.NonQuery, (uint)aii);
-                if (ri.UserId != 0) TableController.Log(Cn, ri.UserId, ri.UserType, ri.ActForm, TableController.WriteNonQuery, (aii == 0 ? string.Empty : $"Inserted:{aii}") + ri.ActInfo);
+                if (ri.UserId != 0) Log(Cn, ri.UserId, ri.UserType, ri.ActForm, WriteNonQuery, (aii == 0 ? string.Empty : $"Inserted:{aii}") + ri.ActInfo);
                 return this.Ok<string>(JSON.Serialize(new[] { aii, ac }, ResponseExtensions.SettingsPrettyPrint));
             }
             catch (Exception e) { return TWebUtil.ServerError(e); }

@@ -64,7 +64,7 @@ namespace PayrollServer.Controllers
                         for (int I = 0; I < Count; I++)
                             Row[I] = Rs.GetValue(I).ToString();
 
-                        return Ok(Jil.JSON.Serialize<string[]>(Row, Program.TJson));
+                        return Ok(Jil.JSON.Serialize<string[]>(Row, Options.ISO8601ExcludeNulls));
                     }
                     else return TWebUtil.NotFound();
             }

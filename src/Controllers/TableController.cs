@@ -268,9 +268,9 @@ namespace PayrollServer.Controllers
                 string s = "Update " + req.TableName + " Set " + req.PpField + "=SHA2(?NewPp,256) Where Id=?UserId And " + req.PpField + "=SHA2(?OldPp,256)";
                 SByte[] sql = Security.Encrypt(s);
                 RequestParam[] pars = new RequestParam[3];
-                pars[0] = new RequestParam { Name = "?UserId", Value = req.UserId.ToString(), SByte = 0 };
-                pars[1] = new RequestParam { Name = "?OldPp", Value = req.OldPp, SByte = 0 };
-                pars[2] = new RequestParam { Name = "?NewPp", Value = req.NewPp, SByte = 0 };
+                pars[0] = new RequestParam { Name = "?UserId", Value = req.UserId.ToString(), Type = 0 };
+                pars[1] = new RequestParam { Name = "?OldPp", Value = req.OldPp, Type = 0 };
+                pars[2] = new RequestParam { Name = "?NewPp", Value = req.NewPp, Type = 0 };
                 object res = TDbExecute.NonQuery(Cn, sql, pars);
                 return Ok(res);
             }
@@ -849,7 +849,7 @@ namespace PayrollServer.Controllers
         }
 
         [Route("uploadresult"), HttpPost, BasicAuthenticationFilter]
-        public async Task<IHttpActionResult> uploadResult()
+        public async Task<IHttpActionResult> UploadResult()
         {
             try
             {
