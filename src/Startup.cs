@@ -14,8 +14,6 @@ namespace PayrollServer
             {
 				TService.log("Startup"); 
 
-				HubConfiguration hubConfiguration = new HubConfiguration();
-
 				int? keepalive = null;
 				GlobalHost
 				.Configuration

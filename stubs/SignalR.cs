@@ -79,8 +79,6 @@ namespace Microsoft.AspNet.SignalR.Configuration
 
 namespace Microsoft.AspNet.SignalR
 {
-    public class HubConfiguration { }
-
     public static class GlobalHost
     {
         public static Configuration.IConfigurationManager Configuration { get; } = new Configuration.DefaultConfigurationManager();

@@ -13,7 +13,7 @@ using static PayrollServer.Tests.Host;
 
 namespace PayrollServer.Tests
 {
-    /// <summary>Pieces .6 and .7 on api/table/{action}, and Program's upload kinds.</summary>
+    /// <summary>TableController.RowsAndFiles and .OnActions on api/table/{action}, and Program's upload kinds.</summary>
     public class UploadAndMarkTests
     {
         static readonly string Tag = Guid.NewGuid().ToString("N").Substring(0, 8);

@@ -19,7 +19,7 @@ public class IndivPayrollController : ApiController
     private readonly int FirstCol = 2;
 
     private bool Govt;
-    private SetupRec S;
+    private SetupRec Setup;
     private string Query = string.Empty;
     private MySqlParameter[] Para = [];
     private int next;
@@ -34,7 +34,7 @@ public class IndivPayrollController : ApiController
         {
             var req = await TWebUtil.RequestJson<RequestIndivPayroll>(Request);
             Govt = req.Govt == 1;
-            S = SQL.Setup(con, Govt);
+            Setup = SQL.Setup(con, Govt);
             Query = "a.empno=?empno AND a.DateDr BETWEEN ?date1 AND ?date2";
             Para = [SQL.Parameter("?empno", MySqlDbType.Int32, req.Emp),
                     SQL.Parameter("?date1", MySqlDbType.Int32, req.Date1),
@@ -58,11 +58,11 @@ public class IndivPayrollController : ApiController
 
         GLoop(DedCols, FirstCol, out this.next);
         ColHdr.Add("Total Deduction");
-        ColHdr.Add(Indent + S.CapTax);
-        ColHdr.Add(Indent + S.CapIns);
-        ColHdr.Add(Indent + S.CapPhic);
-        ColHdr.Add(Indent + S.CapPag);
-        ColHdr.Add(Indent + S.CapPer);
+        ColHdr.Add(Indent + Setup.CapTax);
+        ColHdr.Add(Indent + Setup.CapIns);
+        ColHdr.Add(Indent + Setup.CapPhic);
+        ColHdr.Add(Indent + Setup.CapPag);
+        ColHdr.Add(Indent + Setup.CapPer);
 
         GLoop(LoanCols, this.next + FirstCol + 6, out this.nextLoan);
         ColHdr.Add("Total Contri");

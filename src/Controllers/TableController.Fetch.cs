@@ -42,13 +42,11 @@ namespace PayrollServer.Controllers
                 {
                     int length = reader.Length();
                     List<string[]> stringsR = new List<string[]>();
-                    uint num1 = 0;
+                    uint count = 0;
                     while (reader.Read())
                     {
-                        uint num2;
-                        num1 = num2 = num1 + 1U;
-                        if (num2 % 10U == 0U)
-                            ProgressLoader.S.SetProgress(requestQueryProgress.ProgressId, num1);
+                        if (++count % 10U == 0U)
+                            ProgressLoader.S.SetProgress(requestQueryProgress.ProgressId, count);
                         string[] source = new string[length];
                         for (int index = 0; index < length; ++index)
                             source[index] = reader[index].ToString1();
