@@ -81,7 +81,7 @@ namespace PayrollServer.Controllers
 
                 long lastId;
                 int n;
-                bool r = Cn.CommandExecled($"DELETE FROM {SqlName(req.TableName)} WHERE Id={req.Id}" + req.Cond, out lastId, out n);
+                Cn.CommandExecled($"DELETE FROM {SqlName(req.TableName)} WHERE Id={req.Id}" + req.Cond, out lastId, out n);
 
                 if (req.ExecAfter != 0)
                     Program.ExecAfter[req.ExecAfter](Cn, req.ExecPars, 1, SqlTranType.Delete, req.Id);
